@@ -1,0 +1,11 @@
+using System;
+
+namespace Celeste.Mod.ClimbTrials.Content;
+
+/// <summary>
+/// Parse catches this and skips the event.
+/// </summary>
+public sealed class TrialFileException : Exception {
+    public TrialFileException(string message) : base(message) {
+    }
+}
