@@ -13,4 +13,7 @@ public enum BoardMode
 
     /// <summary>Finish times only for the player's own run.</summary>
     OwnTimeOnly = 2,
+
+    /// <summary>No results shown.</summary>
+    Hidden = 3,
 }

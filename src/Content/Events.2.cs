@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Celeste.Mod.ClimbTrials.Leaderboard;
 using MonoMod.Utils;
 
 namespace Celeste.Mod.ClimbTrials.Content;
@@ -41,7 +40,7 @@ public sealed class EventCampaign(Campaign campaign, string definitionHash)
         {
             EventPhase.Upcoming => info.Organizer ? SubmitRefusal.None : SubmitRefusal.EventNotOpen,
             EventPhase.Closed => SubmitRefusal.EventClosed,
-            _ => info.Participation == ParticipationMode.Open || info.Invited
+            _ => info.Participation == Participation.Everyone || info.Invited
                 ? SubmitRefusal.None : SubmitRefusal.NotInvited,
         };
     }

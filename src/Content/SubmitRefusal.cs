@@ -10,4 +10,5 @@ public enum SubmitRefusal
     EventClosed,
     NotInvited,
     EventGone,
+    EventNotOpen,
 }

@@ -119,7 +119,7 @@ public class Countdown : Entity
             new Vector2(0.5f, 0.5f),
             Vector2.One * scale,
             color,
-            strokeWidth: 4f,
+            stroke: 4f,
             TextOutline.StrokeFor(color));
     }
 

@@ -270,7 +270,7 @@ public class GoalIndicator : Entity
         }
 
         // Beeline: one nearest target across everything listed, in the inner ring.
-        if (Settings.Targets == GoalIndicatorTargetMode.Beeline)
+        if (Settings.Targets == GoalIndicatorTargets.Nearest)
         {
             // Beeline uses only the innermost arrow; the other rings stay empty.
             targets[0] = Nearest(run, player, progress, null);
@@ -430,7 +430,7 @@ public class GoalIndicator : Entity
         var wantedRadius = MathHelper.Lerp(RadiusNear, Look.RadiusFar, alpha) + offset;
 
         // With motion off, the arrow is placed exactly every frame, as if snapping.
-        if (snap || Settings.Motion == GoalIndicatorMotion.Off)
+        if (snap || Settings.Motion == GoalIndicatorMotion.Instant)
         {
             arrow.Angle = Calc.Angle(toTarget);
             arrow.Position = ClampToCamera(from + Calc.AngleToVector(arrow.Angle, wantedRadius));

@@ -44,7 +44,7 @@ public class GoalListDisplay : Entity
 		GoalTimes goals = trial.Goals;
 		// long.MaxValue means no record exists for this trial, matching the fallback in Update.
 		bool hasPb = best != long.MaxValue;
-		if (mode == GoalTimesDisplayMode.Disabled) return [];
+		if (mode == GoalTimesDisplayMode.Off) return [];
 		if (mode == GoalTimesDisplayMode.PbOnly) return hasPb ? [Pb(best, Medal.None)] : [];
 		List<Row> rows = [
 			Goal(Medal.Bronze, goals.BronzeTicks, best),
@@ -129,7 +129,7 @@ public class GoalListDisplay : Entity
 		Vector2 iconCenter = new Vector2(36, iconY + 23);
 		Color colour = MedalIcon.TextColor(row.TextMedal);
 		if (row.IsPb) TextOutline.Draw(Dialog.Clean("climbtrials_pb"), iconCenter, new Vector2(0.5f, 0.5f), 0.5f, colour);
-		else MedalIcon.Draw(iconCenter, row.Medal);
+		else MedalIcon.Draw(iconCenter, row.Medal, RunHudLayout.IconHeight);
 		TimeText.Draw(new Vector2(64, iconY + 46), row.Text, TimeStyle, colour);
 	}
 
@@ -142,7 +142,7 @@ public class GoalListDisplay : Entity
 	/// </summary>
 	public static int RowCount(Trial trial, long best) => Rows(trial, best, Mode).Count;
 
-	public static bool Shown => Mode != GoalTimesDisplayMode.Disabled && RunManager.Trial != null && RunManager.Run != null
+	public static bool Shown => Mode != GoalTimesDisplayMode.Off && RunManager.Trial != null && RunManager.Run != null
 		&& !RunManager.Replaying && !RunHudLayout.PauseScreenOpen;
 
 	public override void Render()

@@ -1,6 +1,7 @@
 using Celeste.Mod.ClimbTrials.Runs;
 using Microsoft.Xna.Framework;
 using Monocle;
+using Celeste.Mod.ClimbTrials.Interop;
 
 namespace Celeste.Mod.ClimbTrials.Entities;
 

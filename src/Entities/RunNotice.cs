@@ -120,7 +120,7 @@ public class RunNotice : Entity
             return Dialog.Clean("climbtrials_replay_state");
         }
 
-        if (DebugUse.Causes != DebugCauses.None)
+        if (DebugUse.Causes != DebugCause.None)
         {
             return DebugUse.RunWarning();
         }

@@ -44,7 +44,7 @@ public class RunTimerDisplay : Entity
 
                 case AttemptState.Running:
                     return RunManager.Replaying
-                           || ClimbTrialsModule.Settings.HudSettings.RunTimer != RunTimerHud.Off;
+                           || ClimbTrialsModule.Settings.HudSettings.RunTimer != RunTimerMode.Off;
 
                 default: return true;
             }
@@ -64,6 +64,6 @@ public class RunTimerDisplay : Entity
         // A finished attempt keeps its frozen time, drawn in the gold DoneColor instead of white.
         bool done = attempt.State == AttemptState.Finished;
         TimeText.Draw(new Vector2(32f, 104f), text,
-            TimeText.Hud, done ? DoneColor : RunColor, monospaced: false);
+            TimeText.Hud, done ? DoneColor : RunColor, digitsAsDashes: false);
     }
 }

@@ -5,7 +5,7 @@ using Celeste.Mod.ClimbTrials.Replays;
 namespace Celeste.Mod.ClimbTrials.Online;
 
 // What a call says. One type rather than one per operation.
-public readonly record struct ServerResult<T>(T Value, ServerError Error, string Message)
+public readonly record struct ServerResult<T>(T Value, ServerError Error, string Message = null)
 {
     /// <summary>
     /// Ok depends only on Error. Value may be default when Ok is false, so read it only after
@@ -23,6 +23,6 @@ public sealed record TimeSubmission(
 // A downloaded replay and the name the server has for whoever uploaded it.
 public sealed class DownloadedReplay
 {
-    public byte[] Bytes { get; init; } = null!;
-    public string OwnerName { get; init; } = null!;
+    public byte[] Bytes { get; set; } = null!;
+    public string OwnerName { get; set; } = null!;
 }

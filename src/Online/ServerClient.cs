@@ -47,7 +47,7 @@ public static class ServerClient
     private static ClimbTrialsModuleSettings Settings => ClimbTrialsModule.Settings;
 
     private static HttpClient Build(double timeoutSeconds) {
-        var client = new Celeste.Mod.Helpers.CompressedHttpClient {
+        var client = new global::Celeste.Mod.Helpers.CompressedHttpClient {
             Timeout = TimeSpan.FromSeconds(timeoutSeconds),
         };
         // The version is read once, when each client is built, and is then sent on every request

@@ -22,6 +22,9 @@ public static class Standings
     /// <summary>A board is fetched 150 rows at a time.</summary>
     public const int ChunkRows = 150;
 
+    /// <summary>How a rank is written out: its thousands set apart by commas.</summary>
+    public const string Csv = "#,0";
+
     private static readonly Entry<HubAnswer> hub = new();
     private static readonly Dictionary<string, Entry<CampaignRecords>> records = new();
     private static readonly Dictionary<string, Entry<TrialStanding>> standings = new();
@@ -103,7 +106,7 @@ public static class Standings
         var asked = hubRequestNumber;
         // Only the first attempt passes the not-found player answer through. A retried request
         // that sees the identity change is simply asked again.
-        RequestAgainIfIdentityChanged(done => ServerClient.GetHub(Events.HeldDefinitions(), done),
+        RequestAgainIfIdentityChanged<HubAnswer>(done => ServerClient.GetHub(Events.HeldDefinitions(), done),
             result => ReceiveHub(result, retried, asked), passDeleted: !retried);
     }
 
@@ -230,7 +233,7 @@ public static class Standings
         var entry = RecordsOf(campaign);
         if (!NeedsFetch(entry)) return;
         entry.Fetching = true;
-        RequestAgainIfIdentityChanged(done => ServerClient.GetRecords(campaign.Id, done),
+        RequestAgainIfIdentityChanged<CampaignRecords>(done => ServerClient.GetRecords(campaign.Id, done),
             result => ReceiveRecords(entry, result));
     }
 
@@ -260,7 +263,7 @@ public static class Standings
     public static void RefreshMiniBoard(Trial trial)
     {
         if (trial == null || Settings.OfflineMode ||
-            Settings.HudSettings.Leaderboard == LeaderboardVisibility.Off) return;
+            Settings.HudSettings.Leaderboard == LeaderboardMode.Off) return;
 
         var entry = StandingOf(trial.Id);
         var now = DateTime.UtcNow;
@@ -275,7 +278,7 @@ public static class Standings
         entry.TriedAt = now;
         ServerClient.RunWithoutIcon(() =>
         {
-            RequestAgainIfIdentityChanged(done => ServerClient.GetTrialStanding(trial.Id, done),
+            RequestAgainIfIdentityChanged<TrialStanding>(done => ServerClient.GetTrialStanding(trial.Id, done),
                 result => ReceiveStanding(entry, result));
         });
     }
@@ -425,7 +428,7 @@ public static class Standings
         }
 
         waiting[key] = [onDone];
-        RequestAgainIfIdentityChanged(
+        RequestAgainIfIdentityChanged<Board>(
             done => ServerClient.GetBoard(boardPath, chunk * ChunkRows, ChunkRows, done),
             result =>
             {

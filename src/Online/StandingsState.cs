@@ -9,4 +9,5 @@ public enum StandingsState
     Idle,
     Ready,
     Offline,
+    Loading,
 }

@@ -4,5 +4,5 @@ using Celeste.Mod.ClimbTrials.Content;
 namespace Celeste.Mod.ClimbTrials.Online;
 
 /// <summary>What an attempt's upload showed.</summary>
-public readonly record struct Upload(UploadState State, int? Rank, string Message,
+public readonly record struct Upload(UploadState State, int? Rank = null, string Message = null,
     SubmitRefusal Refusal = SubmitRefusal.None);

@@ -214,9 +214,9 @@ public static class Uploader
 
         // A time is sent only when there is no replay, so replayBytes is set on the other branch.
         if (timeSubmission is not null)
-            _ = ServerClient.SubmitTime(trialId, timeSubmission, handle);
+            ServerClient.SubmitTime(trialId, timeSubmission, handle);
         else
-            _ = ServerClient.Submit(trialId, replayBytes!, handle);
+            ServerClient.Submit(trialId, replayBytes!, handle);
     }
 
     /// <summary>
@@ -263,6 +263,7 @@ public static class Uploader
         SubmitRefusal.EventClosed => Dialog.Clean("climbtrials_submit_event_closed"),
         SubmitRefusal.NotInvited => Dialog.Clean("climbtrials_submit_not_invited"),
         SubmitRefusal.EventGone => Dialog.Clean("climbtrials_event_gone"),
+        SubmitRefusal.EventNotOpen => Dialog.Clean("climbtrials_submit_event_not_open"),
         _ => null,
     };
 

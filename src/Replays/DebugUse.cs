@@ -103,7 +103,7 @@ public static class DebugUse
 
     #region Hooks
 
-    private static void OnExecuteCommand(On.Monocle.Commands.orig_ExecuteCommand orig, Commands self, string command, string[] args)
+    private static void OnExecuteCommand(On.Monocle.Commands.orig_ExecuteCommand orig, Monocle.Commands self, string command, string[] args)
     {
         // Recorded before the command runs, so it counts even if the command throws.
         Add(DebugCause.ConsoleUsed);

@@ -1,5 +1,4 @@
 using System;
-using Celeste.Mod.ClimbTrials.Internals;
 using Microsoft.Xna.Framework;
 using Monocle;
 

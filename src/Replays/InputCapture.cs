@@ -1,5 +1,5 @@
 using System;
-using Celeste.Mod.ClimbTrials.Internals;
+using Celeste.Mod.ClimbTrials.Runs;
 using Monocle;
 
 namespace Celeste.Mod.ClimbTrials.Replays;
@@ -68,6 +68,56 @@ public static class InputCapture
     {
         // Null outside a Level or when no Player is tracked.
         return (Engine.Scene as Level)?.Tracker.GetEntity<Player>();
+    }
+
+    /// <summary>
+    /// This frame's input and the player as the replay compares them, read once the input has
+    /// updated. The frame counts as a level update when the attempt's clock will tick on it.
+    /// </summary>
+    public static InputFrame Sample(Replay replay)
+    {
+        ReadButtons(out Actions held, out Actions pressed, out Actions released);
+        Level level = Engine.Scene as Level;
+        Player? player = FindRecordedPlayer();
+
+        InputFrame frame = new()
+        {
+            Held = held,
+            Pressed = pressed,
+            Released = released,
+            GrabToggle = Input.grabToggle,
+            HasPlayer = player != null,
+            MoveX = (sbyte)Input.MoveX.Value,
+            MoveY = (sbyte)Input.MoveY.Value,
+            GliderMoveY = (sbyte)Input.GliderMoveY.Value,
+            Binds = ReadDirectionBinds(),
+            Aim = Input.Aim.Value,
+            Feather = Input.Feather.Value,
+        };
+
+        if (Engine.FreezeTimer <= 0f && RunManager.Attempt.State == AttemptState.Running)
+            frame.Flags |= FrameFlags.LevelUpdated;
+        if (level?.Paused == true)
+            frame.Flags |= FrameFlags.Paused;
+        if (level?.Transitioning == true)
+            frame.Flags |= FrameFlags.Transitioning;
+
+        if (player != null)
+        {
+            frame.Position = player.Position;
+            frame.State = player.StateMachine.State;
+            frame.Dashes = player.Dashes;
+            frame.DashDir = InputFrame.DashDirToByte(player.DashDir);
+            frame.Stamina = player.Stamina;
+            frame.AnimId = replay.AddAnimation(player.Sprite.CurrentAnimationID);
+            frame.AnimFrame = (byte)player.Sprite.CurrentAnimationFrame;
+            frame.ScaleX = InputFrame.ScaleToSByte(Math.Abs(player.Sprite.Scale.X));
+            frame.ScaleY = InputFrame.ScaleToSByte(player.Sprite.Scale.Y);
+            if (player.Facing == Facings.Left)
+                frame.Flags |= FrameFlags.FacingLeft;
+        }
+
+        return frame;
     }
 
     /// <summary>

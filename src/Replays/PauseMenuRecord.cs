@@ -3,10 +3,6 @@ using System.Collections.Generic;
 namespace Celeste.Mod.ClimbTrials.Replays;
 
 
-/// <summary>The kind of a row in the pause menu.</summary>
-public enum PauseRowKind { Resume, Restart, ExitToClimb, Option, CustomEntity, OuiChapterPanelOption }
-
-
 public readonly record struct PauseRow(PauseRowKind Kind, bool Hoverable, string Label);
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Celeste.Mod.ClimbTrials.Translation;
 using Celeste.Mod.ClimbTrials.UI;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -26,11 +25,11 @@ public static class PauseRows
         ["menu_pause_skip_cutscene"] = PauseRowKind.SkipCutscene,
         ["menu_pause_retry"] = PauseRowKind.Retry,
         ["menu_pause_assist"] = PauseRowKind.Assist,
-        ["menu_pause_variant"] = PauseRowKind.Variant,
+        ["menu_pause_variant"] = PauseRowKind.Variants,
         ["menu_pause_options"] = PauseRowKind.Options,
-        ["menu_pause_savequit"] = PauseRowKind.SaveQuit,
-        ["menu_pause_restartarea"] = PauseRowKind.RestartArea,
-        ["menu_pause_return"] = PauseRowKind.Return,
+        ["menu_pause_savequit"] = PauseRowKind.SaveAndQuit,
+        ["menu_pause_restartarea"] = PauseRowKind.RestartChapter,
+        ["menu_pause_return"] = PauseRowKind.ReturnToMap,
         ["menu_pause_modoptions"] = PauseRowKind.ModOptions,
     };
 

@@ -364,7 +364,7 @@ public static class ReplayVerifier
 
         // Only a replay that has not started yet or is playing runs ahead.
         var state = Replayer.State;
-        if (state != ReplayState.NotStarted && state != ReplayState.Playing)
+        if (state != ReplayState.Idle && state != ReplayState.Playing)
             return false;
 
         // An open replay menu or console ends the batch after one update.

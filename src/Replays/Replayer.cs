@@ -9,6 +9,7 @@ using Celeste.Mod.UI;
 using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.RuntimeDetour;
+using Celeste.Mod.ClimbTrials.Interop;
 
 namespace Celeste.Mod.ClimbTrials.Replays;
 

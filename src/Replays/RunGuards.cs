@@ -107,7 +107,7 @@ public static class RunGuards {
   }
 
   /// <summary>
-  /// Only on a campaign trial's end area, and only while no RunReport is tracked, the hook holds
+  /// Only on a shipped campaign's trial in its own map, and only while no FinishSequence is tracked, the hook holds
   /// the boss in its Nothing state and clears its start and end cutscenes. The check is made again
   /// each time the hook fires.
   /// </summary>
@@ -115,9 +115,9 @@ public static class RunGuards {
     orig(self, scene);
     self.Add(new PostUpdateHook(delegate {
       if (RunManager.Run != null
-          && RunManager.Trial is { Kind: TrialKind.Campaign } trial
-          && self.level.Session.Area.SID == trial.EndArea.SID
-          && !self.state.Scene.Tracker.IsEntityTracked<RunReport>()) {
+          && RunManager.Trial is { } trial && Content.Events.Of(trial) == null
+          && self.level.Session.Area.SID == trial.Run.Sid
+          && !self.state.Scene.Tracker.IsEntityTracked<Entities.FinishSequence>()) {
         self.state.MoveTo(FinalBoss.States.Nothing);
         self.cutscene.StartLevel = self.cutscene.EndCutscene = null;
       }

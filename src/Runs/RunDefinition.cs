@@ -29,6 +29,7 @@ public sealed class RunDefinition
 {
     public static readonly Player.IntroTypes[] AllowedIntroTypes =
     [
+        Player.IntroTypes.Respawn,
         Player.IntroTypes.Transition,
         Player.IntroTypes.Jump,
         Player.IntroTypes.WakeUp,

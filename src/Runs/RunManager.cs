@@ -9,6 +9,7 @@ using Celeste.Mod.ClimbTrials.Replays;
 using Celeste.Mod.ClimbTrials.UI;
 using Celeste.Mod.ClimbTrials.Online;
 using Celeste.Mod.Core;
+using Celeste.Mod.ClimbTrials.Interop;
 
 namespace Celeste.Mod.ClimbTrials.Runs
 {
@@ -720,7 +721,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
         {
             if (Racing && !Replaying && RaceReplay != null)
             {
-                return new[] { new GhostSpec(RaceReplay, PlaybackGhost.RaceColor, Color.White, muted: false) };
+                return new[] { new GhostSpec(RaceReplay, PlaybackGhost.RaceColor, Color.White, Comparison: false) };
             }
 
             if (!Replaying)
@@ -729,7 +730,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
             }
 
             return GhostComparisons.Shown
-                .Select(ghost => new GhostSpec(ghost.Replay, ghost.Color, GhostComparisons.NameColor(ghost.Color), muted: true))
+                .Select(ghost => new GhostSpec(ghost.Replay, ghost.Color, GhostComparisons.NameColor(ghost.Color), Comparison: true))
                 .ToArray();
         }
 
@@ -909,7 +910,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
 
             // Any assist beyond the run's grabless setting ends recording. An earlier stop reason
             // other than Limit is left as it was.
-            if (!Replaying && AttemptInProgress && Recorder.Stopped is StopReason.Unknown or StopReason.Limit
+            if (!Replaying && AttemptInProgress && Recorder.Stopped is StopReason.None or StopReason.Limit
                 && !SaveData.Instance.Assists.Equals(ExpectedAssists()))
             {
                 StopRecording(StopReason.State);
@@ -919,7 +920,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
             // room transition is under way.
             if (Attempt.State == AttemptState.Running && InputCapture.FindRecordedPlayer() is Player player)
             {
-                ulong ticks = Attempt.ElapsedTicks;
+                long ticks = Attempt.ElapsedTicks;
                 bool inTransition = level.Transitioning;
                 Comparison?.CompareAt(player.Position, player.StateMachine.State, ticks, inTransition);
             }
@@ -1365,7 +1366,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
             }
 
             // The map editor may be opened from a live run, but it ends a replay.
-            if (next is Editor.MapEditor && !Replaying)
+            if (next is global::Celeste.Editor.MapEditor && !Replaying)
             {
                 return;
             }

@@ -36,7 +36,10 @@ public abstract class BoardSubject
 
     /// <summary>The medal to show on <paramref name="row"/>'s entry, under <paramref name="mode"/>. Most sorts omit medals outright; sorting by time is the one
     /// sort that shows them, and only that one.</summary>
-    public Medal ShownMedal(BoardRow row, BoardMode mode) => mode is BoardMode.FullGames ? MedalOf(row) : Medal.None;
+    public Medal ShownMedal(BoardRow row, BoardMode mode) => mode is BoardMode.FullTimes ? MedalOf(row) : Medal.None;
+
+    /// <summary>The time <paramref name="row"/>'s entry shows: its time, or a blank one where the board holds it back.</summary>
+    public string TimeLine(BoardRow row, BoardMode mode) => row.Ticks is { } ticks ? TimeText.Format(ticks) : "0:00.000";
 
     public static BoardSubject ForTrial(Trial trial) => new TrialSubject(trial);
     /// <summary>Like <see cref="ForTrial"/>, but only that trial's own results: no campaign around it, so the tab row goes.</summary>

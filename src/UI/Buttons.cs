@@ -66,7 +66,7 @@ public abstract class CampaignListScreen : ListScreen
             if (row is not CampaignRow medaled)
             {
                 // A spacer: nothing to open, so a press only buzzes.
-                row.Pressed(() => Audio.Play(Sfx.ui_main_button_invalid));
+                row.Pressed(() => Audio.Play(SFX.ui_main_button_invalid));
                 continue;
             }
             var campaign = medaled.Campaign;
@@ -94,10 +94,10 @@ public abstract class CampaignListScreen : ListScreen
         if (view != null || menu == null || !menu.Focused || !Input.MenuJournal.Pressed) return;
         if (menu.Current is CampaignRow { Campaign: var campaign })
         {
-            Audio.Play(Sfx.ui_main_button_select);
+            Audio.Play(SFX.ui_main_button_select);
             OpenBoard(campaign);
         }
-        else if (menu.Current != null) Audio.Play(Sfx.ui_main_button_invalid);
+        else if (menu.Current != null) Audio.Play(SFX.ui_main_button_invalid);
     }
 
     /// <summary>
@@ -105,7 +105,7 @@ public abstract class CampaignListScreen : ListScreen
     /// along with it.
     /// </summary>
     void OpenBoard(Campaign campaign) => ShowBoard(new LeaderboardView(BoardSubject.ForCampaign(campaign),
-        opened => SetDim(Motion.DimUnder(opened)), OnBoardClosed)
+        opened => SetDim(Motion.DimUnder(opened, Motion.BoardUnderDim)), OnBoardClosed)
     { OnSubjectChanged = SelectRowOf });
 
     /// <summary>Stepping a board through the listed campaigns lands the highlight on the one on screen, so the list still matches it afterward. A subject
@@ -128,7 +128,7 @@ public abstract class CampaignListScreen : ListScreen
 
     void Open(Campaign campaign)
     {
-        Audio.Play(Sfx.ui_main_button_select);
+        Audio.Play(SFX.ui_main_button_select);
         // Unfocused first so the list takes no more input while the overworld switches screens.
         menu.Focused = false;
         Overworld.Goto<OuiTrials>().Campaign = campaign;

@@ -48,7 +48,7 @@ public class ConfirmHold : Entity
         // a usable menu.
         menu.Focused = true;
         RemoveSelf();
-        Audio.Play(fullyCharged ? heldSound : Sfx.ui_main_button_invalid);
+        Audio.Play(fullyCharged ? heldSound : SFX.ui_main_button_invalid);
         if (fullyCharged) onHeld();
     }
 

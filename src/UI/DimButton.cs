@@ -28,7 +28,7 @@ public class DimButton : TextMenu.Button
     {
         base.Update();
         // Chosen every frame so the confirm sound follows canAct as it changes.
-        ConfirmSfx = canAct() ? Sfx.ui_main_button_select : Sfx.ui_main_button_invalid;
+        ConfirmSfx = canAct() ? SFX.ui_main_button_select : SFX.ui_main_button_invalid;
     }
 
     public override void Render(Vector2 position, bool highlighted)

@@ -91,7 +91,7 @@ public class GhostMenu : MenuOnTop
 
     // Its Reason is read every frame: the button is dimmed while it gives one.
     private sealed class OptionButton(GhostOption option)
-        : DimButton(option.Label, option.Chosen, () => option.Reason() == null)
+        : DimButton(option.Label, () => option.Reason() == null, option.Chosen)
     {
         /// <summary>
         /// Exposed so Render can show the reason for the highlighted button.

@@ -553,7 +553,7 @@ public class LeaderboardView : Entity {
             if (GhostComparisons.All.Count == 0) return;
             // Both labels are measured and centred: anchoring one to a fixed distance left the
             // pair overlapping whenever the removal label is narrower than the add label.
-            ButtonConfig button = settings.ToggleComparison.Button;
+            VirtualButton button = settings.ToggleComparison.Button;
             float toggle = ButtonRow.Width(Dialog.Clean("climbtrials_remove_comparison"), button);
             float add = ButtonRow.Width(Dialog.Clean("climbtrials_add_comparison"), button);
             string clearText = Dialog.Clean("climbtrials_clear_comparisons");

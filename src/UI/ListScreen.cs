@@ -2,6 +2,7 @@ using System.Collections;
 using Celeste.Mod.ClimbTrials.Online;
 using Celeste.Mod.ClimbTrials.Replays;
 using Celeste.Mod.ClimbTrials.Runs;
+using Celeste.Mod.ClimbTrials.Interop;
 
 namespace Celeste.Mod.ClimbTrials.UI;
 
@@ -156,7 +157,7 @@ public abstract class ListScreen : Oui
     protected void GoBackTo<T>() where T : Oui
     {
         menu.Focused = false;
-        Audio.Play(Sfx.ui_main_button_back);
+        Audio.Play(SFX.ui_main_button_back);
         Overworld.Goto<T>();
     }
 

@@ -27,8 +27,8 @@ public static class MainMenuEntry
         // Index 1 places the button right after the first main menu button.
         buttons.Insert(1, new MainMenuSmallButton("climbtrials_menu", "ClimbTrials/Custom/Time_Icon", menu, Vector2.Zero, Vector2.Zero, () =>
         {
-            Audio.Play(Sfx.ui_main_button_select);
-            Audio.Play(Sfx.ui_main_whoosh_large_in);
+            Audio.Play(SFX.ui_main_button_select);
+            Audio.Play(SFX.ui_main_whoosh_large_in);
             menu.Overworld.Goto<OuiHub>();
         }));
     }

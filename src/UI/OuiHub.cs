@@ -84,10 +84,10 @@ public class OuiHub : ListScreen
 	protected override TrialsMenu BuildMenu()
 	{
 		TrialsMenu trialsMenu = new TrialsMenu();
-		campaignsRow = new HubRow(() => Dialog.Clean("climbtrials_hub_campaigns"), () => Campaigns.LoadError == null, "menu/play", large: false, CampaignsIconScale);
+		campaignsRow = new HubRow(() => Dialog.Clean("climbtrials_hub_campaigns"), () => Campaigns.LoadError == null, "menu/play", outlineIcon: false, CampaignsIconScale);
 		campaignsRow.Pressed(OpenCampaigns);
 		trialsMenu.Add(campaignsRow);
-		eventsRow = new HubRow(() => Dialog.Clean("climbtrials_hub_events"), AnyEventKnown, EventsIcon, large: true, 1f, Content.Events.AnyNew);
+		eventsRow = new HubRow(() => Dialog.Clean("climbtrials_hub_events"), AnyEventKnown, EventsIcon, outlineIcon: true, 1f, Content.Events.AnyNew);
 		eventsRow.Pressed(OpenEvents);
 		trialsMenu.Add(eventsRow);
 		optionsRow = new HubRow(() => Dialog.Clean("climbtrials_hub_options"), () => true, OptionsIcon);
@@ -298,7 +298,7 @@ public class OuiHub : ListScreen
 		// Trim catches leading and trailing spaces, which the pattern alone accepts.
 		if (!NameRule.IsMatch(name) || name.Trim() != name)
 		{
-			notice.Show(Dialog.Clean("climbtrials_name_invalid"), 5f, isError: true);
+			notice.Show(Dialog.Clean("climbtrials_name_invalid"), 5f, warning: true);
 		}
 		else
 		{
@@ -324,7 +324,7 @@ public class OuiHub : ListScreen
 					};
 					if (text != null)
 					{
-						notice.Show(text, 5f, isError: true);
+						notice.Show(text, 5f, warning: true);
 					}
 				}
 			});
@@ -350,7 +350,7 @@ public class OuiHub : ListScreen
 		// characters and passes.
 		if (text.Length < InviteCodeMinLength || text.Length > InviteCodeMaxLength)
 		{
-			notice.Show(Dialog.Clean("climbtrials_invite_code_invalid"), 5f, isError: true);
+			notice.Show(Dialog.Clean("climbtrials_invite_code_invalid"), 5f, warning: true);
 		}
 		else
 		{

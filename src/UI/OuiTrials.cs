@@ -407,7 +407,7 @@ public class OuiTrials : ListScreen
         var server = Standings.RecordFor(trial);
 
         if (server?.Ticks is { } ticks)
-            TrialRecords.Adopt((trial.Id, ticks, server.AchievedAt ?? DateTime.UtcNow));
+            TrialRecords.Adopt([(trial.Id, ticks, server.AchievedAt ?? DateTime.UtcNow)]);
     }
 
     private void ReportUpload(Upload upload)
@@ -427,7 +427,7 @@ public class OuiTrials : ListScreen
             return true;
 
         if (badReplay != null)
-            notice.Show(badReplay, 5f, error: true);
+            notice.Show(badReplay, 5f, warning: true);
 
         return false;
     }

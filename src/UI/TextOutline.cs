@@ -28,7 +28,7 @@ public static class TextOutline
     /// <summary>
     /// The float overload tints Colors.DimText by alpha.
     /// </summary>
-    public static void DrawDim(string text, Vector2 position, Vector2 justify, float scale, float alpha) =>
+    public static void DrawDim(string text, Vector2 position, Vector2 justify, float scale, float alpha = 1f) =>
         DrawDim(text, position, justify, scale, Colors.DimText * alpha);
 
     public static void DrawDim(string text, Vector2 position, Vector2 justify, float scale, Color color)

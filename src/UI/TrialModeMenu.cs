@@ -147,7 +147,7 @@ public class TrialModeMenu : MenuOnTop
         // refusal's own reason wins over the server message.
         string reason = blocked;
         if (reason is null && upload.State == UploadState.Failed)
-            reason = (upload.Refusal is not AttemptRefusal.None)
+            reason = (upload.Refusal is not SubmitRefusal.None)
                 ? Uploader.RefusalReason(upload.Refusal) : upload.Message;
         if (reason is not null)
             RowDescription.Attach(this, row, reason);
@@ -265,7 +265,7 @@ public class TrialModeMenu : MenuOnTop
             // With no server record the rank is empty. RankWidth is then zero, so the line stays
             // centred with no trailing gap.
             rankText = serverRecord is { } server
-                ? server.Rank.ToString(Standings.Csv) : "";
+                ? server.Rank?.ToString(Standings.Csv) ?? "" : "";
         }
 
         private readonly string label;

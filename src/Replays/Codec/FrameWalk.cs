@@ -284,7 +284,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
     /// <param name="prediction">The prediction of the value.</param>
     static uint DifferenceOf(FieldKind kind, uint value, uint prediction, int valueBytes) => kind switch
     {
-        FieldKind.Flags => Cut(value ^ prediction, valueBytes),
+        FieldKind.Bits => Cut(value ^ prediction, valueBytes),
         _ => SignedToUnsigned(SignedDifference(value, prediction, valueBytes)),
     };
 
@@ -293,7 +293,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
     /// </summary>
     static uint ValueFrom(FieldKind kind, uint difference, uint prediction, int valueBytes) => kind switch
     {
-        FieldKind.Flags => Cut(difference ^ prediction, valueBytes),
+        FieldKind.Bits => Cut(difference ^ prediction, valueBytes),
         _ => Cut(prediction + (uint)UnsignedToSigned(difference), valueBytes),
     };
 }

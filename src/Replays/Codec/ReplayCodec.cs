@@ -88,7 +88,7 @@ internal static class StartingValues
     public const string ResourceName = "ClimbTrials.StartingValues.bin";
 
     // The SHA-256 of the embedded file.
-    private const string FileSha256 = "2b216876700a2d751b94d3fe2de46ef02ab0232aa4aaf02b5e4d5301d2ad0054";
+    private const string FileSha256 = "a0ab3e6dd0f7278f0eb4318fc50467743bc4eeab7d1dafe046b198965c34eec7";
 
     private const int ChanceCount = 64;
 
