@@ -32,7 +32,7 @@ namespace Celeste
 
         private void orig_Update(GameTime gameTime)
         {
-            MainThreadHelper.RunQueued();
+            MainThreadHelper.Instance.Update(gameTime);
             base.Update(gameTime);
         }
 
@@ -432,33 +432,6 @@ namespace Celeste
             catch (Exception exception)
             {
                 Logger.Error("RunThread", exception.ToString());
-            }
-        }
-    }
-
-    // Work queued by other threads, run at the start of the next frame on the main thread.
-    public static class MainThreadHelper
-    {
-        private static readonly Queue<Action> queued = new Queue<Action>();
-
-        public static void Schedule(Action action)
-        {
-            lock (queued)
-                queued.Enqueue(action);
-        }
-
-        internal static void RunQueued()
-        {
-            while (true)
-            {
-                Action next;
-                lock (queued)
-                {
-                    if (queued.Count == 0)
-                        return;
-                    next = queued.Dequeue();
-                }
-                next();
             }
         }
     }

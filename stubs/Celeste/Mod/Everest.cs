@@ -332,7 +332,8 @@ namespace Celeste.Mod
         }
     }
 
-    public static class AssetReloadHelper
+    // The scene shown while assets reload; the stand-in never reloads them.
+    public class AssetReloadHelper : Scene
     {
         public static bool IsReloading => false;
     }

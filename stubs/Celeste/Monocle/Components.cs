@@ -309,8 +309,9 @@ namespace Monocle
         {
             if (!restart && CurrentAnimationID == id)
                 return;
+            // The stand-in has no sprite data: an animation no one defined plays as a blank frame.
             if (!animations.ContainsKey(id))
-                throw new Exception("No Animation defined for ID: " + id);
+                Add(id, id, 0f);
             LastAnimationID = CurrentAnimationID;
             CurrentAnimationID = id;
             Animating = true;

@@ -12,8 +12,8 @@ namespace Monocle
 {
     public static class Draw
     {
-        private static readonly List<string> frame = new List<string>();
-        private static List<string> lastFrame = new List<string>();
+        private static readonly List<(string What, Vector2 At)> frame = new List<(string, Vector2)>();
+        private static List<(string What, Vector2 At)> lastFrame = new List<(string, Vector2)>();
         public static int Shapes { get; private set; }
         public static int LastShapes { get; private set; }
         public static SpriteBatch SpriteBatch { get; } = new SpriteBatch();
@@ -21,12 +21,10 @@ namespace Monocle
         public static MTexture Pixel = new MTexture("pixel", 1, 1);
 
         // What the frame drawn last holds, in drawing order.
-        public static IReadOnlyList<string> LastFrame => lastFrame;
+        public static IReadOnlyList<(string What, Vector2 At)> LastFrame => lastFrame;
 
         internal static void BeginFrame()
         {
-            lastFrame = frame.ToList();
-            LastShapes = Shapes;
             frame.Clear();
             Shapes = 0;
         }
@@ -40,14 +38,17 @@ namespace Monocle
         internal static void RecordText(string text, Vector2 position, Color color)
         {
             if (!string.IsNullOrEmpty(text) && color.A > 0)
-                frame.Add($"text  ({position.X:0},{position.Y:0}) {text.Replace("\n", "\\n")}");
+                frame.Add(("text  " + text.Replace("\n", "\\n") + Tint(color), position));
         }
 
         internal static void RecordTexture(MTexture texture, Vector2 position, Color color)
         {
             if (color.A > 0)
-                frame.Add($"image ({position.X:0},{position.Y:0}) {texture?.AtlasPath}");
+                frame.Add(("image " + texture?.AtlasPath + Tint(color), position));
         }
+
+        // A colour other than full white is printed after what was drawn, as #rrggbb (alpha premultiplied).
+        private static string Tint(Color color) => color == Color.White ? "" : $"  #{color.R:x2}{color.G:x2}{color.B:x2}";
 
         private static void Shape() => Shapes++;
 

@@ -73,8 +73,11 @@ namespace Monocle
             }
 
             if (Commands.Open)
+            {
                 Commands.UpdateOpen();
-            else if (Commands.Enabled)
+                return;
+            }
+            if (Commands.Enabled)
                 Commands.UpdateClosed();
 
             if (FreezeTimer > 0f)
@@ -116,6 +119,7 @@ namespace Monocle
             }
             if (Commands.Open)
                 Commands.Render();
+            Monocle.Draw.EndFrame();
         }
     }
 
