@@ -5,7 +5,15 @@ using System.Collections.Generic;
 
 namespace MonoMod.RuntimeDetour
 {
-    public sealed class HookList<TOrig, THook> where TOrig : Delegate where THook : Delegate
+    public abstract class HookList
+    {
+        // Every hook point, so the loader can tell how many handlers are still added.
+        internal static readonly List<HookList> All = new List<HookList>();
+
+        public abstract int Count { get; }
+    }
+
+    public sealed class HookList<TOrig, THook> : HookList where TOrig : Delegate where THook : Delegate
     {
         private readonly List<THook> hooks = new List<THook>();
         private readonly Func<THook, TOrig, TOrig> wrap;
@@ -13,7 +21,10 @@ namespace MonoMod.RuntimeDetour
         public HookList(Func<THook, TOrig, TOrig> wrap)
         {
             this.wrap = wrap;
+            All.Add(this);
         }
+
+        public override int Count => hooks.Count;
 
         public void Add(THook hook) => hooks.Add(hook);
 

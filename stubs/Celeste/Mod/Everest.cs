@@ -200,10 +200,16 @@ namespace Celeste.Mod
             module.Load();
         }
 
+        // Unloads every module, then says how many hook and event handlers are still added.
         internal static void Unload()
         {
             foreach (EverestModule module in Modules.ToList())
                 module.Unload();
+            int hooks = MonoMod.RuntimeDetour.HookList.All.Sum(hook => hook.Count);
+            int handlers = typeof(Events).GetNestedTypes()
+                .SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                .Sum(field => (field.GetValue(null) as Delegate)?.GetInvocationList().Length ?? 0);
+            Logger.Info("loader", $"unloaded {Modules.Count} modules: {hooks} hooks and {handlers} event handlers left");
         }
 
         public static class Events

@@ -1,0 +1,62 @@
+using System.Diagnostics;
+
+namespace ClimbTrials.Tests;
+
+// Starts the stand-in game as its program does: in a fresh folder whose Mods folder links to the
+// mod, with a script of actions, and gives back what it printed.
+public sealed class GameRun : IDisposable
+{
+    public string Folder { get; } = Directory.CreateTempSubdirectory("climbtrials-").FullName;
+    public string Mods => Path.Combine(Folder, "Mods");
+    public string Saves => Path.Combine(Folder, "Saves");
+
+    public static string GameFolder
+    {
+        get
+        {
+            // The tests' own build folder names the configuration: .../bin/<Configuration>/net10.0/.
+            string configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
+            return Path.Combine(Paths.Root, "stubs", "Celeste", "bin", configuration, "net10.0");
+        }
+    }
+
+    public GameRun(bool offline = true)
+    {
+        Directory.CreateDirectory(Mods);
+        Directory.CreateSymbolicLink(Path.Combine(Mods, "ClimbTrials"), Paths.Root);
+        Directory.CreateDirectory(Saves);
+        if (offline)
+            Settings("OfflineMode: true");
+    }
+
+    // Writes the mod's settings file the game reads at start.
+    public void Settings(string yaml) =>
+        File.WriteAllText(Path.Combine(Saves, "modsettings-ClimbTrials.celeste"), yaml + "\n");
+
+    public string Log => File.ReadAllText(Path.Combine(Saves, "log.txt"));
+
+    // Runs the game with these script lines; a script without `quit` ends by the end of its lines.
+    public string Play(params string[] script)
+    {
+        string file = Path.Combine(Folder, "script.txt");
+        File.WriteAllLines(file, script);
+        ProcessStartInfo start = new("dotnet")
+        {
+            WorkingDirectory = Folder,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (string argument in new[] { Path.Combine(GameFolder, "Celeste.dll"), "--mods", Mods, "--saves", Saves, "--script", file })
+            start.ArgumentList.Add(argument);
+        using Process game = Process.Start(start)!;
+        Task<string> errors = game.StandardError.ReadToEndAsync();
+        string output = game.StandardOutput.ReadToEnd();
+        if (!game.WaitForExit(120_000))
+            game.Kill(true);
+        Assert.True(game.ExitCode == 0, $"the game failed: {errors.Result}\n{output}");
+        Assert.DoesNotContain("Unhandled exception", errors.Result);
+        return output;
+    }
+
+    public void Dispose() => Directory.Delete(Folder, true);
+}
