@@ -146,9 +146,10 @@ namespace Celeste
                     Engine.Commands.Open = false;
                     break;
                 case "wait":
+                    // Exactly as many frames as that time holds, each run when it falls due.
                     Stopwatch clock = Stopwatch.StartNew();
-                    TimeSpan until = TimeSpan.FromSeconds(double.Parse(parts[0], System.Globalization.CultureInfo.InvariantCulture));
-                    for (int frame = 1; clock.Elapsed < until && !game.Exiting; frame++)
+                    int count = (int)Math.Round(double.Parse(parts[0], System.Globalization.CultureInfo.InvariantCulture) * 60);
+                    for (int frame = 1; frame <= count && !game.Exiting; frame++)
                     {
                         Frame();
                         TimeSpan due = FrameTime * frame - clock.Elapsed;
@@ -211,17 +212,35 @@ namespace Celeste
         private static void PrintScreen()
         {
             Console.WriteLine("== screen");
-            // Outlines draw the same text or picture again a pixel or two aside: each is printed once.
+            // Outlines draw the same text or picture again a few pixels aside: each is printed once.
+            // Letters drawn one by one along a line (as times are) are joined into one text.
             List<(string What, Vector2 At)> shown = new List<(string, Vector2)>();
-            foreach ((string what, Vector2 at) in Draw.LastFrame)
+            // Black copies are the outlines and shadows under what they surround: they are left out.
+            foreach ((string what, Vector2 at) in Draw.LastFrame.Where(drawn => Tint(drawn.What) != "  #000000"))
             {
-                if (shown.Any(earlier => earlier.What == what && Math.Abs(earlier.At.X - at.X) <= 4f && Math.Abs(earlier.At.Y - at.Y) <= 4f))
+                if (shown.Any(earlier => earlier.What == what && Math.Abs(earlier.At.X - at.X) <= 8f && Math.Abs(earlier.At.Y - at.Y) <= 8f))
                     continue;
+                (string What, Vector2 At) last = shown.Count > 0 ? shown[^1] : default;
+                if (what.StartsWith("text") && last.What != null && last.What.StartsWith("text") && Letter(what) is string letter
+                    && Tint(last.What) == Tint(what) && Math.Abs(last.At.Y - at.Y) <= 8f && at.X > last.At.X && at.X - last.At.X < 120f * Letters(last.What))
+                {
+                    shown[^1] = (last.What.Substring(0, 6) + Body(last.What) + letter + Tint(what), last.At);
+                    continue;
+                }
                 shown.Add((what, at));
-                Console.WriteLine($"{what.Substring(0, 5)} ({at.X:0},{at.Y:0}) {what.Substring(6)}");
             }
+            foreach ((string what, Vector2 at) in shown)
+                Console.WriteLine($"{what.Substring(0, 5)} ({at.X:0},{at.Y:0}) {what.Substring(6)}");
             Console.WriteLine($"(and {Draw.LastShapes} shapes)");
         }
+
+        private static string Tint(string what) => what.Contains("  #") ? what.Substring(what.LastIndexOf("  #", StringComparison.Ordinal)) : "";
+
+        private static string Body(string what) => what.Substring(6, what.Length - 6 - Tint(what).Length);
+
+        private static int Letters(string what) => Math.Max(1, Body(what).Length);
+
+        private static string Letter(string what) => Body(what).Length == 1 ? Body(what) : null;
 
         private static void PrintState()
         {

@@ -70,7 +70,8 @@ namespace Celeste
         {
             LevelData room = Session.LevelData;
             foreach (Entity entity in Entities.ToList().Concat(Entities.ToAdd.ToList()))
-                if (!entity.TagCheck(Tags.Persistent) && !entity.TagCheck(Tags.Global) && entity != HelperEntity)
+                if (!entity.TagCheck(Tags.Persistent) && !entity.TagCheck(Tags.Global) && entity != HelperEntity
+                    || entity is Player && playerIntro != Player.IntroTypes.Transition)
                     Remove(entity);
 
             foreach (EntityData data in room.Entities)
@@ -197,6 +198,7 @@ namespace Celeste
 
         private void orig_Render()
         {
+            Draw.World = Camera;
             Lighting.Render(this);
             foreach (Entity entity in Entities.ToList())
                 if (entity.Visible && !entity.TagCheck(Tags.HUD))
@@ -204,6 +206,7 @@ namespace Celeste
             if (GameplayRenderer.RenderDebug)
                 foreach (Entity entity in Entities.ToList())
                     entity.DebugRender(Camera);
+            Draw.World = null;
             foreach (Entity entity in Entities.ToList())
                 if (entity.Visible && entity.TagCheck(Tags.HUD))
                     entity.Render();

@@ -88,6 +88,8 @@ namespace Celeste
         {
             Collider = new Hitbox(8f, 11f, -4f, -11f);
             Depth = 0;
+            // The player walks on through room transitions.
+            Tag = Tags.Persistent;
             Sprite = new PlayerSprite(spriteMode);
             Hair = new PlayerHair(Sprite);
             Add(StateMachine, Hair, Sprite);

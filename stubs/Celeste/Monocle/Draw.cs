@@ -20,6 +20,12 @@ namespace Monocle
         public static PixelFont DefaultFont;
         public static MTexture Pixel = new MTexture("pixel", 1, 1);
 
+        // While the level's world is drawn, its positions are in world pixels: they are recorded as
+        // where they land on the 1920x1080 screen, six screen pixels to a world pixel.
+        public static Camera World;
+
+        private static Vector2 OnScreen(Vector2 position) => World == null ? position : (position - World.Position) * 6f;
+
         // What the frame drawn last holds, in drawing order.
         public static IReadOnlyList<(string What, Vector2 At)> LastFrame => lastFrame;
 
@@ -27,6 +33,8 @@ namespace Monocle
         {
             frame.Clear();
             Shapes = 0;
+            Target = null;
+            Offset = Vector2.Zero;
         }
 
         internal static void EndFrame()
@@ -35,16 +43,29 @@ namespace Monocle
             LastShapes = Shapes;
         }
 
+        // The render target drawn into (null for the screen), and the sprite batch's translation.
+        internal static VirtualRenderTarget Target;
+        internal static Vector2 Offset;
+
         internal static void RecordText(string text, Vector2 position, Color color)
         {
             if (!string.IsNullOrEmpty(text) && color.A > 0)
-                frame.Add(("text  " + text.Replace("\n", "\\n") + Tint(color), position));
+                Record("text  " + text.Replace("\n", "\\n") + Tint(color), position + Offset);
         }
 
         internal static void RecordTexture(MTexture texture, Vector2 position, Color color)
         {
             if (color.A > 0)
-                frame.Add(("image " + texture?.AtlasPath + Tint(color), position));
+                Record("image " + texture?.AtlasPath + Tint(color), position + Offset);
+        }
+
+        // Into the bound render target, or onto the screen.
+        internal static void Record(string what, Vector2 at)
+        {
+            if (Target != null)
+                Target.Records.Add((what, at));
+            else
+                frame.Add((what, OnScreen(at)));
         }
 
         // A colour other than full white is printed after what was drawn, as #rrggbb (alpha premultiplied).
@@ -78,7 +99,8 @@ namespace Monocle
             RecordText(text, position, color);
     }
 
-    // Sprite batches only count what is drawn through them; nothing is rasterised.
+    // Nothing is rasterised: a sprite batch keeps its translation for what is drawn through it, and
+    // drawing a render target draws again what was recorded into it.
     public class SpriteBatch
     {
         public void Begin()
@@ -89,19 +111,23 @@ namespace Monocle
             DepthStencilState depthStencilState = null, RasterizerState rasterizerState = null, Effect effect = null,
             Matrix? transformMatrix = null)
         {
+            Monocle.Draw.Offset = transformMatrix is Matrix matrix ? new Vector2(matrix.Translation.X, matrix.Translation.Y) : Vector2.Zero;
         }
 
         public void End()
         {
+            Monocle.Draw.Offset = Vector2.Zero;
         }
 
         public void Draw(VirtualRenderTarget target, Vector2 position, Color color)
         {
+            if (color.A == 0)
+                return;
+            foreach ((string what, Vector2 at) in target.Records.ToList())
+                Monocle.Draw.Record(what, at + position + Monocle.Draw.Offset);
         }
 
-        public void Draw(VirtualRenderTarget target, Vector2 position, Rectangle? source, Color color)
-        {
-        }
+        public void Draw(VirtualRenderTarget target, Vector2 position, Rectangle? source, Color color) => Draw(target, position, color);
     }
 
     public class MTexture
@@ -329,6 +355,7 @@ namespace Monocle
     public class VirtualRenderTarget : VirtualAsset
     {
         public bool IsDisposed { get; private set; }
+        internal readonly List<(string What, Vector2 At)> Records = new List<(string, Vector2)>();
 
         public Rectangle Bounds => new Rectangle(0, 0, Width, Height);
 

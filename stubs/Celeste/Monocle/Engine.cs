@@ -114,6 +114,7 @@ namespace Monocle
             if (scene != null)
             {
                 scene.BeforeRender();
+                Graphics.GraphicsDevice.SetRenderTarget(null);
                 scene.Render();
                 scene.AfterRender();
             }
@@ -141,10 +142,12 @@ namespace Monocle
         public void SetRenderTarget(VirtualRenderTarget target)
         {
             RenderTarget = target;
+            Draw.Target = target;
         }
 
         public void Clear(Color color)
         {
+            RenderTarget?.Records.Clear();
         }
     }
 }
