@@ -58,5 +58,23 @@ public sealed class GameRun : IDisposable
         return output;
     }
 
+    public string SaveDataFile => Path.Combine(Saves, "-1-modsave-ClimbTrials.celeste");
+
+    // From the main menu to the trial list of the shipped campaign.
+    public static readonly string[] ToTrials =
+        ["frames 10", "press MenuDown", "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60"];
+
+    // From the main menu through the trial card's Play row, until the player has control.
+    public static string[] Play(int trial) =>
+        [.. ToTrials, .. Enumerable.Repeat("press MenuDown", trial), "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 70"];
+
+    // The moves that take the player through each shipped trial to its finish (ClimbTrials/TrialGrounds.json).
+    public static readonly string[][] Routes =
+    [
+        ["move 1 0", "frames 40", "move 1 -1", "frames 60", "move 1 0", "frames 69", "move 0 0"],
+        ["move 1 -1", "frames 80", "move 1 0", "frames 53", "move 0 0"],
+        ["move 1 1", "frames 60", "move 0 1", "frames 36", "move 0 0"],
+    ];
+
     public void Dispose() => Directory.Delete(Folder, true);
 }

@@ -72,10 +72,12 @@ namespace Celeste
         {
             Collected = true;
             Level level = SceneAs<Level>();
+            // Whether the heart ends the chapter is asked first, as it is collected.
+            bool completes = IsCompleteArea(true);
             level.Session.HeartGem = true;
             Audio.Play("event:/game/general/crystalheart_pulse", Position);
             RegisterAsCollected(level, "");
-            if (IsCompleteArea(true))
+            if (completes)
                 level.CompleteArea();
         }
 

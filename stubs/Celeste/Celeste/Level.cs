@@ -154,6 +154,10 @@ namespace Celeste
             if (Transitioning && !Paused && --transitionFrames == 0)
                 EndTransition();
 
+            // The camera keeps the player in view, inside the room.
+            if (Tracker.GetEntity<Player>() is Player followed && CameraLockMode == CameraLockModes.None)
+                Camera.Position = GetFullCameraTargetAt(followed, followed.Position);
+
             if (!Paused && !Frozen)
                 CheckRoomChange();
 
@@ -182,6 +186,7 @@ namespace Celeste
             transitionFrames = TransitionFrames;
         }
 
+        // The new room is entered: its nearest spawn becomes the checkpoint, and the game autosaves.
         private void EndTransition()
         {
             Session.Level = transitionTarget.Name;
@@ -189,6 +194,9 @@ namespace Celeste
             if (Tracker.GetEntity<Player>() is Player player)
                 Session.RespawnPoint = Session.GetSpawnPoint(player.Position);
             LoadLevel(Player.IntroTypes.Transition);
+            Logger.Info("Level", "entered room " + Session.Level);
+            SaveData.Instance?.SetCheckpoint(Session.Area, Session.Level);
+            AutoSave();
         }
 
         public override void Render()
@@ -335,6 +343,7 @@ namespace Celeste
 
         private void orig_AutoSave()
         {
+            Logger.Info("Level", "autosave");
             UserIO.SaveHandler(true, false);
         }
 

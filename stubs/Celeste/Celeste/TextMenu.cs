@@ -95,11 +95,10 @@ namespace Celeste
 
         public TextMenu Insert(int index, Item item)
         {
+            // The selection keeps its index, so a row put in place of another is selected as it was.
             Items.Insert(index, item);
             item.Container = this;
             item.Added();
-            if (Selection >= index)
-                Selection++;
             if (Selection == -1 && item.Hoverable)
                 Selection = index;
             RecalculateSize();
@@ -113,8 +112,8 @@ namespace Celeste
                 return this;
             Items.RemoveAt(index);
             item.Container = null;
-            if (Selection > index || Selection >= Items.Count)
-                Selection--;
+            if (Selection >= Items.Count)
+                Selection = Items.Count - 1;
             if (Current is { Hoverable: false })
                 Selection = FirstPossibleSelection;
             RecalculateSize();
