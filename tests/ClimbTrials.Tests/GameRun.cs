@@ -29,9 +29,13 @@ public sealed class GameRun : IDisposable
             Settings("OfflineMode: true");
     }
 
-    // Writes the mod's settings file the game reads at start.
-    public void Settings(string yaml) =>
-        File.WriteAllText(Path.Combine(Saves, "modsettings-ClimbTrials.celeste"), yaml + "\n");
+    // Writes a mod's settings file the game reads at start.
+    public void Settings(string yaml, string module = "ClimbTrials") =>
+        File.WriteAllText(Path.Combine(Saves, $"modsettings-{module}.celeste"), yaml + "\n");
+
+    // Links another mod folder into the Mods folder, e.g. the Speedrun Tool stand-in's.
+    public void LinkMod(string name, string folder) =>
+        Directory.CreateSymbolicLink(Path.Combine(Mods, name), folder);
 
     public string Log => File.ReadAllText(Path.Combine(Saves, "log.txt"));
 
