@@ -215,18 +215,21 @@ namespace Celeste
             // Outlines draw the same text or picture again a few pixels aside: each is printed once.
             // Letters drawn one by one along a line (as times are) are joined into one text.
             List<(string What, Vector2 At)> shown = new List<(string, Vector2)>();
+            bool joining = false;
             // Black copies are the outlines and shadows under what they surround: they are left out.
             foreach ((string what, Vector2 at) in Draw.LastFrame.Where(drawn => Tint(drawn.What) != "  #000000"))
             {
                 if (shown.Any(earlier => earlier.What == what && Math.Abs(earlier.At.X - at.X) <= 8f && Math.Abs(earlier.At.Y - at.Y) <= 8f))
                     continue;
                 (string What, Vector2 At) last = shown.Count > 0 ? shown[^1] : default;
-                if (what.StartsWith("text") && last.What != null && last.What.StartsWith("text") && Letter(what) is string letter
-                    && Tint(last.What) == Tint(what) && Math.Abs(last.At.Y - at.Y) <= 8f && at.X > last.At.X && at.X - last.At.X < 120f * Letters(last.What))
+                bool letter = what.StartsWith("text") && Body(what).Length == 1;
+                if (letter && joining && Tint(last.What) == Tint(what) && Math.Abs(last.At.Y - at.Y) <= 8f
+                    && at.X > last.At.X && at.X - last.At.X < 120f * Body(last.What).Length)
                 {
-                    shown[^1] = (last.What.Substring(0, 6) + Body(last.What) + letter + Tint(what), last.At);
+                    shown[^1] = (last.What.Substring(0, 6) + Body(last.What) + Body(what) + Tint(what), last.At);
                     continue;
                 }
+                joining = letter;
                 shown.Add((what, at));
             }
             foreach ((string what, Vector2 at) in shown)
@@ -237,10 +240,6 @@ namespace Celeste
         private static string Tint(string what) => what.Contains("  #") ? what.Substring(what.LastIndexOf("  #", StringComparison.Ordinal)) : "";
 
         private static string Body(string what) => what.Substring(6, what.Length - 6 - Tint(what).Length);
-
-        private static int Letters(string what) => Math.Max(1, Body(what).Length);
-
-        private static string Letter(string what) => Body(what).Length == 1 ? Body(what) : null;
 
         private static void PrintState()
         {

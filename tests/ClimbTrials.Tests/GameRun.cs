@@ -68,9 +68,16 @@ public sealed class GameRun : IDisposable
     public static readonly string[] ToTrials =
         ["frames 10", "press MenuDown", "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60"];
 
+    // From the main menu to a trial's card.
+    public static string[] Card(int trial) =>
+        [.. ToTrials, .. Enumerable.Repeat("press MenuDown", trial), "press MenuConfirm", "frames 60"];
+
     // From the main menu through the trial card's Play row, until the player has control.
-    public static string[] Play(int trial) =>
-        [.. ToTrials, .. Enumerable.Repeat("press MenuDown", trial), "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 70"];
+    public static string[] Play(int trial) => [.. Card(trial), "press MenuConfirm", "frames 70"];
+
+    // A card row chosen, then the level given time to load.
+    public static string[] CardRow(int trial, int row) =>
+        [.. Card(trial), .. Enumerable.Repeat("press MenuDown", row), "press MenuConfirm", "frames 70"];
 
     // The moves that take the player through each shipped trial to its finish (ClimbTrials/TrialGrounds.json).
     public static readonly string[][] Routes =
