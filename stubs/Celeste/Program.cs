@@ -257,7 +257,8 @@ namespace Celeste
                     ? "player none"
                     : $"player {player.X:0.##},{player.Y:0.##} state {player.StateMachine.State} dashes {player.Dashes}");
             }
-            TextMenu menu = scene?.Entities.FindFirst<TextMenu>();
+            // The menu taking input, else the first one.
+            TextMenu menu = scene?.Entities.OfType<TextMenu>().LastOrDefault(each => each.Focused) ?? scene?.Entities.FindFirst<TextMenu>();
             if (menu != null && menu.Current is TextMenu.Item current)
                 Console.WriteLine($"menu {menu.GetType().Name} row {menu.Selection} {(current as TextMenu.Button)?.Label}");
         }

@@ -78,7 +78,7 @@ namespace Celeste
         }
 
         // The Oui types of the game and of every loaded mod.
-        internal static readonly List<Type> Screens = new List<Type> { typeof(OuiMainMenu), typeof(Mod.UI.OuiModOptions) };
+        internal static readonly List<Type> Screens = new List<Type> { typeof(OuiMainMenu), typeof(Mod.UI.OuiModOptions), typeof(Mod.UI.OuiModOptionString) };
 
         public List<Oui> UIs = new List<Oui>();
         public Oui Current;

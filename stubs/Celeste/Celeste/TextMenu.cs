@@ -153,8 +153,15 @@ namespace Celeste
         {
             int previous = Selection;
             direction = Math.Sign(direction);
-            for (int next = Selection + direction; next >= 0 && next < Items.Count; next += direction)
+            // A menu of more than two rows wraps around at its ends; one of two stops there.
+            bool wraps = Items.Count(item => item.Hoverable) > 2;
+            for (int step = 1; step < Items.Count; step++)
             {
+                int next = Selection + direction * step;
+                if (wraps)
+                    next = (next % Items.Count + Items.Count) % Items.Count;
+                else if (next < 0 || next >= Items.Count)
+                    break;
                 if (!Items[next].Hoverable)
                     continue;
                 Selection = next;
@@ -217,6 +224,27 @@ namespace Celeste
 
             foreach (Item item in Items.ToList())
                 item.Update();
+
+            // A menu taller than the screen scrolls so the selected row sits at ScrollTargetY, its
+            // ends kept on screen.
+            if (AutoScroll && Current != null && Height > ScrollableMinSize)
+            {
+                float top = Math.Clamp(ScrollTargetY - OffsetOf(Current), 1080f - 150f - Height, 150f);
+                Position.Y = top + Justify.Y * Height;
+            }
+        }
+
+        // From the menu's top to the middle of an item.
+        private float OffsetOf(Item target)
+        {
+            float offset = 0f;
+            foreach (Item item in Items.Where(item => item.Visible))
+            {
+                if (item == target)
+                    return offset + item.Height() * 0.5f;
+                offset += item.Height() + ItemSpacing;
+            }
+            return offset;
         }
 
         public override void Render()
@@ -228,7 +256,9 @@ namespace Celeste
                 if (!item.Visible)
                     continue;
                 float height = item.Height();
-                item.Render(at + new Vector2(0f, height * 0.5f + item.SelectWiggler.Value * 8f), (Focused || RenderAsFocused) && Current == item);
+                // Rows scrolled off the screen are not drawn.
+                if (at.Y + height > 0f && at.Y < 1080f)
+                    item.Render(at + new Vector2(0f, height * 0.5f + item.SelectWiggler.Value * 8f), (Focused || RenderAsFocused) && Current == item);
                 at.Y += height + ItemSpacing;
             }
         }

@@ -85,8 +85,11 @@ namespace Celeste.Mod
             Binding.Controller = Buttons.ToList();
         }
 
+        [YamlIgnore]
         public bool Check => Button.Check;
+        [YamlIgnore]
         public bool Pressed => Button.Pressed;
+        [YamlIgnore]
         public bool Released => Button.Released;
 
         public void ConsumePress() => Button.ConsumePress();

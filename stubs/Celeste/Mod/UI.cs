@@ -43,8 +43,8 @@ namespace Celeste.Mod
 
         private static void OpenBinds(TextMenu menu, TextMenu binds)
         {
-            menu.Focused = false;
-            binds.OnClose = () => menu.Focused = true;
+            menu.Focused = menu.Visible = false;
+            binds.OnClose = () => menu.Focused = menu.Visible = true;
             menu.Scene.Add(binds);
         }
 
@@ -177,11 +177,17 @@ namespace Celeste.Mod
                 Selection = Math.Clamp(index, FirstPossibleSelection, LastPossibleSelection);
         }
 
-        // Puts every binding back to its default.
+        // Puts every binding's keys back to its default; its pad buttons stay.
         public virtual void Reset()
         {
             foreach (var (property, binding) in ModMenu.Bindings(Module._Settings))
-                EverestModule.ResetBinding(property, binding);
+            {
+                DefaultButtonBindingAttribute defaults = property.GetCustomAttribute<DefaultButtonBindingAttribute>();
+                binding.Keys.Clear();
+                if (defaults != null && defaults.Key != Keys.None)
+                    binding.Keys.Add(defaults.Key);
+                binding.Apply();
+            }
         }
 
         public override void Update()
