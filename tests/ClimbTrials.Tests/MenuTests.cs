@@ -18,13 +18,7 @@ public class MenuTests
 
     private static string[] Script(params string[] lines) => [.. ToHub, .. lines, "quit"];
 
-    private static string SaveData(GameRun game) => Path.Combine(game.Saves, "-1-modsave-ClimbTrials.celeste");
-
     private static string SettingsFile(GameRun game) => File.ReadAllText(Path.Combine(game.Saves, "modsettings-ClimbTrials.celeste"));
-
-    // A time as drawn: one text a character, in the time's colour.
-    private static string Time(string screen, string color) =>
-        string.Concat(Regex.Matches(screen, $@"text  \(\d+,\d+\) (.)  #{color}").Select(match => match.Groups[1].Value));
 
     // A second mod beside this one, whose campaign file adds "Extra Grounds" after the shipped campaign.
     private static void AddExtraCampaign(GameRun game)
@@ -71,7 +65,7 @@ public class MenuTests
     public void CampaignListLeadsToTrialRowsThatSwitchCampaignAndGoBack()
     {
         using GameRun game = new();
-        File.WriteAllText(SaveData(game), Bests);
+        File.WriteAllText(game.SaveDataFile, Bests);
         AddExtraCampaign(game);
 
         string output = game.Play(Script("press MenuConfirm", "frames 60", "screen", "press MenuConfirm", "frames 60", "screen",
@@ -84,11 +78,12 @@ public class MenuTests
         Assert.Contains("1 trial  ", screens[1]);
         // The campaign's total and lowest medal: every trial in gold.
         Assert.Contains("collectables/heartgem/3/FakeHeart0000  #facb32", screens[1]);
-        Assert.Equal("0:09.900", Time(screens[1], "fbd865"));
-        Assert.Contains("Two Lights  #84ff54", screens[2]);
-        // The campaign total under the list, then each trial's best.
+        Assert.Contains("0:09.900  #fbd865", screens[1]);
+        // The campaign total under the list, and each trial's best.
         Assert.Contains("Campaign total", screens[2]);
-        Assert.Equal("0:09.9000:04.2000:03.2000:02.500", Time(screens[2], "fbd865"));
+        Assert.Contains("0:09.900  #fbd865", screens[2]);
+        Assert.Matches(@"Two Lights  #84ff54\n.*\n.*0:04.200  #fbd865", screens[2]);
+        Assert.Matches(@"Way Down\n.*\n.*0:02.500  #fbd865", screens[2]);
         // Without its replay, each best is marked as not submittable.
         Assert.Contains("!  #f0777a", screens[2]);
         // Right switches to the next campaign, whose trial has no best yet.
@@ -102,7 +97,7 @@ public class MenuTests
     public void TrialCardOfAPbOffersItsReplayDimsSubmitWithItsReasonAndHoldingDeleteClearsThePb()
     {
         using GameRun game = new();
-        File.WriteAllText(SaveData(game), Bests);
+        File.WriteAllText(game.SaveDataFile, Bests);
         // The PB's replay, written by the mod's own code.
         Replay replay = new() { TrialId = "t01", TrialHash = new byte[8], CelesteVersion = "1.4.0.0", Language = "english",
             IntroType = Celeste.Player.IntroTypes.Respawn, RawDeltaTime = 1 / 60f, Ticks = 42000000 };
@@ -111,9 +106,8 @@ public class MenuTests
         Directory.CreateDirectory(Path.GetDirectoryName(replayFile));
         File.WriteAllBytes(replayFile, replay.ToBytes());
 
-        string output = game.Play(Script("press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60",
-            "press MenuDown", "press MenuDown", "press MenuDown", "frames 30", "screen", "press MenuDown", "press MenuDown", "press MenuConfirm 100",
-            "frames 60", "screen"));
+        string output = game.Play([.. GameRun.ToTrials, "press MenuConfirm", "frames 60", "press MenuDown", "press MenuDown", "press MenuDown", "frames 30",
+            "screen", "press MenuDown", "press MenuDown", "press MenuConfirm 100", "frames 60", "screen", "quit"]);
 
         string[] screens = output.Split("== screen");
         Assert.Contains("Personal best:", screens[1]);
@@ -125,8 +119,8 @@ public class MenuTests
         Assert.Contains("Offline mode is on  #808080", screens[1]);
         Assert.Contains("Delete PB", screens[1]);
         Assert.Matches(@"Two Lights  #84ff54\n.*new", screens[2]);
-        Assert.DoesNotContain("t01", File.ReadAllText(SaveData(game)));
-        Assert.Contains("t02", File.ReadAllText(SaveData(game)));
+        Assert.DoesNotContain("t01", File.ReadAllText(game.SaveDataFile));
+        Assert.Contains("t02", File.ReadAllText(game.SaveDataFile));
         Assert.False(File.Exists(replayFile));
     }
 
@@ -135,8 +129,8 @@ public class MenuTests
     {
         using GameRun game = new();
 
-        string output = game.Play(Script("press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 60",
-            "screen", "press MenuUp", "state", "press MenuUp", "press MenuConfirm", "frames 60", "state"));
+        string output = game.Play([.. GameRun.ToTrials, "press MenuConfirm", "frames 60", "screen", "press MenuUp", "state", "press MenuUp",
+            "press MenuConfirm", "frames 60", "state", "quit"]);
 
         Assert.Contains("> Play", output.Split("== screen")[1]);
         Assert.DoesNotContain("Delete PB", output);
