@@ -1,0 +1,35 @@
+using ClimbTrials.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClimbTrials.Tests;
+
+// The server stand-in started in the test's own process on a free loopback port, with the example
+// events file and one admin id.
+public sealed class ServerRun : IDisposable
+{
+    public const string Admin = "ct_admin";
+
+    private readonly WebApplication app;
+
+    public string Url { get; }
+    public ServerState State => app.Services.GetRequiredService<ServerState>();
+
+    public ServerRun(params string[] extra)
+    {
+        app = StandInServer.Build(["--urls", "http://127.0.0.1:0", "--events", Path.Combine(Paths.Root, "stubs", "Server", "events.json"),
+            "--admin", Admin, .. extra]);
+        app.StartAsync().GetAwaiter().GetResult();
+        Url = app.Urls.First();
+    }
+
+    // A game whose mod reaches this server, as the given client id when there is one.
+    public GameRun Game(string clientId = null)
+    {
+        GameRun game = new(offline: false);
+        game.Settings($"ServerUrl: {Url}" + (clientId == null ? "" : $"\nClientId: {clientId}"));
+        return game;
+    }
+
+    public void Dispose() => app.StopAsync().GetAwaiter().GetResult();
+}
