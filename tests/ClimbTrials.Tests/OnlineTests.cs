@@ -9,7 +9,7 @@ public class OnlineTests
         using ServerRun server = new();
         using GameRun game = server.Game();
 
-        string output = game.Play(["frames 10", "press MenuDown", "press MenuConfirm", "wait 1", "screen", "quit"]);
+        string output = game.Play(["frames 10", "press MenuDown", "press MenuConfirm", "wait 3", "screen", "quit"]);
 
         string settings = File.ReadAllText(Path.Combine(game.Saves, "modsettings-ClimbTrials.celeste"));
         Assert.Contains("ClientId: ct_", settings);

@@ -25,6 +25,20 @@ public class ReplayTests
     }
 
     [Fact]
+    public void WatchedReplayHasTheRandomnessOfTheRecordedRun()
+    {
+        using GameRun game = new();
+        static string Dust(string output) => string.Join("\n", output.Split('\n').Where(line => line.Contains("particles/dust")));
+
+        // The dust a walk kicks up falls at random; the replay brings back the run's seeds.
+        string played = game.Play([.. GameRun.Play(0), "move 1 0", "frames 20", "screen", "frames 20", "move 1 -1", "frames 60", "move 1 0", "frames 69", "move 0 0", "frames 30", "quit"]);
+        string watched = game.Play([.. GameRun.CardRow(0, WatchPb), "frames 20", "screen", "quit"]);
+
+        Assert.NotEmpty(Dust(played));
+        Assert.Equal(Dust(played), Dust(watched));
+    }
+
+    [Fact]
     public void PausedReplayStepsAFrameAtATimeAndItsMenuLeadsBack()
     {
         using GameRun game = new();
@@ -40,6 +54,23 @@ public class ReplayTests
         Assert.Contains("Resume Replay", output);
         Assert.Contains("Race This Ghost", output);
         Assert.Contains("screen OuiTrials", states[4]);
+    }
+
+    [Fact]
+    public void HitboxesBindShowsHitboxesAndHidesEffectsWhilePausedUnderThatSetting()
+    {
+        using GameRun game = new();
+        // A PB with a dash at its start: the dash rings out a burst for a moment.
+        game.Play([.. GameRun.Play(0), "move 1 0", "frames 2", "press Dash", "frames 16", "move 1 -1", "frames 60", "move 1 0", "frames 75", "move 0 0", "frames 30", "quit"]);
+        game.Settings("OfflineMode: true\nHideVfxWhenPaused: WithHitboxes");
+
+        string output = game.Play([.. GameRun.CardRow(0, WatchPb), "frames 6", "key P", "screen", "key H", "screen", "quit"]);
+
+        string[] screens = output.Split("== screen");
+        int Shapes(string screen) => int.Parse(screen.Split("(and ")[1].Split(' ')[0]);
+        Assert.Contains("util/displacementcircle", screens[1]);
+        Assert.DoesNotContain("util/displacementcircle", screens[2]);
+        Assert.True(Shapes(screens[2]) > Shapes(screens[1]));
     }
 
     [Fact]

@@ -42,6 +42,7 @@ namespace Celeste
         public LightingRenderer Lighting = new LightingRenderer();
         public HudRenderer HudRenderer = new HudRenderer();
         public ParticleSystem Particles = new ParticleSystem();
+        public DisplacementRenderer Displacement = new DisplacementRenderer();
         public bool Transitioning => transitionFrames > 0;
         public bool InCutscene;
         public float flash;
@@ -153,6 +154,11 @@ namespace Celeste
 
             if (Transitioning && !Paused && --transitionFrames == 0)
                 EndTransition();
+            if (!Paused && !Frozen)
+            {
+                Displacement.Update();
+                Particles.Update();
+            }
 
             // The camera keeps the player in view, inside the room.
             if (Tracker.GetEntity<Player>() is Player followed && CameraLockMode == CameraLockModes.None)
@@ -211,6 +217,8 @@ namespace Celeste
             foreach (Entity entity in Entities.ToList())
                 if (entity.Visible && !entity.TagCheck(Tags.HUD))
                     entity.Render();
+            Particles.Render();
+            Displacement.Render();
             if (GameplayRenderer.RenderDebug)
                 foreach (Entity entity in Entities.ToList())
                     entity.DebugRender(Camera);
@@ -379,7 +387,6 @@ namespace Celeste
         private void LoadingThread()
         {
             Level = new Level { Session = session };
-            Level.BaseLightingAlpha = Calc.Random.NextFloat() * 0f;
             loaded = true;
         }
 
@@ -443,11 +450,40 @@ namespace Celeste
         }
     }
 
+    // The level's distortion effects: a burst rings out from a point for its duration.
     public class DisplacementRenderer
     {
+        public readonly List<Burst> Bursts = new List<Burst>();
+
+        public Burst AddBurst(Vector2 position, float duration)
+        {
+            Burst burst = new Burst { Position = position, Duration = duration };
+            Bursts.Add(burst);
+            return burst;
+        }
+
+        internal void Update()
+        {
+            foreach (Burst burst in Bursts.ToList())
+                if ((burst.Percent += Engine.DeltaTime / burst.Duration) >= 1f)
+                    Bursts.Remove(burst);
+        }
+
+        internal void Render()
+        {
+            foreach (Burst burst in Bursts.ToList())
+                burst.Render();
+        }
+
         public class Burst
         {
-            public void Render() => On.Celeste.DisplacementRenderer.Burst.RenderHooks.Chain(self => { })(this);
+            public Vector2 Position;
+            public float Duration;
+            public float Percent;
+
+            public void Render() => On.Celeste.DisplacementRenderer.Burst.RenderHooks.Chain(self => self.orig_Render())(this);
+
+            private void orig_Render() => GFX.Game["util/displacementcircle"].DrawCentered(Position);
         }
     }
 
@@ -477,12 +513,30 @@ namespace Celeste
     {
     }
 
+    // Particles live for half a second where they were emitted, a random spread around the point.
     public class ParticleSystem
     {
-        public int Emitted { get; private set; }
+        private readonly List<(Vector2 Position, float Life)> particles = new List<(Vector2, float)>();
 
-        public void Emit(ParticleType type, Vector2 position, float direction) => Emitted++;
+        public void Emit(ParticleType type, Vector2 position, float direction) => Emit(type, 1, position, Vector2.Zero, direction);
 
-        public void Emit(ParticleType type, int amount, Vector2 position, Vector2 range, float direction) => Emitted += amount;
+        public void Emit(ParticleType type, int amount, Vector2 position, Vector2 range, float direction)
+        {
+            for (int i = 0; i < amount; i++)
+                particles.Add((position + new Vector2(Calc.Random.Range(-range.X, range.X), Calc.Random.Range(-range.Y, range.Y)), 0.5f));
+        }
+
+        internal void Update()
+        {
+            for (int i = particles.Count - 1; i >= 0; i--)
+                if ((particles[i] = (particles[i].Position, particles[i].Life - Engine.DeltaTime)).Life <= 0f)
+                    particles.RemoveAt(i);
+        }
+
+        internal void Render()
+        {
+            foreach ((Vector2 position, float _) in particles)
+                GFX.Game["particles/dust"].DrawCentered(position);
+        }
     }
 }

@@ -70,6 +70,8 @@ namespace Celeste
         public const int IntroFrames = 20;
         public const float ClimbMaxStamina = 110f;
 
+        public static readonly ParticleType Dust = new ParticleType();
+
         public IntroTypes IntroType;
         public StateMachine StateMachine = new StateMachine();
         public PlayerSprite Sprite;
@@ -157,12 +159,16 @@ namespace Celeste
                     SetState(StDash);
                     stateFrames = DashFrames;
                     Sprite.Play("dash");
+                    level.Displacement.AddBurst(Center, 0.4f);
                 }
                 else
                 {
                     Speed = new Vector2(moveX, moveY) * MoveStep * 60f;
                     Position += new Vector2(moveX, moveY) * MoveStep;
                     Sprite.Play(moveX == 0 && moveY == 0 ? "idle" : "walk");
+                    // Walking kicks up dust at the feet every few frames.
+                    if ((moveX != 0 || moveY != 0) && level.OnInterval(0.1f))
+                        level.Particles.Emit(Dust, 1, Position, new Vector2(4f, 0f), 0f);
                 }
             }
 
