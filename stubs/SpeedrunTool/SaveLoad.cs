@@ -1,10 +1,13 @@
 // Stand-in for the optional Speedrun Tool mod's save states, written from what the mod's
 // SpeedrunToolBridge calls: the mod-interop export SpeedrunTool.SaveLoad, where other mods register
 // callbacks run around saving and loading a state, and the console commands srt_save and srt_load.
-// A state here keeps the player's room and position and the values the callbacks stored; loading it
-// puts the player back there. Not the tool's own code.
+// A state here keeps the player's room and position, the level's other entities but those of the
+// ignored types, with the values of their own fields, and the values the callbacks stored; loading it
+// puts the player back there and the level's entities back as they were. Not the tool's own code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.ModInterop;
@@ -48,8 +51,7 @@ namespace Celeste.Mod.SpeedrunTool.SaveLoad
 
         public static void Unregister(object handle) => StateManager.Actions.Remove(handle as SaveLoadAction);
 
-        // Entities of an ignored type stay out of states. The stand-in's states hold no entities but
-        // the player's place, so the set is only kept.
+        // Entities of an ignored type stay out of states: saving skips them, loading leaves them as they are.
         public static void IgnoreSaveState(Type type, bool ignore)
         {
             if (ignore)
@@ -69,6 +71,8 @@ namespace Celeste.Mod.SpeedrunTool.SaveLoad
         {
             public string Room;
             public Vector2 Position;
+            public readonly Dictionary<Entity, (Vector2 Position, Dictionary<FieldInfo, object> Fields)> Entities =
+                new Dictionary<Entity, (Vector2, Dictionary<FieldInfo, object>)>();
             public readonly Dictionary<Type, Dictionary<string, object>> Values = new Dictionary<Type, Dictionary<string, object>>();
         }
 
@@ -81,6 +85,8 @@ namespace Celeste.Mod.SpeedrunTool.SaveLoad
                 return;
             }
             State state = new State { Room = level.Session.Level, Position = player.Position };
+            foreach (Entity entity in level.Entities.Where(Kept))
+                state.Entities[entity] = (entity.Position, OwnFields(entity).ToDictionary(field => field, field => field.GetValue(entity)));
             foreach (SaveLoadAction action in Actions.ToArray())
                 action.BeforeSaveState?.Invoke(level);
             foreach (SaveLoadAction action in Actions.ToArray())
@@ -107,9 +113,33 @@ namespace Celeste.Mod.SpeedrunTool.SaveLoad
                 level.Session.RespawnPoint = saved.Position;
                 level.LoadLevel(Player.IntroTypes.None);
             }
+            // Entities that came since the state was saved go; those it holds come back as they were.
+            foreach (Entity entity in level.Entities.Concat(level.Entities.ToAdd).Where(Kept).Where(entity => !saved.Entities.ContainsKey(entity)).ToList())
+                level.Remove(entity);
+            foreach ((Entity entity, (Vector2 position, Dictionary<FieldInfo, object> fields)) in saved.Entities)
+            {
+                entity.Position = position;
+                foreach ((FieldInfo field, object value) in fields)
+                    field.SetValue(entity, value);
+                if (entity.Scene != level)
+                    level.Add(entity);
+            }
+            level.Entities.UpdateLists();
             foreach (SaveLoadAction action in Actions.ToArray())
                 action.LoadState?.Invoke(saved.Values, level);
             Engine.Commands.Log($"State loaded: room {saved.Room} at {saved.Position.X:0.##},{saved.Position.Y:0.##}");
+        }
+
+        // The player is kept by its place; entities of an ignored type stay out.
+        private static bool Kept(Entity entity) => entity is not Player && !IgnoredTypes.Any(type => type.IsInstanceOfType(entity));
+
+        // The fields that the entity's own classes declare, above the engine's Entity, but those set once.
+        private static IEnumerable<FieldInfo> OwnFields(Entity entity)
+        {
+            for (Type type = entity.GetType(); type != typeof(Entity); type = type.BaseType)
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!field.IsInitOnly)
+                        yield return field;
         }
     }
 }

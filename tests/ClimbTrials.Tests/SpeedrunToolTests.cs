@@ -1,25 +1,74 @@
 namespace ClimbTrials.Tests;
 
-// J22: the Speedrun Tool stand-in, linked into the Mods folder, is reached through the mod's bridge.
+// J22: the Speedrun Tool stand-in, linked into the Mods folder, is reached through the mod's bridge:
+// save states as debug use, the practice toggle, the room timer gate and the HUD kept out of states.
 // J23: the hub restarts the game with only the allowed mods.
 public class SpeedrunToolTests
 {
     private static string ToolFolder => Path.Combine(Paths.Root, "stubs", "SpeedrunTool");
 
-    [Fact]
-    public void ToolLoadsAndTheBridgeRegistersItsSaveLoadAction()
+    // A game with the tool linked in and its settings file written.
+    private static GameRun WithTool(string toolSettings)
     {
-        using GameRun game = new();
+        GameRun game = new();
         game.LinkMod("SpeedrunTool", ToolFolder);
+        game.Settings(toolSettings, "SpeedrunTool");
+        return game;
+    }
 
-        string output = game.Play("frames 3", "press MenuDown", "press MenuConfirm", "frames 60", "screen", "quit");
+    [Fact]
+    public void SavingAStateInARealAttemptIsRecordedAsDebugUseAndAnnounced()
+    {
+        // Switched off, the tool leaves the run a real attempt.
+        using GameRun game = WithTool("Enabled: false");
 
-        Assert.Contains("Loading mod SpeedrunTool 1.0.0", game.Log);
-        // Registered, the tool counts as an allowed mod: no restart row; enabled, the hub says practice.
-        Assert.DoesNotContain("Restart With Allowed Mods Only", output);
-        Assert.Contains("Practice: Speedrun Tool is on", output);
+        string output = game.Play([.. GameRun.Play(0), "console srt_save", "frames 5", "screen", .. GameRun.Routes[0], "frames 400", "quit"]);
+
+        Assert.Contains("A save state was used during this attempt.", output);
+        Assert.Contains("Recording after using: the console, save states.", output);
+        Assert.Contains("debug features used: ConsoleUsed, SaveStateUsed", game.Log);
+        Assert.Contains("Submittable: false", File.ReadAllText(game.SaveDataFile));
+    }
+
+    [Fact]
+    public void TheToggleBindRestartsAsPracticeWhereLoadingAStateRestoresTheSnapshotAndKeepsTheHud()
+    {
+        using GameRun game = WithTool("Enabled: false");
+        game.Settings("OfflineMode: true\nToggleSpeedrunTool:\n  Keys: [U]");
+
+        // Saved before the first waypoint, loaded after taking it; then it is taken again.
+        string output = game.Play([.. GameRun.Play(0), "key U", "frames 70", "move 1 0", "frames 20", "move 0 0",
+            "console srt_save", "frames 5", "screen", "move 1 0", "frames 30", "move 0 0", "frames 5", "screen",
+            "console srt_load", "frames 5", "state", "screen", "move 1 0", "frames 30", "move 0 0", "screen", "quit"]);
+
+        string[] screens = output.Split("== screen");
+        Assert.Contains("Practice: Speedrun Tool is on, nothing is recorded", screens[1]);
+        Assert.Contains("Enabled: true", File.ReadAllText(Path.Combine(game.Saves, "modsettings-SpeedrunTool.celeste")));
+        Assert.Contains("text  (64,133) 1/2", screens[2]);
+        Assert.Contains("player 70,160", output);
+        // The run's clock and waypoints are back where they were saved, the HUD drawn once.
+        Assert.Equal(TimerText(screens[1]), TimerText(screens[3]));
+        Assert.Single(screens[3].Split('\n'), line => line.Contains("0/2"));
+        Assert.Single(screens[3].Split('\n'), line => line.Contains("Practice: Speedrun Tool is on"));
+        Assert.Contains("text  (64,133) 1/2", screens[4]);
+        Assert.DoesNotContain("SaveStateUsed", game.Log);
         Assert.DoesNotContain("Speedrun Tool member not found", game.Log);
-        Assert.Contains("unloaded 4 modules: 0 hooks and 0 event handlers left", game.Log);
+    }
+
+    // The run timer's text on a screen.
+    private static string TimerText(string screen) =>
+        screen.Split('\n').Single(line => line.StartsWith("text  (50,104)"));
+
+    [Fact]
+    public void TheRoomTimerMovesTheHudColumnWhilePracticing()
+    {
+        // Enabled, the tool makes the run a practice run; its room timer shows under the game's timer.
+        using GameRun game = WithTool("RoomTimerType: On");
+
+        string output = game.Play([.. GameRun.Play(0), "screen", "quit"]);
+
+        Assert.Contains("text  (32,54) 0:00.", output);
+        Assert.Contains("text  (64,152) 0/2", output);
     }
 
     [Fact]

@@ -216,6 +216,13 @@ namespace Celeste
             Tag = Tags.HUD | Tags.Global | Tags.PauseUpdate | Tags.TransitionUpdate;
         }
 
+        // Slides in over a quarter second once the level shows it.
+        public override void Update()
+        {
+            base.Update();
+            DrawLerp = Calc.Approach(DrawLerp, 1f, Engine.DeltaTime * 4f);
+        }
+
         public override void Render() => On.Celeste.SpeedrunTimerDisplay.RenderHooks.Chain(self => self.orig_Render())(this);
 
         private void orig_Render()

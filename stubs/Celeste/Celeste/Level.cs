@@ -387,6 +387,7 @@ namespace Celeste
         private void LoadingThread()
         {
             Level = new Level { Session = session };
+            Level.Add(new SpeedrunTimerDisplay());
             loaded = true;
         }
 
