@@ -110,10 +110,8 @@ namespace Celeste
                     Frame();
                     break;
                 case "hold":
-                    Hardware.Keys.Add(KeyOf(parts[0]));
-                    break;
                 case "release":
-                    Hardware.Keys.Remove(KeyOf(parts[0]));
+                    Hold(parts[0], words[0] == "hold");
                     break;
                 case "key":
                     Keys key = Enum.Parse<Keys>(parts[0], true);
@@ -133,10 +131,12 @@ namespace Celeste
                     Hardware.MousePosition = new Vector2(float.Parse(parts[0]), float.Parse(parts[1]));
                     bool left = parts.Length > 2 && parts[2] == "left";
                     bool right = parts.Length > 2 && parts[2] == "right";
-                    Hardware.LeftButton = left;
-                    Hardware.RightButton = right;
+                    // A button held with `hold LeftButton` stays down, so the mouse can drag.
+                    Hardware.LeftButton |= left;
+                    Hardware.RightButton |= right;
                     Frame();
-                    Hardware.LeftButton = Hardware.RightButton = false;
+                    Hardware.LeftButton &= !left;
+                    Hardware.RightButton &= !right;
                     Frame();
                     break;
                 case "console":
@@ -196,6 +196,32 @@ namespace Celeste
                 _ => throw new ArgumentException($"no game input named {name}"),
             };
             return binding == null ? Keys.Escape : binding.Keyboard[0];
+        }
+
+        // Keeps a game input down or lets it go; a name no game input has is a keyboard key (an XNA
+        // Keys name) or a mouse button (LeftButton, RightButton).
+        private static void Hold(string name, bool down)
+        {
+            if (name.Equals("LeftButton", StringComparison.OrdinalIgnoreCase))
+                Hardware.LeftButton = down;
+            else if (name.Equals("RightButton", StringComparison.OrdinalIgnoreCase))
+                Hardware.RightButton = down;
+            else
+            {
+                Keys key;
+                try
+                {
+                    key = KeyOf(name);
+                }
+                catch (ArgumentException)
+                {
+                    key = Enum.Parse<Keys>(name, true);
+                }
+                if (down)
+                    Hardware.Keys.Add(key);
+                else
+                    Hardware.Keys.Remove(key);
+            }
         }
 
         private static void Move(int x, int y)

@@ -260,6 +260,23 @@ namespace Celeste
         {
             Collider = new Hitbox(data.Width, data.Height);
         }
+
+        private bool playerInside;
+
+        // The player stepping in enters the trigger once, until it steps out again.
+        public override void Update()
+        {
+            base.Update();
+            Player player = Scene.Tracker.GetEntity<Player>();
+            bool inside = player != null && player.CollideCheck(this);
+            if (inside && !playerInside)
+                OnEnter(player);
+            playerInside = inside;
+        }
+
+        public virtual void OnEnter(Player player)
+        {
+        }
     }
 
     public class CameraOffsetTrigger : Trigger
@@ -270,6 +287,8 @@ namespace Celeste
         {
             CameraOffset = new Vector2(data.Float("cameraX") * 48f, data.Float("cameraY") * 32f);
         }
+
+        public override void OnEnter(Player player) => SceneAs<Level>().CameraOffset = CameraOffset;
     }
 
     public class CameraTargetTrigger : Trigger

@@ -104,6 +104,9 @@ namespace Celeste
             }
 
             CameraOffset = room.CameraOffset * new Vector2(48f, 32f);
+            // The stand-in maps have no bloom or darkness of their own: the look is what the session adds.
+            Bloom.Base = Session.BloomBaseAdd;
+            Lighting.Alpha = BaseLightingAlpha + Session.LightingAlphaAdd;
             if (playerIntro != Player.IntroTypes.Transition)
             {
                 Vector2 spawn = Session.RespawnPoint ?? Session.GetSpawnPoint(room.Position);
