@@ -39,6 +39,23 @@ public sealed class GameRun : IDisposable
 
     public string Log => File.ReadAllText(Path.Combine(Saves, "log.txt"));
 
+    public static string ShippedCampaign => File.ReadAllText(Path.Combine(Paths.Root, "ClimbTrials", "TrialGrounds.json"));
+
+    // Puts a mod folder of its own in the Mods folder: the same mod, but with this campaign file.
+    public void Campaign(string json)
+    {
+        string mod = Path.Combine(Folder, "ChangedMod");
+        Directory.CreateDirectory(Path.Combine(mod, "ClimbTrials"));
+        foreach (string part in new[] { "everest.yaml", "Dialog", "Graphics", "bin" })
+            if (File.Exists(Path.Combine(Paths.Root, part)))
+                File.CreateSymbolicLink(Path.Combine(mod, part), Path.Combine(Paths.Root, part));
+            else
+                Directory.CreateSymbolicLink(Path.Combine(mod, part), Path.Combine(Paths.Root, part));
+        File.WriteAllText(Path.Combine(mod, "ClimbTrials", "TrialGrounds.json"), json);
+        File.Delete(Path.Combine(Mods, "ClimbTrials"));
+        Directory.CreateSymbolicLink(Path.Combine(Mods, "ClimbTrials"), mod);
+    }
+
     // Runs the game with these script lines; a script without `quit` ends by the end of its lines.
     public string Play(params string[] script)
     {

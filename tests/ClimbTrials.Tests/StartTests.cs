@@ -24,17 +24,7 @@ public class StartTests
     {
         using GameRun game = new();
         // A mod folder of its own, the same mod but for one campaign field.
-        string mod = Path.Combine(game.Folder, "BrokenMod");
-        Directory.CreateDirectory(Path.Combine(mod, "ClimbTrials"));
-        foreach (string part in new[] { "everest.yaml", "Dialog", "Graphics", "bin" })
-            if (File.Exists(Path.Combine(Paths.Root, part)))
-                File.CreateSymbolicLink(Path.Combine(mod, part), Path.Combine(Paths.Root, part));
-            else
-                Directory.CreateSymbolicLink(Path.Combine(mod, part), Path.Combine(Paths.Root, part));
-        File.WriteAllText(Path.Combine(mod, "ClimbTrials", "TrialGrounds.json"),
-            File.ReadAllText(Path.Combine(Paths.Root, "ClimbTrials", "TrialGrounds.json")).Replace("\"Hard\"", "\"Easy\""));
-        File.Delete(Path.Combine(game.Mods, "ClimbTrials"));
-        Directory.CreateSymbolicLink(Path.Combine(game.Mods, "ClimbTrials"), mod);
+        game.Campaign(GameRun.ShippedCampaign.Replace("\"Hard\"", "\"Easy\""));
 
         string output = game.Play("frames 3", "press MenuDown", "press MenuConfirm", "frames 60", "screen", "quit");
 
