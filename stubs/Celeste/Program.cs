@@ -263,7 +263,8 @@ namespace Celeste
             Console.WriteLine($"(and {Draw.LastShapes} shapes)");
         }
 
-        private static string Tint(string what) => what.Contains("  #") ? what.Substring(what.LastIndexOf("  #", StringComparison.Ordinal)) : "";
+        // A tint is only the colour at the end: a white "#" drawn alone holds "  #" too.
+        private static string Tint(string what) => System.Text.RegularExpressions.Regex.Match(what, "  #[0-9a-f]{6}$").Value;
 
         private static string Body(string what) => what.Substring(6, what.Length - 6 - Tint(what).Length);
 
