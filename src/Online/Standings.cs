@@ -22,8 +22,8 @@ public static class Standings
     /// <summary>A board is fetched 150 rows at a time.</summary>
     public const int ChunkRows = 150;
 
-    /// <summary>How a rank is written out: its thousands set apart by commas.</summary>
-    public const string Csv = "#,0";
+    /// <summary>How a rank is written out: after a '#', its thousands set apart by commas.</summary>
+    public const string Csv = @"\##,0";
 
     private static readonly Entry<HubAnswer> hub = new();
     private static readonly Dictionary<string, Entry<CampaignRecords>> records = new();
