@@ -65,6 +65,7 @@ public sealed class ServerState
     private int playerCount;
     private int replayCount;
     private bool submissionsPaused;
+    private int requests;
 
     private sealed record Best(long Ticks, DateTime AchievedAt, string ReplayId, byte[] Replay);
 
@@ -92,10 +93,14 @@ public sealed class ServerState
     private static Refusal NotFound(string text) => new(404, "not_found", text);
     private static Refusal Rejected(string text) => new(422, "rejected", text);
 
+    /// <summary>How many requests came in, refused ones included: every one passes through Admit.</summary>
+    public int Requests => requests;
+
     /// <summary>The player a request comes from, or null without a client id; refuses an old mod
     /// version, a deleted player and a banned one.</summary>
     public Player Admit(string version, string clientId)
     {
+        Interlocked.Increment(ref requests);
         if (minVersion != null && !(Version.TryParse(version, out Version sent) && sent >= minVersion))
             throw new Refusal(426, "update_required", $"version {minVersion} or later is needed");
         if (string.IsNullOrEmpty(clientId))
