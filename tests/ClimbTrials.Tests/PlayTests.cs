@@ -60,6 +60,36 @@ public class PlayTests
     }
 
     [Fact]
+    public void TheHudShowsGoalTimesAndTheGoalArrowWhenTheirOptionsAreOn()
+    {
+        using GameRun game = new();
+        game.Settings("OfflineMode: true\nGoalIndicatorSettings:\n  Style: Strong\nHudSettings:\n  GoalTimes: All");
+
+        string output = game.Play([.. GameRun.Play(0), "move 1 0", "frames 10", "screen", "quit"]);
+
+        Assert.Contains("ClimbTrials/goal_arrow", output);
+        // The trial's goal times up to gold, each in its medal's colour; the higher ones wait for a PB near them.
+        Assert.Contains("0:08.000  #c0865a", output);
+        Assert.Contains("0:04.500  #fbd865", output);
+        Assert.DoesNotContain("0:03.500", output);
+    }
+
+    [Fact]
+    public void TheCountdownRunsBeforeTheClockStarts()
+    {
+        using GameRun game = new();
+        game.Settings("OfflineMode: true\nCountdownMode: Fast");
+
+        string output = game.Play([.. GameRun.Play(0), "frames 2", "screen", "frames 65", "screen", "quit"]);
+
+        string[] screens = Screens(output);
+        Assert.Contains("text  (960,324) 3", screens[1]);
+        Assert.Contains("text  (50,104) 0:00.000", screens[1]);
+        Assert.DoesNotContain("text  (960,324)", screens[2]);
+        Assert.DoesNotContain("0:00.000", screens[2]);
+    }
+
+    [Fact]
     public void DeathRestartsTheRunUntilAWaypointIsKeptThenRespawnsThere()
     {
         using GameRun game = new();
