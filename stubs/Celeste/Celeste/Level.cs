@@ -371,12 +371,13 @@ namespace Celeste
         }
     }
 
-    // Loads a session's map on a loader thread (RunThread), then hands over to the level.
+    // Loads a session's map on a loader thread (RunThread), then hands over to the level. The stand-in
+    // waits for the thread on its first update, so a level always opens on the same frame.
     public class LevelLoader : Scene
     {
         private readonly Session session;
         private readonly Vector2? startPosition;
-        private volatile bool loaded;
+        private readonly System.Threading.Thread loading;
         public Player.IntroTypes? PlayerIntroTypeOverride;
         public Level Level { get; private set; }
 
@@ -384,21 +385,23 @@ namespace Celeste
         {
             this.session = session;
             this.startPosition = startPosition;
+            RunThread.Current = null;
             RunThread.Start(LoadingThread, "LEVEL_LOADER");
+            loading = RunThread.Current;
         }
 
         private void LoadingThread()
         {
             Level = new Level { Session = session };
             Level.Add(new SpeedrunTimerDisplay());
-            loaded = true;
         }
 
         public override void Update()
         {
             base.Update();
-            if (!loaded || Engine.NextScene != this)
+            if (Engine.NextScene != this)
                 return;
+            loading?.Join();
             if (startPosition.HasValue)
                 session.RespawnPoint = startPosition;
             Engine.Scene = Level;
