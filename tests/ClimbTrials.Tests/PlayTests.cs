@@ -127,6 +127,20 @@ public class PlayTests
     }
 
     [Fact]
+    public void PauseRowRacesThePbGhostAndStopsRacing()
+    {
+        using GameRun game = new();
+        game.Play([.. GameRun.Play(0), .. GameRun.Routes[0], "frames 30", "quit"]);
+        string[] raceRow = ["press Pause", "frames 5", .. Enumerable.Repeat("press MenuDown", 4), "press MenuConfirm", "frames 70", "screen"];
+
+        string output = game.Play([.. GameRun.Play(0), .. raceRow, .. raceRow, "quit"]);
+
+        string[] screens = Screens(output);
+        Assert.Contains("vs PB", screens[1]);
+        Assert.DoesNotContain("vs PB", screens[2]);
+    }
+
+    [Fact]
     public void QuickRestartAndTheRetryBindRestartTheTrial()
     {
         using GameRun game = new();
@@ -139,6 +153,20 @@ public class PlayTests
         string[] states = output.Split("== state");
         Assert.Contains("player 40,160", states[1]);
         Assert.Contains("player 40,160", states[2]);
+    }
+
+    [Fact]
+    public void ASettingsSaveRestartsTheAttempt()
+    {
+        using GameRun game = new();
+
+        // Pause, Mod Options (the last row), Reset on Death turned on, closed: the settings are saved.
+        string output = game.Play([.. GameRun.Play(0), "move 1 0", "frames 30", "move 0 0", "press Pause", "frames 5", "press MenuUp", "press MenuConfirm",
+            "frames 5", .. Enumerable.Repeat("press MenuDown", 5), "press MenuRight", "press MenuCancel", "frames 60", "screen", "state", "quit"]);
+
+        Assert.Contains("Settings changed, so the attempt restarted.", output);
+        Assert.Contains("player 40,160", output);
+        Assert.Contains("ResetOnDeath: true", File.ReadAllText(Path.Combine(game.Saves, "modsettings-ClimbTrials.celeste")));
     }
 
     [Fact]
