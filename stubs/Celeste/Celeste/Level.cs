@@ -49,8 +49,6 @@ namespace Celeste
 
         private int transitionFrames;
         private LevelData transitionTarget;
-        private bool wasPaused;
-        private TextMenu pauseMenu;
 
         public Rectangle Bounds => Session.LevelData?.Bounds ?? Rectangle.Empty;
 
@@ -120,11 +118,6 @@ namespace Celeste
             Entities.UpdateLists();
         }
 
-        public override void BeforeUpdate()
-        {
-            base.BeforeUpdate();
-        }
-
         public override void Update()
         {
             Everest.Events.Level.BeforeUpdate(this);
@@ -170,7 +163,6 @@ namespace Celeste
             if (!Paused && !Frozen)
                 CheckRoomChange();
 
-            wasPaused = Paused;
             Everest.Events.Level.AfterUpdate(this);
         }
 
@@ -313,7 +305,6 @@ namespace Celeste
                 Everest.Events.Level.CreatePauseMenuButtons(this, menu, minimal);
             }
             menu.Selection = Math.Clamp(startIndex, menu.FirstPossibleSelection, Math.Max(menu.FirstPossibleSelection, menu.LastPossibleSelection));
-            pauseMenu = menu;
             Add(menu);
             Everest.Events.Level.Pause(this, startIndex, minimal, quickReset);
         }
@@ -322,7 +313,6 @@ namespace Celeste
         {
             Paused = false;
             PauseMainMenuOpen = false;
-            pauseMenu = null;
             EndPauseEffects();
         }
 

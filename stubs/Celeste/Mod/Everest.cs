@@ -85,20 +85,16 @@ namespace Celeste.Mod
 
             public static bool TryGet(string path, out ModAsset asset) => assets.TryGetValue(path.Replace('\\', '/').Trim('/'), out asset);
 
-            // Maps a mod folder's content folders (every folder but bin/obj/source, to a fixed depth) into the tree.
+            // Maps a mod folder's content folders into the tree.
             internal static void Crawl(string root)
             {
-                foreach (string top in new[] { "Dialog", "Graphics", "ClimbTrials", "Maps" }.Concat(ContentFolders(root)).Distinct())
+                foreach (string top in new[] { "Dialog", "Graphics", "ClimbTrials", "Maps" })
                 {
                     string path = Path.Combine(root, top);
                     if (Directory.Exists(path))
                         Add(top, path);
                 }
             }
-
-            private static IEnumerable<string> ContentFolders(string root) =>
-                Directory.GetDirectories(root).Select(Path.GetFileName)
-                    .Where(name => char.IsUpper(name[0]) && File.Exists(Path.Combine(root, "everest.yaml")) && name != "Mods" && name != "Saves");
 
             private static ModAsset Add(string virtualPath, string realPath)
             {

@@ -17,8 +17,6 @@ namespace Monocle
         public static int Shapes { get; private set; }
         public static int LastShapes { get; private set; }
         public static SpriteBatch SpriteBatch { get; } = new SpriteBatch();
-        public static PixelFont DefaultFont;
-        public static MTexture Pixel = new MTexture("pixel", 1, 1);
 
         // While the level's world is drawn, its positions are in world pixels: they are recorded as
         // where they land on the 1920x1080 screen, six screen pixels to a world pixel.
