@@ -1,9 +1,10 @@
 // Stand-in for the optional Speedrun Tool mod's save states, written from what the mod's
 // SpeedrunToolBridge calls: the mod-interop export SpeedrunTool.SaveLoad, where other mods register
 // callbacks run around saving and loading a state, and the console commands srt_save and srt_load.
-// A state here keeps the player's room and position, the level's other entities but those of the
-// ignored types, with the values of their own fields, and the values the callbacks stored; loading it
-// puts the player back there and the level's entities back as they were. Not the tool's own code.
+// A state here keeps the session's flags, room and respawn point, the player's position, the level's
+// other entities but those of the ignored types, with the values of their own fields, and the values
+// the callbacks stored; loading it puts the session and the player back and the level's entities back
+// as they were. Not the tool's own code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -71,6 +72,8 @@ namespace Celeste.Mod.SpeedrunTool.SaveLoad
         {
             public string Room;
             public Vector2 Position;
+            public Vector2? RespawnPoint;
+            public HashSet<string> Flags;
             public readonly Dictionary<Entity, (Vector2 Position, Dictionary<FieldInfo, object> Fields)> Entities =
                 new Dictionary<Entity, (Vector2, Dictionary<FieldInfo, object>)>();
             public readonly Dictionary<Type, Dictionary<string, object>> Values = new Dictionary<Type, Dictionary<string, object>>();
@@ -84,7 +87,13 @@ namespace Celeste.Mod.SpeedrunTool.SaveLoad
                 Engine.Commands.Log("No level to save a state in");
                 return;
             }
-            State state = new State { Room = level.Session.Level, Position = player.Position };
+            State state = new State
+            {
+                Room = level.Session.Level,
+                Position = player.Position,
+                RespawnPoint = level.Session.RespawnPoint,
+                Flags = new HashSet<string>(level.Session.Flags),
+            };
             foreach (Entity entity in level.Entities.Where(Kept))
                 state.Entities[entity] = (entity.Position, OwnFields(entity).ToDictionary(field => field, field => field.GetValue(entity)));
             foreach (SaveLoadAction action in Actions.ToArray())
@@ -113,6 +122,8 @@ namespace Celeste.Mod.SpeedrunTool.SaveLoad
                 level.Session.RespawnPoint = saved.Position;
                 level.LoadLevel(Player.IntroTypes.None);
             }
+            level.Session.RespawnPoint = saved.RespawnPoint;
+            level.Session.Flags = new HashSet<string>(saved.Flags);
             // Entities that came since the state was saved go; those it holds come back as they were.
             foreach (Entity entity in level.Entities.Concat(level.Entities.ToAdd).Where(Kept).Where(entity => !saved.Entities.ContainsKey(entity)).ToList())
                 level.Remove(entity);

@@ -9,7 +9,7 @@ public class OnlineTests
     private static readonly string[] ToHub = ["frames 10", "press MenuDown", "press MenuConfirm", "wait 2"];
 
     // From the hub, a text typed into the entry that a row opens, then time for the answer.
-    private static string[] Enter(string text) => ["press MenuConfirm", "frames 30", $"type {text}", "key Enter", "wait 1.5", "screen"];
+    private static string[] Enter(string text) => ["press MenuConfirm", "frames 30", $"type {text}", "hold Enter", "wait 0.1", "release Enter", "wait 1.5", "screen"];
 
     private static string SettingsFile(GameRun game) => File.ReadAllText(Path.Combine(game.Saves, "modsettings-ClimbTrials.celeste"));
 

@@ -23,15 +23,20 @@ public class PlayTests
     }
 
     [Fact]
-    public void HeartFinishEndsTheTrialNotTheChapter()
+    public void HeartFinishEndsTheTrialNotTheChapterAndTheMenuPromptOpensThePauseMenu()
     {
         using GameRun game = new();
 
-        string output = game.Play([.. GameRun.Play(1), .. GameRun.Routes[1], "frames 400", "state", "screen", "quit"]);
+        string output = game.Play([.. GameRun.Play(1), .. GameRun.Routes[1], "frames 400", "state", "screen",
+            "key Escape", "frames 20", "screen", "quit"]);
 
         Assert.Contains("scene Level", output);
         Assert.Contains("text  (700,470) 0:02", Screens(output)[1]);
         Assert.Contains("t02:", File.ReadAllText(game.SaveDataFile));
+        // The finish screen's Menu [Escape] opens the pause menu, its Retry dimmed after the finish.
+        Assert.Contains("Menu", Screens(output)[1]);
+        Assert.Contains("> Resume", Screens(output)[2]);
+        Assert.Contains("Retry  #2f4f4f", Screens(output)[2]);
     }
 
     [Fact]
@@ -44,6 +49,19 @@ public class PlayTests
         Assert.Contains("room exit", output);
         Assert.Contains("text  (64,187) 1/1", output);
         Assert.Contains("text  (700,470) 0:01", output);
+    }
+
+    [Fact]
+    public void ATrialWithTheTransitionIntroStartsWithItsPlayerAndFinishes()
+    {
+        using GameRun game = new();
+        game.Campaign(GameRun.ShippedCampaign.Replace("\"introType\": \"Jump\"", "\"introType\": \"Transition\""));
+
+        string output = game.Play([.. GameRun.Play(2), "state", .. GameRun.Routes[2], "frames 400", "state", "screen", "quit"]);
+
+        Assert.Contains("room hall\nplayer 360,41", output);
+        Assert.Contains("room exit", output);
+        Assert.Contains("text  (700,470) 0:0", output);
     }
 
     [Fact]

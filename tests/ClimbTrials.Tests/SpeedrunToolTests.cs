@@ -60,6 +60,21 @@ public class SpeedrunToolTests
         screen.Split('\n').Single(line => line.StartsWith("text  (50,104)"));
 
     [Fact]
+    public void AStateFromAnotherTrialRestartsTheAttemptWithItsNotice()
+    {
+        using GameRun game = WithTool("Enabled: true");
+
+        // Saved in t03; the pause menu's Return to Trials, then t01 played and the state loaded there.
+        string output = game.Play([.. GameRun.Play(2), "console srt_save", "frames 5", "key Escape", "frames 20",
+            .. Enumerable.Repeat("press MenuDown", 6), "press MenuConfirm", "frames 90", "press MenuUp", "press MenuUp",
+            "press MenuConfirm", "frames 60", "press MenuConfirm", "frames 70", "console srt_load", "frames 5", "state", "screen", "quit"]);
+
+        string loaded = output.Split("State loaded")[1];
+        Assert.Contains("That save state is from another trial, so the attempt restarted.", loaded);
+        Assert.Contains("room start\nplayer 40,160", loaded);
+    }
+
+    [Fact]
     public void TheRoomTimerMovesTheHudColumnWhilePracticing()
     {
         // Enabled, the tool makes the run a practice run; its room timer shows under the game's timer.

@@ -68,6 +68,8 @@ namespace Celeste
         public void LoadLevel(Player.IntroTypes playerIntro, bool isFromLoader = false)
         {
             LevelData room = Session.LevelData;
+            // A transition carries its player over; a level loaded with no player gets one all the same.
+            bool carried = playerIntro == Player.IntroTypes.Transition && Entities.Concat(Entities.ToAdd).Any(entity => entity is Player);
             foreach (Entity entity in Entities.ToList().Concat(Entities.ToAdd.ToList()))
                 if (!entity.TagCheck(Tags.Persistent) && !entity.TagCheck(Tags.Global) && entity != HelperEntity
                     || entity is Player && playerIntro != Player.IntroTypes.Transition)
@@ -105,7 +107,7 @@ namespace Celeste
             // The stand-in maps have no bloom or darkness of their own: the look is what the session adds.
             Bloom.Base = Session.BloomBaseAdd;
             Lighting.Alpha = BaseLightingAlpha + Session.LightingAlphaAdd;
-            if (playerIntro != Player.IntroTypes.Transition)
+            if (!carried)
             {
                 Vector2 spawn = Session.RespawnPoint ?? Session.GetSpawnPoint(room.Position);
                 Session.RespawnPoint = spawn;
@@ -122,7 +124,7 @@ namespace Celeste
         {
             Everest.Events.Level.BeforeUpdate(this);
 
-            if (!Paused && !Transitioning && !Frozen && !InCutscene && Tracker.GetEntity<Player>() is Player alive && !alive.Dead)
+            if (!Paused && !Transitioning && !InCutscene && Tracker.GetEntity<Player>() is Player alive && !alive.Dead)
             {
                 if (Input.QuickRestart.Pressed)
                 {

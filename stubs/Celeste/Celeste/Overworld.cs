@@ -122,7 +122,11 @@ namespace Celeste
         {
             T next = GetUI<T>();
             if (next != null)
+            {
+                // The screen gone to is the next one from now, before its transition starts.
+                Next = next;
                 Add(new OuiTransition(this, next));
+            }
             return next;
         }
 
