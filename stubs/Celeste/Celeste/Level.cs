@@ -72,7 +72,7 @@ namespace Celeste
             bool carried = playerIntro == Player.IntroTypes.Transition && Entities.Concat(Entities.ToAdd).Any(entity => entity is Player);
             foreach (Entity entity in Entities.ToList().Concat(Entities.ToAdd.ToList()))
                 if (!entity.TagCheck(Tags.Persistent) && !entity.TagCheck(Tags.Global) && entity != HelperEntity
-                    || entity is Player && playerIntro != Player.IntroTypes.Transition)
+                    || entity is Player && !carried)
                     Remove(entity);
 
             foreach (EntityData data in room.Entities)
