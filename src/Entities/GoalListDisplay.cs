@@ -60,7 +60,7 @@ public class GoalListDisplay : Entity
 			rows.Add(Pb(best, goals.MedalReached(best)));
 		}
 		// Fastest time ends up last. On equal ticks the PB row comes before the goal it ties with.
-		return rows.OrderBy(row => row.Ticks).ThenByDescending(row => row.IsPb).ToList();
+		return rows.OrderByDescending(row => row.Ticks).ThenByDescending(row => row.IsPb).ToList();
 	}
 
 	private static Row Goal(Medal medal, long ticks, long best)

@@ -222,8 +222,9 @@ public class PlaybackGhost : Entity {
 
         Vector2 position = slashOrigin + slashDirection * (8f * index * Replay.RawDeltaTime);
         float rawAngle = Calc.Angle(slashDirection);
-        float angle = MathF.Abs(rawAngle - MathF.PI) <= 0.01f ? 0f : rawAngle;
-        frames[index / 6].DrawCentered(position, Color.White * Alpha, 1f, angle);
+        // A slash straight left is mirrored rather than turned upside down.
+        bool left = MathF.Abs(rawAngle - MathF.PI) <= 0.01f;
+        frames[index / 6].DrawCentered(position, Color.White * Alpha, new Vector2(left ? -1f : 1f, 1f), left ? 0f : rawAngle);
     }
 
     public void Render(Player? player) {

@@ -326,6 +326,8 @@ public static class SpeedrunToolBridge
     /// </summary>
     public static void CountGoalAsRoom()
     {
+        if (!Loaded)
+            return;
         // A null property also fails this check, since null never equals typeof(bool).
         if (endPointExistsProperty?.PropertyType != typeof(bool))
             ReportMissing("EndPoint.IsExist");

@@ -199,7 +199,10 @@ public static class GhostComparisons
 
             // The earlier selection takes the chosen ghost's place and colour, much like
             // playingAsGhost in Switch.
-            ghosts.Add(new(last.Key, last.Replay, chosen.Color, lastSplits, last.Rank));
+            playingAsGhost = new(last.Key, last.Replay, chosen.Color, lastSplits, last.Rank);
+            ghosts.Add(playingAsGhost);
+            // Kept so CancelSwitch can put the chosen ghost back.
+            chosenWas = chosen;
         }
 
         switchingTo = new Watched(KeyOf(row), replay, row.RankOrLast);

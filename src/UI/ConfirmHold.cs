@@ -44,9 +44,10 @@ public class ConfirmHold : Entity
         // runs whether or not confirm is still held.
         bool tappedConfirm = !Input.MenuConfirm.Check && secondsHeld > .3f;
         if (!fullyCharged && !tappedConfirm) return;
-        // Focus is restored and the bar removed before the action runs, so the action starts from
-        // a usable menu.
+        // Focus is restored in place of the focused look, and the bar removed before the action
+        // runs, so the action starts from a usable menu.
         menu.Focused = true;
+        menu.RenderAsFocused = false;
         RemoveSelf();
         Audio.Play(fullyCharged ? heldSound : SFX.ui_main_button_invalid);
         if (fullyCharged) onHeld();

@@ -56,7 +56,7 @@ public abstract class MenuOnTop : TextMenu
     public bool HandedOver => handedOver;
 
     // How dark the backdrop is drawn now.
-    public float DrawnBackdrop => (inLevel ? ReasonScale : Motion.MenuBackdropAlpha) * backdrop;
+    public float DrawnBackdrop => (inLevel ? Motion.LevelMenuBackdropAlpha : Motion.MenuBackdropAlpha) * backdrop;
 
     private float Duration => inLevel ? Motion.LevelBackdropDuration : Motion.MenuCover.Duration;
 

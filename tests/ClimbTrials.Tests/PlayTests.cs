@@ -86,9 +86,9 @@ public class PlayTests
         string output = game.Play([.. GameRun.Play(0), "move 1 0", "frames 10", "screen", "quit"]);
 
         Assert.Contains("ClimbTrials/goal_arrow", output);
-        // The trial's goal times up to gold, each in its medal's colour; the higher ones wait for a PB near them.
-        Assert.Contains("0:08.000  #c0865a", output);
-        Assert.Contains("0:04.500  #fbd865", output);
+        // The trial's goal times up to gold, slowest at the top, each in its medal's colour; the higher ones wait for a PB near them.
+        Assert.Contains("text  (77,326) 0:08.000  #c0865a", output);
+        Assert.Contains("text  (77,418) 0:04.500  #fbd865", output);
         Assert.DoesNotContain("0:03.500", output);
     }
 
