@@ -40,7 +40,7 @@ public class TrialDesigner : Entity
         // Global keeps the designer alive across room transitions, so one instance serves the
         // whole level.
         Tag = Tags.Global;
-        Depth = -1000000;
+        Depth = Depths.Top;
     }
 
     public static void Load()
@@ -260,7 +260,7 @@ public class TrialDesigner : Entity
 
         // Entity positions are relative to the room, so the room offset gives level space.
         Vector2 at = berry.Position + level.Position;
-        Color color = IgnoreColor * 0.5f;
+        Color color = IgnoreColor * KeptAlpha;
         Draw.HollowRect(at.X - 6, at.Y - 6, 12, 12, color);
         Draw.Line(at + new Vector2(-6, -6), at + new Vector2(6, 6), color);
         Draw.Line(at + new Vector2(-6, 6), at + new Vector2(6, -6), color);
