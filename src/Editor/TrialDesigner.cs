@@ -191,13 +191,13 @@ public class TrialDesigner : Entity
                     // Shift supplies an entry position: where the runner goes
                     // when re-entering the path late. Ctrl makes the waypoint
                     // one-way unless it has an entry position.
-                    bool add = MInput.Keyboard.Check(Keys.LeftShift, Keys.RightShift);
-                    bool back = MInput.Keyboard.Check(Keys.LeftControl, Keys.RightControl);
+                    bool addEntry = MInput.Keyboard.Check(Keys.LeftShift, Keys.RightShift);
+                    bool oneWay = MInput.Keyboard.Check(Keys.LeftControl, Keys.RightControl);
                     Player player = level.Tracker.GetEntity<Player>();
                     // The entry comes from the player's snapped position, not the cursor. With no
                     // player, Shift adds no entry, so Ctrl then still makes the waypoint one-way.
-                    Vector2? entry = add && player != null ? Snap(player.Position) : null;
-                    bool twoWay = entry.HasValue || !back;
+                    Vector2? entry = addEntry && player != null ? Snap(player.Position) : null;
+                    bool twoWay = entry.HasValue || !oneWay;
                     TrialDraft.PlacedWaypoint placed = new TrialDraft.PlacedWaypoint(
                         room, world, entry, twoWay
                     );
