@@ -14,7 +14,7 @@ public static class TrialDraft {
     public static string Id, Name;
     public static Difficulty Difficulty = Difficulty.Normal;
     public static double Bronze = 25, Silver = 20, Gold = 15, Diamond = 10, Grandmaster = 9;
-    public static int ReplayLimitSeconds = 120;
+    public static int ReplayLimitSeconds = Trial.DefaultReplayLimitSeconds;
 
     public static int? Dashes;
     public static bool Grabless, NoRefills;
@@ -54,7 +54,7 @@ public static class TrialDraft {
         Id = Name = null;
         Difficulty = Difficulty.Normal;
         Bronze = 25; Silver = 20; Gold = 15; Diamond = 10; Grandmaster = 9;
-        ReplayLimitSeconds = 120;
+        ReplayLimitSeconds = Trial.DefaultReplayLimitSeconds;
 
         Dashes = null; Grabless = NoRefills = false; CoreMode = null; DreamDash = null;
         IntroType = Player.IntroTypes.Respawn;
