@@ -12,7 +12,7 @@ public static class LookCommands
     private const string LogTag = "ClimbTrials/Look";
 
     // One room cell in pixels, the size the camera steps across.
-    private static readonly Vector2 Cell = new Vector2(8f * 6f, 4f * 8f);
+    private static readonly Vector2 Cell = new Vector2(48f, 32f);
 
     /// <summary>
     /// Command: ct_look
