@@ -135,18 +135,18 @@ public sealed class RunDefinition
                 // get world coordinates.
                 Vector2 at = entity.Position + room.Position;
                 // Ignored strawberries are matched on this pair of room name and entity ID.
-                EntityID by = new(room.Name, entity.ID);
+                EntityID id = new(room.Name, entity.ID);
                 if (entity.Name == "summitgem")
                 {
-                    yield return new Collectible(CollectibleKind.SummitGem, by, at, entity);
+                    yield return new Collectible(CollectibleKind.SummitGem, id, at, entity);
                 }
                 else if (entity.Name == "blackGem" && !entity.Bool("fake"))
                 {
-                    yield return new Collectible(CollectibleKind.Heart, by, at, entity);
+                    yield return new Collectible(CollectibleKind.Heart, id, at, entity);
                 }
-                else if (IsTargetBerry(entity) && !this.IgnoredStrawberries.Contains(by))
+                else if (IsTargetBerry(entity) && !this.IgnoredStrawberries.Contains(id))
                 {
-                    yield return new Collectible(CollectibleKind.Strawberry, by, at, entity);
+                    yield return new Collectible(CollectibleKind.Strawberry, id, at, entity);
                 }
             }
         }

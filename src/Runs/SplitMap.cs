@@ -137,12 +137,12 @@ public sealed class SplitMap
 
         // Lists become arrays so that PointsIn hands out fixed arrays; rooms missing here fall
         // back to NoPoints.
-        var by = new Dictionary<string, SplitPoint[]>();
+        var pointsByRoom = new Dictionary<string, SplitPoint[]>();
         foreach ((string k, List<SplitPoint> v) in rooms)
         {
-            by[k] = v.ToArray();
+            pointsByRoom[k] = v.ToArray();
         }
 
-        return new SplitMap(run, by);
+        return new SplitMap(run, pointsByRoom);
     }
 }
