@@ -72,8 +72,6 @@ namespace Celeste.Mod.ClimbTrials.Runs
         //A level's flag set for the trial it runs, so a respawn after a crash can find the trial again
         private const string TrialFlagPrefix = "ClimbTrials:trial:";
 
-        private const Overworld.StartMode TrialsStartMode = (Overworld.StartMode)5602393;
-
         //The split layout for the race being played, and the replay it was computed from
         private static GhostSplits? raceSplits;
 
@@ -359,7 +357,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
             OuiTrials.ReturnTrial = Trial;
 
             Stop();
-            SwitchScene(new OverworldLoader(TrialsStartMode, null));
+            SwitchScene(new OverworldLoader(OuiTrials.ReturnStartMode, null));
         }
 
         public static bool StartReplay(Replay replay)
