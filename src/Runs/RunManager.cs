@@ -918,9 +918,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
             // room transition is under way.
             if (Attempt.State == AttemptState.Running && InputCapture.FindRecordedPlayer() is Player player)
             {
-                long ticks = Attempt.ElapsedTicks;
-                bool inTransition = level.Transitioning;
-                Comparison?.CompareAt(player.Position, player.StateMachine.State, ticks, inTransition);
+                Comparison?.CompareAt(player.Position, player.StateMachine.State, Attempt.ElapsedTicks, level.Transitioning);
             }
 
             HeartGoal.AfterUpdate(level);
