@@ -344,7 +344,7 @@ namespace Celeste.Mod.ClimbTrials.Runs
             return true;
         }
 
-        //Back to the bingo page, which reopens on the trial it left from.
+        //Back to the campaign list, which reopens on the trial it left from.
         //Watching a replay counts as being in a trial, so this is how the viewer goes back to the menu.
         public static void LeaveToTrials()
         {
