@@ -55,7 +55,7 @@ public static class HeartGoal
     /// </summary>
     private static void OnCollect(
         On.Celeste.HeartGem.orig_Collect orig,
-       HeartGem self, Player player
+        HeartGem self, Player player
     )
     {
         // Every heart that is not the goal collects as usual.
