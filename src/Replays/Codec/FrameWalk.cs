@@ -131,7 +131,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
 
         uint value = Source is null ? 0 : Source.Get(field.Column, frame, field.Axis);
 
-        // Step 1: Code the difference between the field and the prediction
+        // Code the difference between the field and the prediction
         uint codedValue;
         // Here prediction and repeat coincide, so a single number is coded with the hit context on
         // its first bit. A difference of 0 is a hit.
@@ -141,7 +141,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
         }
         else
         {
-            // Step 2: If the previous frame has a different value, code whether the value repeated or changed
+            // If the previous frame has a different value, code whether the value repeated or changed
             if (Coder.CodeBit(hitContext, value != prediction ? 1 : 0) == 0)
             {
                 // the value followed the prediction
@@ -154,7 +154,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
             }
             else
             {
-                // Step 3: Code the difference from the prediction
+                // Code the difference from the prediction
                 codedValue = CodeDifference(valueContext, valueContext, value, prediction, field);
             }
         }
