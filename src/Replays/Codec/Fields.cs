@@ -18,7 +18,7 @@ internal static class Fields {
   public static uint ValueContextOf(FrameTable table, int frame, int field, uint prediction) {
     // Value, hit and repeat contexts start from the seeds 4, 5 and 8. Encoder and decoder must mix
     // in the same parts in the same order.
-    uint context = Coder.Extend(4, field);
+    uint context = Coder.Extend((uint)ContextKind.Value, field);
     Field target = InCodingOrder[field];
     int state = (int)Math.Min(table.Get(Column.State, frame, FrameTable.XAxis), StateCap);
 
@@ -40,11 +40,11 @@ internal static class Fields {
       : predictionSignal;
   }
   public static uint HitContextOf(uint valueContext, int missAge, bool predictionDiffers, int frameParts) {
-    return Coder.Extend(Coder.Extend(Coder.Extend(Coder.Extend(5, (int)valueContext), missAge),
+    return Coder.Extend(Coder.Extend(Coder.Extend(Coder.Extend((uint)ContextKind.Hit, (int)valueContext), missAge),
       predictionDiffers ? 1 : 0), frameParts);
   }
   public static uint RepeatContextOf(uint hitContext) {
-    return Coder.Extend(8, (int)hitContext);
+    return Coder.Extend((uint)ContextKind.Repeat, (int)hitContext);
   }
 
   // The fields of a frame in the order they are coded, each with the rule that predicts it.

@@ -207,11 +207,11 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
 
         // Contexts 6 and 7 are extended by the field index, so each coordinate field adapts on its
         // own.
-        uint wholeContext = Coder.Extend(6u, fieldIndex);
+        uint wholeContext = Coder.Extend((uint)ContextKind.CoordinateForm, fieldIndex);
         if (Coder.CodeBit(wholeContext, Coordinates.IsWhole(floatValue) ? 1 : 0) == 0)
         {
             // the position coordinate has a fractional part
-            uint floatContext = Coder.Extend(7u, fieldIndex);
+            uint floatContext = Coder.Extend((uint)ContextKind.CoordinateFloatBits, fieldIndex);
             // A fractional coordinate is stored as its raw float bits with no prediction, and it
             // always counts as a miss.
             Table.Set(Column.Position, frame, field.Axis, Coder.CodeNumber(floatContext, value));

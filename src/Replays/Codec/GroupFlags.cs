@@ -107,7 +107,7 @@ sealed class GroupFlags
         // Bit 0 holds the previous frame, so this reads the two frames before it.
         int previousWere = (missHistories[flag] >> 1) & 3;
         int ownParts = (HitBits * OlderMissCombinations + previousWere) * 4 + framesSinceMiss - 1;
-        uint context = Coder.Extend(Coder.Extend(9u, flag), frameParts * OwnPartCombinations + ownParts);
+        uint context = Coder.Extend(Coder.Extend((uint)ContextKind.GroupFlag, flag), frameParts * OwnPartCombinations + ownParts);
         return coder.CodeBit(context, hit ? 1 : 0) == 1;
     }
 

@@ -215,7 +215,7 @@ internal static class HeaderCoding
         {
             // The bound is checked on the result, so encoding rejects the same values decoding
             // would. A negative count cast to uint lands above its max.
-            uint result = coder.CodeNumber(Coder.Extend(1, (int)field), value ?? 0);
+            uint result = coder.CodeNumber(Coder.Extend((uint)ContextKind.HeaderNumber, (int)field), value ?? 0);
             if (result > max)
                 throw new InvalidDataException($"the header's {field} is over {max}");
             return result;
@@ -247,7 +247,7 @@ internal static class HeaderCoding
             // When decoding, value is null and the zero is ignored.
             ulong bits = (ulong)(value ?? 0);
             ulong low = CodeNumber(field, (uint)bits);
-            uint high = Coder.Extend(2, (int)field);
+            uint high = Coder.Extend((uint)ContextKind.HeaderHighHalf, (int)field);
             // low is a ulong under 2^32, so it widens without touching the high half.
             return (long)coder.CodeNumber(high, (uint)(bits >> 32)) << 32 | (long)low;
         }
@@ -258,7 +258,7 @@ internal static class HeaderCoding
             // Encoding needs a value; only decoding passes null.
             if (!coder.Decoding) ArgumentNullException.ThrowIfNull(value, field.ToString());
             int count = CodeCount(field, value?.Length, maxLength);
-            uint predictor = Coder.Extend(3, (int)field);
+            uint predictor = Coder.Extend((uint)ContextKind.HeaderByte, (int)field);
             byte[] bytes = new byte[count];
             // The first byte's context uses a zero as the byte before it.
             byte before = 0;
