@@ -45,7 +45,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
                 int group = Fields.GroupOfField[i];
                 // Fields without a group are coded as position coordinates. They are always coded,
                 // whatever the group flags say.
-                if (group == -1)
+                if (group == Fields.NoGroup)
                 {
                     // For example, a level update with HitBits 0b101 gives 1 + 2 * 5 = 11.
                     int frameParts = (levelUpdated ? 1 : 0) + 2 * groupFlags.HitBits;
@@ -93,7 +93,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
             // The prediction is taken before this field's original is copied in, with only earlier
             // fields in coding order copied, as when decoding. Fields without a group never mark a
             // group as missed.
-            if (group != -1 && original != PredictionOf(field, frame))
+            if (group != Fields.NoGroup && original != PredictionOf(field, frame))
             {
                 missedGroups |= 1 << group;
             }
@@ -234,7 +234,7 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
         // The sum is taken in long so that no decoded difference can overflow int. The bound keeps
         // the whole part below 2^24 = 16,777,216, where every integer is exact as a float.
         long decodedWholePart = prediction + (long)codedDifference;
-        if (long.Abs(decodedWholePart) > 10_000_000L)
+        if (long.Abs(decodedWholePart) > Coordinates.MaxWholeCoordinate)
         {
             throw new InvalidDataException($"{field.Name} is out of range");
         }

@@ -63,7 +63,7 @@ sealed class GroupFlags
     {
         // State is clamped to 31 so that state * 2 + 1 fits in six bits. With GroupCount 3, state
         // 3, a level update and hitBitsBefore 0b101 give (7 << 3) + 5 = 61.
-        int state = (int)Math.Min(table.Get(Column.State, frame - 1, 0), 31u);
+        int state = (int)Math.Min(table.Get(Column.State, frame - 1, 0), Fields.StateCap);
         int stateParts = ((state * 2 + (levelUpdatedBefore ? 1 : 0)) << Fields.GroupCount) + hitBitsBefore;
 
         HitBits = 0;

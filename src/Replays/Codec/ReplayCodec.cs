@@ -119,13 +119,13 @@ internal static class StartingValues
         byte[] bytes = contents.ToArray();
         // 64 little-endian two-byte candidates, then one code per chance: 128 + 1,048,576 =
         // 1,048,704 bytes.
-        if (bytes.Length != 2 * ChanceCount + (1 << 20))
+        if (bytes.Length != 2 * ChanceCount + ChanceTable.TableSize)
             throw new StartingValuesException("the starting values file has the wrong size");
         ushort[] candidates = new ushort[ChanceCount];
         for (int code = 0; code < ChanceCount; code++)
             candidates[code] = (ushort)(bytes[2 * code] | bytes[2 * code + 1] << 8);
         ChanceTable table = new();
-        for (int chance = 0; chance < 1 << 20; chance++)
+        for (int chance = 0; chance < ChanceTable.TableSize; chance++)
         {
             int code = bytes[2 * ChanceCount + chance];
             if (code == 0)
