@@ -25,9 +25,9 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
     /// </summary>
     public void Run()
     {
-        // hits[i] is true where field i's prediction failed on the current frame. Every entry is
+        // misses[i] is true where field i's prediction failed on the current frame. Every entry is
         // rewritten each frame before Advance reads it.
-        bool[] hits = new bool[Fields.InCodingOrder.Length];
+        bool[] misses = new bool[Fields.InCodingOrder.Length];
         for (int frame = 0; frame < Table.FrameCount; ++frame)
         {
             bool levelUpdated = Table.LevelUpdated(frame - 1);
@@ -38,8 +38,8 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
             // no field coding on this frame.
             groupFlags.Code(Coder, Table, frame, levelUpdated, missed);
 
-            int hitGroups = 0;
-            for (int i = 0; i < hits.Length; ++i)
+            int missedSoFar = 0;
+            for (int i = 0; i < misses.Length; ++i)
             {
                 Field field = Fields.InCodingOrder[i];
                 int group = Fields.GroupOfField[i];
@@ -49,31 +49,31 @@ sealed class FrameWalk(Coder Coder, FrameTable Table, FrameTable? Source)
                 {
                     // For example, a level update with HitBits 0b101 gives 1 + 2 * 5 = 11.
                     int frameParts = (levelUpdated ? 1 : 0) + 2 * groupFlags.HitBits;
-                    hits[i] = CodeCoordinate(frame, i, frameParts);
+                    misses[i] = CodeCoordinate(frame, i, frameParts);
                 }
                 else if (groupFlags.GroupHits[group])
                 {
                     // The whole group was flagged as predicted, so the value is set without
                     // coding. Later predictions on this frame can then read it.
                     Table.Set(field.Column, frame, field.Axis, PredictionOf(field, frame));
-                    hits[i] = false;
+                    misses[i] = false;
                 }
                 else
                 {
                     // Whether an earlier field of this group already missed on this frame. With
                     // one bit per group, group indices must stay below 32.
-                    bool hitEarlier = (hitGroups & (1 << group)) != 0;
-                    int frameParts = (levelUpdated ? 1 : 0) + (hitEarlier ? 2 : 0);
-                    hits[i] = CodeValue(frame, i, frameParts);
-                    if (hits[i])
+                    bool missedEarlier = (missedSoFar & (1 << group)) != 0;
+                    int frameParts = (levelUpdated ? 1 : 0) + (missedEarlier ? 2 : 0);
+                    misses[i] = CodeValue(frame, i, frameParts);
+                    if (misses[i])
                     {
-                        hitGroups |= 1 << group;
+                        missedSoFar |= 1 << group;
                     }
                 }
             }
             // Trackers advance only after every field of the frame is in the table, so predictions
             // within a frame see the trackers as they were before it.
-            trackers.Advance(Table, frame, hits);
+            trackers.Advance(Table, frame, misses);
         }
     }
 

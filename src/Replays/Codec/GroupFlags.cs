@@ -69,13 +69,13 @@ sealed class GroupFlags
         HitBits = 0;
         // This bit is 1 when no group missed. Every group is then taken as hit, and no more bits
         // are coded.
-        bool anyMissed = CodeFlag(coder, 0, stateParts, frame, missedGroups == 0);
+        bool everyGroupHit = CodeFlag(coder, 0, stateParts, frame, missedGroups == 0);
         for (int group = 0; group < Fields.GroupCount; ++group)
         {
             bool lastGroup = group == Fields.GroupCount - 1;
             bool allHitsBefore = HitBits == (1 << group) - 1;
             bool hit;
-            if (anyMissed)
+            if (everyGroupHit)
             {
                 hit = true;
             }
@@ -103,10 +103,10 @@ sealed class GroupFlags
     bool CodeFlag(Coder coder, int flag, int frameParts, int frame, bool hit)
     {
         // A flag that never missed has lastMisses of -1, so its age comes from frame + 1.
-        int framesSinceMiss = Trackers.MissAgeAfter(frame - lastMisses[flag]);
+        int missAge = Trackers.MissAgeAfter(frame - lastMisses[flag]);
         // Bit 0 holds the previous frame, so this reads the two frames before it.
-        int previousWere = (missHistories[flag] >> 1) & 3;
-        int ownParts = (HitBits * OlderMissCombinations + previousWere) * 4 + framesSinceMiss - 1;
+        int olderMisses = (missHistories[flag] >> 1) & 3;
+        int ownParts = (HitBits * OlderMissCombinations + olderMisses) * 4 + missAge - 1;
         uint context = Coder.Extend(Coder.Extend((uint)ContextKind.GroupFlag, flag), frameParts * OwnPartCombinations + ownParts);
         return coder.CodeBit(context, hit ? 1 : 0) == 1;
     }
