@@ -20,7 +20,7 @@ internal sealed class Coder {
   private const int MaxBitLength = 32;
 
   // The bytes past the end of the coded replay that decoding reads as padding.
-  private const int DerivedBytes = 3;
+  private const int PaddingBytes = 3;
 
   public readonly bool Decoding;
   private readonly ChanceTable chances;
@@ -106,39 +106,39 @@ internal sealed class Coder {
   public uint CodeNumber(uint context, uint value, uint firstBitContext) {
     // The bit length, for example 3 for the value 5. Decoding starts from 0 and takes every bit
     // from CodeBit.
-    int decided = Decoding ? 0 : MaxBitLength - BitOperations.LeadingZeroCount(value);
-    if (CodeBit(firstBitContext, decided > 0 ? 1 : 0) == 0) {
+    int bitLength = Decoding ? 0 : MaxBitLength - BitOperations.LeadingZeroCount(value);
+    if (CodeBit(firstBitContext, bitLength > 0 ? 1 : 0) == 0) {
       return 0;
     }
-    uint bits = Extend(context, LengthPart);
+    uint lengthContext = Extend(context, LengthPart);
     int length = 1;
     for (; length < MaxBitLength; length++) {
       // The length is coded in unary: ones while below the length, then a zero. For 5, the ones
       // come at lengths 1 and 2 and the zero at 3. At 32 no closing zero is coded.
-      if (CodeBit(Extend(bits, length), length < decided ? 1 : 0) == 0) {
+      if (CodeBit(Extend(lengthContext, length), length < bitLength ? 1 : 0) == 0) {
         break;
       }
     }
 
-    uint result = Extend(Extend(context, BitsPart), length);
-    uint remainder = 1;
-    // The top bit is implied by remainder = 1. For 5 (101) the remainder goes 1, 2, 5.
+    uint bitsContext = Extend(Extend(context, BitsPart), length);
+    uint prefix = 1;
+    // The top bit is implied by prefix = 1. For 5 (101) the prefix goes 1, 2, 5.
     for (int place = length - 2; place >= 0; place--) {
-      int countsUp = (int)value >> place & 1;
-      remainder = remainder * 2 + (uint)CodeBit(Extend(result, (int)remainder), countsUp);
+      int bit = (int)value >> place & 1;
+      prefix = prefix * 2 + (uint)CodeBit(Extend(bitsContext, (int)prefix), bit);
     }
-    return remainder;
+    return prefix;
   }
 
   // Codes a byte from its top bit down, each bit in the context of the bits before it.
   public byte CodeByte(uint context, byte value) {
-    int remainder = 1;
-    for (int countsUp = 7; countsUp >= 0; countsUp--) {
-      remainder = remainder * 2 + CodeBit(Extend(context, remainder), value >> countsUp & 1);
+    int prefix = 1;
+    for (int place = 7; place >= 0; place--) {
+      prefix = prefix * 2 + CodeBit(Extend(context, prefix), value >> place & 1);
     }
-    // Starting from 1, eight bits leave the remainder at 256..511, so subtracting 256 gives the
+    // Starting from 1, eight bits leave the prefix at 256..511, so subtracting 256 gives the
     // byte.
-    return (byte)(remainder - 256);
+    return (byte)(prefix - 256);
   }
 
   public byte[] Finish() {
@@ -151,13 +151,13 @@ internal sealed class Coder {
   public void CheckEnd() {
     // Encoding writes one byte per shift plus one at Finish. Decoding reads four up front plus one
     // per shift, so a matching replay is read to exactly Length + 3.
-    if (bytesRead != input.Length + DerivedBytes) {
+    if (bytesRead != input.Length + PaddingBytes) {
       throw new InvalidDataException("the coded replay has the wrong length");
     }
   }
 
   private uint ReadByte() {
-    if (bytesRead >= input.Length + DerivedBytes) {
+    if (bytesRead >= input.Length + PaddingBytes) {
       throw new InvalidDataException("the coded replay ends too early");
     }
     int value = bytesRead < input.Length ? input[bytesRead] : 255;
