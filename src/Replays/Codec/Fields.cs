@@ -31,8 +31,8 @@ internal static class Fields {
       return Coder.Extend(Coder.Extend(context, state), beforeThat);
     }
 
-    uint known = Math.Min(prediction, PredictionCap);
-    uint predictionSignal = Coder.Extend(context, (int)known);
+    uint cappedPrediction = Math.Min(prediction, PredictionCap);
+    uint predictionSignal = Coder.Extend(context, (int)cappedPrediction);
 
     // Only AnimId and ScaleX also take the player's state into account.
     return target.Column is Column.AnimId or Column.ScaleX

@@ -90,7 +90,7 @@ internal static class StartingValues
     // The SHA-256 of the embedded file.
     private const string FileSha256 = "a0ab3e6dd0f7278f0eb4318fc50467743bc4eeab7d1dafe046b198965c34eec7";
 
-    private const int ChanceCount = 64;
+    private const int CandidateCount = 64;
 
     // The update count each trained chance starts with.
     private const byte TrainedUpdateCount = 5;
@@ -119,19 +119,19 @@ internal static class StartingValues
         byte[] bytes = contents.ToArray();
         // 64 little-endian two-byte candidates, then one code per chance: 128 + 1,048,576 =
         // 1,048,704 bytes.
-        if (bytes.Length != 2 * ChanceCount + ChanceTable.TableSize)
+        if (bytes.Length != 2 * CandidateCount + ChanceTable.TableSize)
             throw new StartingValuesException("the starting values file has the wrong size");
-        ushort[] candidates = new ushort[ChanceCount];
-        for (int code = 0; code < ChanceCount; code++)
+        ushort[] candidates = new ushort[CandidateCount];
+        for (int code = 0; code < CandidateCount; code++)
             candidates[code] = (ushort)(bytes[2 * code] | bytes[2 * code + 1] << 8);
         ChanceTable table = new();
         for (int chance = 0; chance < ChanceTable.TableSize; chance++)
         {
-            int code = bytes[2 * ChanceCount + chance];
+            int code = bytes[2 * CandidateCount + chance];
             if (code == 0)
                 continue; // left at the default
             // Codes 1 to 64 pick candidates[code - 1].
-            if (code > ChanceCount)
+            if (code > CandidateCount)
                 throw new StartingValuesException("the starting values file is invalid");
             table.ChanceOfOne[chance] = candidates[code - 1];
             table.UpdateCounts[chance] = TrainedUpdateCount;
