@@ -40,19 +40,19 @@ static class GameRules
         uint buttons = 0;
         if (moveY < 0)
         {
-            buttons |= 0x100;
+            buttons |= (uint)Actions.MenuUp;
         }
         if (moveY > 0)
         {
-            buttons |= 0x200;
+            buttons |= (uint)Actions.MenuDown;
         }
         if (moveX < 0)
         {
-            buttons |= 0x400;
+            buttons |= (uint)Actions.MenuLeft;
         }
         if (moveX > 0)
         {
-            buttons |= 0x800;
+            buttons |= (uint)Actions.MenuRight;
         }
         return buttons;
     }
@@ -147,33 +147,33 @@ static class GameRules
     public static uint PredictFlags(FrameTable table, int frame, Trackers trackers)
     {
         uint value = table.Get(Column.Flags, frame - 1, 0);
-        // Bit 2 is predicted clear on the dash start frame and the two frames after it, and set
+        // LevelUpdated is predicted clear on the dash start frame and the two frames after it, and set
         // again on the third.
         if (table.DashStarts(frame) || table.DashStarts(frame - 1) || table.DashStarts(frame - 2))
         {
-            value &= ~2u;
+            value &= ~(uint)FrameFlags.LevelUpdated;
         }
         else if (table.DashStarts(frame - 3))
         {
-            value |= 2;
+            value |= (uint)FrameFlags.LevelUpdated;
         }
-        // During a transition the movement update of bit 1 is skipped, but the bit 2 update above
+        // During a transition the movement update of FacingLeft is skipped, but the LevelUpdated update above
         // still applies.
         if (table.Transitioning(frame - 1))
         {
             return value;
         }
 
-        // Bit 1 follows the previous frame's horizontal movement: set for negative, cleared for
+        // FacingLeft follows the previous frame's horizontal movement: set for negative, cleared for
         // positive, and kept with none.
         sbyte moveX = table.GetSigned(Column.MoveX, frame - 1);
         if (moveX < 0)
         {
-            value |= 1;
+            value |= (uint)FrameFlags.FacingLeft;
         }
         if (moveX > 0)
         {
-            value &= ~1u;
+            value &= ~(uint)FrameFlags.FacingLeft;
         }
         return value;
     }
@@ -259,7 +259,7 @@ static class GameRules
         }
 
         // the jump itself subtracts a bit of stamina, but only when holding the 'climb' button
-        if (Jumped(table, frame) && (table.Get(Column.Held, frame - 1, 0) & 4u) != 0)
+        if (Jumped(table, frame) && (table.Get(Column.Held, frame - 1, 0) & (uint)Actions.Grab) != 0)
         {
             return BitConverter.SingleToUInt32Bits(floatValue - ClimbJumpStamina);
         }

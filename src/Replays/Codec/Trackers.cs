@@ -137,7 +137,7 @@ internal sealed class Trackers
 		}
 
 		// Bit 0 of Pressed counts as a jump on this update.
-		return (table.Get(Column.Pressed, frame) & 1u) == 0 ? ApproachOne(restarted) : RecordedJumpScale;
+		return (table.Get(Column.Pressed, frame) & (uint)Actions.Jump) == 0 ? ApproachOne(restarted) : RecordedJumpScale;
 	}
 
 	/// <summary>
