@@ -34,7 +34,7 @@ public sealed class Replay {
     public float RawDeltaTime;
     public int LoadSeed;
     public int RunSeed;
-    public ButtonState[] Buttons = new ButtonState[15];
+    public ButtonState[] Buttons = new ButtonState[Codec.HeaderCoding.ButtonCount];
     public List<string> ExtraAnimations = new List<string>();
     public List<PauseMenuRecord> PauseMenus = new List<PauseMenuRecord>();
     public List<InputFrame> Frames = new List<InputFrame>();
@@ -140,7 +140,7 @@ public sealed class Replay {
         // decoded.
         if (bytes[0] != FormatVersion) throw new InvalidDataException($"unsupported replay format {bytes[0]}");
         VerifyChecksum(bytes, payloadLength);
-        Replay replay = FromCodecReplay(Codec.ReplayCodec.Decode(bytes[1..payloadLength], 216000));
+        Replay replay = FromCodecReplay(Codec.ReplayCodec.Decode(bytes[1..payloadLength], Codec.HeaderCoding.MaxFrames));
         // Keeping the read bytes makes ToBytes return them exactly, without re-encoding.
         replay.encodedBytes = bytes;
         return replay;

@@ -218,6 +218,6 @@ public static class ReplayStore
         using var stream = File.OpenRead(path);
         // The first byte is compared as the format. An empty file reads -1, so it counts as older
         // and is deleted.
-        return stream.ReadByte() < 13;
+        return stream.ReadByte() < Replay.FormatVersion;
     }
 }

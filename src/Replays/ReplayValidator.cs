@@ -81,7 +81,7 @@ public static class ReplayValidator
 
         // One frame must convert to exactly 170000 ticks, the amount every played frame is counted
         // at below.
-        if (Attempt.SecondsToTicks(replay.RawDeltaTime) != 170000L)
+        if (Attempt.SecondsToTicks(replay.RawDeltaTime) != Codec.HeaderCoding.TicksPerFrame)
             result.Rejections.Add($"frame time {replay.RawDeltaTime} s is not 1/60 s");
 
         var playedFrames = 0;
@@ -94,7 +94,7 @@ public static class ReplayValidator
         var frozenFrames = replay.Frames.Count - playedFrames;
         // For example, 600 played frames come to 102,000,000 ticks, and the header must hold
         // exactly that.
-        var playedTicks = playedFrames * 170000L;
+        var playedTicks = playedFrames * Codec.HeaderCoding.TicksPerFrame;
 
         if (replay.Ticks != playedTicks)
         {
@@ -105,7 +105,7 @@ public static class ReplayValidator
         // Uses the header time, not the counted frames. With a header of 102,000,000 ticks,
         // timerFrames is 600 and maxFrames is floor(1.5 × 600) + 60 = 960, so 961 frames are
         // rejected.
-        var timerFrames = replay.Ticks / 170000d;
+        var timerFrames = replay.Ticks / (double)Codec.HeaderCoding.TicksPerFrame;
         var maxFrames = (long)Math.Floor(ReplayValidator.MaxFrameToTimerRatio * timerFrames) + ReplayValidator.FreezeBufferFrames;
         if (replay.Frames.Count > maxFrames)
             result.Rejections.Add($"the replay has {replay.Frames.Count} frames, more than {maxFrames} for its time");
