@@ -58,12 +58,12 @@ public static class Replayer
 
     // The nodes that feed the recorded input, and the player's own bindings
     // they replace while a replay is running.
-    private static readonly Replayer.ButtonNode[] buttonNodes = new Replayer.ButtonNode[15];
-    private static readonly Replayer.AxisNode moveX = new Replayer.AxisNode();
-    private static readonly Replayer.AxisNode moveY = new Replayer.AxisNode();
-    private static readonly Replayer.AxisNode gliderMoveY = new Replayer.AxisNode();
-    private static readonly Replayer.StickNode aim = new Replayer.StickNode();
-    private static readonly Replayer.StickNode feather = new Replayer.StickNode();
+    private static readonly ButtonNode[] buttonNodes = new ButtonNode[Codec.HeaderCoding.ButtonCount];
+    private static readonly AxisNode moveX = new AxisNode();
+    private static readonly AxisNode moveY = new AxisNode();
+    private static readonly AxisNode gliderMoveY = new AxisNode();
+    private static readonly StickNode aim = new StickNode();
+    private static readonly StickNode feather = new StickNode();
     private static readonly List<(VirtualButton Button, Binding Binding)> savedButtons = new();
     private static readonly List<(VirtualIntegerAxis Axis, Binding[] Bindings)> savedAxes = new();
     private static readonly List<(VirtualJoystick Stick, Binding[] Bindings)> savedSticks = new();
@@ -298,7 +298,7 @@ public static class Replayer
 
         // Inside a replay the pause menu built here is the recorded one;
         // otherwise it is recorded for later replays.
-        bool instead = current != null;
+        bool inReplay = current != null;
         orig(self, startIndex, minimal, quickReset);
         if (quickReset) return;
 
@@ -307,7 +307,7 @@ public static class Replayer
         TextMenu built = self.Entities.ToAdd.OfType<TextMenu>().FirstOrDefault();
         if (built == null) return;
 
-        if (instead)
+        if (inReplay)
             RebuildRecordedPauseMenu(built);
         else
             Recorder.RecordPauseMenu(built);
@@ -406,13 +406,13 @@ public static class Replayer
             MInput.Mouse.Update();
             MInput.GamePads[Input.Gamepad].Update();
 
-            bool idle = menu != null;
+            bool inMenu = menu != null;
             // Pause effects start on the first update with input active, not when the menu is
             // created.
-            if (idle && !menuStarted) StartMenu();
+            if (inMenu && !menuStarted) StartMenu();
 
             WatcherOverlay.Update(gameTime, true);
-            if (idle)
+            if (inMenu)
                 FollowMenu();
             else
             {
@@ -871,7 +871,7 @@ public static class Replayer
             }
 
             if (player.StateMachine.State != frame.State || player.Dashes != frame.Dashes ||
-                player.Stamina != frame.Stamina || (int) player.Facing == -1 != frame.FacingLeft)
+                player.Stamina != frame.Stamina || player.Facing == Facings.Left != frame.FacingLeft)
             {
                 StopOnDesync($"frame {Frame}: state, dashes, stamina or facing differ");
                 return;
