@@ -273,7 +273,7 @@ public static class PauseRows
         int start = present.Count == 0 ? menu.Items.Count : menu.Items.IndexOf(present[0]);
 
         //  Everything from the first selectable row on is taken out and put back in the new order.
-        List<TextMenu.Item> stranger = menu.Items.Skip(start).ToList();
+        List<TextMenu.Item> takenOut = menu.Items.Skip(start).ToList();
 
         //  The other rows leading up to each kept row, put back in front of it.
         Dictionary<TextMenu.Item, List<TextMenu.Item>> orphansOf = new Dictionary<TextMenu.Item, List<TextMenu.Item>>();
@@ -281,7 +281,7 @@ public static class PauseRows
         // row is put back twice.
         List<TextMenu.Item> open = new List<TextMenu.Item>();
 
-        foreach (TextMenu.Item item in stranger)
+        foreach (TextMenu.Item item in takenOut)
         {
             // Rows not in present are unselectable rows and selectable rows past MaxRows.
             if (!present.Contains(item))
@@ -297,7 +297,7 @@ public static class PauseRows
             }
         }
 
-        foreach (TextMenu.Item item in stranger)
+        foreach (TextMenu.Item item in takenOut)
         {
             // Rows before the first selectable row stay where they are; a present row that wanted
             // lacks is never added back below, so it leaves the menu.
