@@ -66,7 +66,7 @@ public class GhostDeltaDisplay : Entity
         RenderHeadline(comparison.Ghost.Replay, top);
         // The delta box starts one pixel above the bottom of the 25-high headline box, so the two
         // overlap.
-        RenderDelta(comparison.TotalDelta, comparison.DeltaChange, top + 25f - 1f);
+        RenderDelta(comparison.TotalDelta, comparison.DeltaChange, top + RunHudLayout.HeadlineHeight - RunHudLayout.BackgroundOverlap);
     }
 
     private void RenderHeadline(Replay ghost, float top)
@@ -77,7 +77,7 @@ public class GhostDeltaDisplay : Entity
         {
             BuildHeadline(ghost);
         }
-        TimerBackground.Draw(top, 25f, headlineWidth);
+        TimerBackground.Draw(top, RunHudLayout.HeadlineHeight, headlineWidth);
         float textBottomY = top + HeadlineTextBottom;
         float wordsBottomY = textBottomY - 7.2f;
         TextOutline.DrawDim(words, new Vector2(HeadlineLeft, wordsBottomY + HeadlineLeft * wordsScale), new Vector2(0f, 1f), wordsScale);
@@ -121,7 +121,7 @@ public class GhostDeltaDisplay : Entity
             shownDeltaChange = change;
             deltaChangeText = TimeText.FormatDelta(change);
         }
-        TimerBackground.Draw(top, 32f, DeltaBackgroundWidth);
+        TimerBackground.Draw(top, RunHudLayout.DeltaHeight, DeltaBackgroundWidth);
         float deltaY = top + DeltaTextBottom;
         // Behind the ghost draws as slower, ahead as faster, and level in white.
         Color colour = delta < 0 ? Colors.Faster : (delta > 0 ? Colors.Slower : Color.White);

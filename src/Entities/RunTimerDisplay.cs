@@ -60,10 +60,10 @@ public class RunTimerDisplay : Entity
 
         Attempt attempt = RunManager.Attempt;
         string text = TimeText.Format(attempt.ElapsedTicks);
-        TimerBackground.Draw(60f, 38f, BackgroundWidth);
+        TimerBackground.Draw(RunHudLayout.TimerY, RunHudLayout.TimerBackgroundHeight, BackgroundWidth);
         // A finished attempt keeps its frozen time, drawn in the gold DoneColor instead of white.
         bool done = attempt.State == AttemptState.Finished;
-        TimeText.Draw(new Vector2(32f, 104f), text,
+        TimeText.Draw(new Vector2(RunHudLayout.TimerTextLeft, 104f), text,
             TimeText.Hud, done ? DoneColor : RunColor, digitsAsDashes: false);
     }
 }
