@@ -73,9 +73,9 @@ public class GoalListDisplay : Entity
 	public override void Update()
 	{
 		base.Update();
-		float ceiling = widest + 20;
+		float boxRight = widest + RunHudLayout.BoxPaddingRight;
 		float listBottom = RunHudLayout.GoalListBottom(rows.Count);
-		duck = RunHudLayout.ApproachDuck(duck, SceneAs<Level>(), ceiling, listBottom);
+		duck = RunHudLayout.ApproachDuck(duck, SceneAs<Level>(), boxRight, listBottom);
 		foreach (FadeBuffer layer in layers) layer.Visible = Shown;
 		if (RunManager.Trial is not { } trial) return;
 		long best = TrialRecords.Get(trial.Id)?.BestTicks ?? long.MaxValue;
@@ -99,7 +99,7 @@ public class GoalListDisplay : Entity
 		layers.Clear();
 		// Each layer is 54 tall, 4 above and 4 below the 46 pitch, so row 1 spans ListY+42 to
 		// ListY+96.
-		int size = (int) float.Ceiling(widest + 20);
+		int size = (int) float.Ceiling(widest + RunHudLayout.BoxPaddingRight);
 		for (int i = 0; i < rows.Count; i++)
 		{
 			// Copy the index so each draw callback keeps its own row; capturing i would leave
@@ -118,19 +118,19 @@ public class GoalListDisplay : Entity
 			layers[i].Origin = new Vector2(0, RowTop(i));
 	}
 
-	private static float RowTop(int index) => RunHudLayout.ListY + index * 46f - 4;
+	private static float RowTop(int index) => RunHudLayout.ListY + index * RunHudLayout.RowHeight - RunHudLayout.RowPad;
 
-	private static readonly TimeStyle TimeStyle = TimeText.Hud.At(0.7f);
+	private static readonly TimeStyle TimeStyle = TimeText.Hud.At(RunHudLayout.TimeScale);
 
 	private void DrawRow(int index)
 	{
 		Row row = rows[index];
-		float iconY = RunHudLayout.ListY + index * 46f;
-		Vector2 iconCenter = new Vector2(36, iconY + 23);
+		float iconY = RunHudLayout.ListY + index * RunHudLayout.RowHeight;
+		Vector2 iconCenter = new Vector2(RunHudLayout.IconX, iconY + 23);
 		Color colour = MedalIcon.TextColor(row.TextMedal);
 		if (row.IsPb) TextOutline.Draw(Dialog.Clean("climbtrials_pb"), iconCenter, new Vector2(0.5f, 0.5f), 0.5f, colour);
 		else MedalIcon.Draw(iconCenter, row.Medal, RunHudLayout.IconHeight);
-		TimeText.Draw(new Vector2(64, iconY + 46), row.Text, TimeStyle, colour);
+		TimeText.Draw(new Vector2(RunHudLayout.TimeX, iconY + RunHudLayout.RowHeight), row.Text, TimeStyle, colour);
 	}
 
 	private readonly record struct Row(Medal Medal, long Ticks, string Text, bool IsPb, Medal TextMedal, bool Reached);
@@ -148,9 +148,9 @@ public class GoalListDisplay : Entity
 	public override void Render()
 	{
 		if (!Shown || rows.Count == 0) return;
-		const float pitch = 46;
 		// A backdrop wide enough for the longest time.
-		Draw.Rect(0, RunHudLayout.ListY - 14, widest + 20, rows.Count * pitch + 14 + 14, boxColor * (0.5f * duck));
+		Draw.Rect(0, RunHudLayout.ListY - RunHudLayout.BoxPaddingTop, widest + RunHudLayout.BoxPaddingRight,
+			rows.Count * RunHudLayout.RowHeight + RunHudLayout.BoxPaddingTop + RunHudLayout.BoxPaddingBottom, boxColor * (RunHudLayout.BoxAlpha * duck));
 		// Reached goals fade back; every layer follows the shared fade.
 		for (int i = 0; i < layers.Count; i++) layers[i].Alpha = (rows[i].Reached ? ReachedAlpha : 1) * duck;
 		base.Render();
@@ -161,7 +161,7 @@ public class GoalListDisplay : Entity
 		// At least 60, widened to fit the longest time.
 		float width = 60;
 		// Times are drawn from x = 64, so the row needs that offset plus the text width.
-		foreach (Row row in rows) width = float.Max(width, 64 + TimeText.Width(row.Text, TimeStyle));
+		foreach (Row row in rows) width = float.Max(width, RunHudLayout.TimeX + TimeText.Width(row.Text, TimeStyle));
 		return width;
 	}
 }

@@ -80,7 +80,7 @@ public class LeaderboardDisplay : Entity
 		RunManager.Run != null && RunManager.Trial != null &&
 		!RunManager.Replaying && !RunHudLayout.PauseScreenOpen;
 
-	private float BoxBottom => rowsTop + rows.Count * rowHeight + rankGap + 14f;
+	private float BoxBottom => rowsTop + rows.Count * rowHeight + rankGap + RunHudLayout.BoxPaddingBottom;
 
 	public override void Added(Scene scene)
 	{
@@ -93,7 +93,7 @@ public class LeaderboardDisplay : Entity
 	{
 		base.Update();
 
-		float width = widest + 20f;
+		float width = widest + RunHudLayout.BoxPaddingRight;
 		duck = RunHudLayout.ApproachDuck(duck, SceneAs<Level>(), width, BoxBottom);
 
 		// Buffers hide with the panel. Render also returns early, but the buffers would otherwise
@@ -149,7 +149,7 @@ public class LeaderboardDisplay : Entity
 		int goals = goalsShown ? GoalListDisplay.RowCount(trial, best) : 0;
 		return goals == 0
 			? RunHudLayout.ListY
-			: RunHudLayout.GoalListBottom(goals) + GapBelowGoals + 14f;
+			: RunHudLayout.GoalListBottom(goals) + GapBelowGoals + RunHudLayout.BoxPaddingTop;
 	}
 
 	// Offline or with the board unavailable, a single message row. With no standing
@@ -240,7 +240,7 @@ public class LeaderboardDisplay : Entity
 		layers.Clear();
 
 		// Matches the width of the box drawn in Render.
-		int width = (int)Math.Ceiling(widest + 20f);
+		int width = (int)Math.Ceiling(widest + RunHudLayout.BoxPaddingRight);
 
 		for (int i = 0; i < rows.Count; i++)
 		{
@@ -301,8 +301,9 @@ public class LeaderboardDisplay : Entity
 
 		// The box reaches 14px above the first row and 14px below the last. Its bottom edge equals
 		// BoxBottom, the value the duck check uses.
-		Draw.Rect(0f, rowsTop - 14f, widest + 20f, rows.Count * rowHeight + rankGap + 14f + 14f,
-			boxColor * (0.5f * duck));
+		Draw.Rect(0f, rowsTop - RunHudLayout.BoxPaddingTop, widest + RunHudLayout.BoxPaddingRight,
+			rows.Count * rowHeight + rankGap + RunHudLayout.BoxPaddingTop + RunHudLayout.BoxPaddingBottom,
+			boxColor * (RunHudLayout.BoxAlpha * duck));
 
 		// Set on every render so the rows fade with the box as duck changes.
 		foreach (FadeBuffer layer in layers) layer.Alpha = textAlpha * duck;
