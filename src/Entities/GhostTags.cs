@@ -69,7 +69,7 @@ public class GhostTags : Entity {
         // The names are measured and drawn in the watcher's language, and the replay language is
         // restored at the end of Render.
         Replayer.UseWatcherLanguage();
-        var scale = Vector2.One * 0.5f;
+        var scale = Vector2.One * PlaybackGhost.TagScale;
 
         tags.Clear();
         for (var i = 0; i < ghosts.Ghosts.Count; i++) {
@@ -80,7 +80,7 @@ public class GhostTags : Entity {
 
             // The anchor sits 20 world units above the ghost's position, converted to HUD
             // coordinates.
-            var anchor = level.WorldToScreen(ghost.Position - Vector2.UnitY * 20f);
+            var anchor = level.WorldToScreen(ghost.Position - Vector2.UnitY * PlaybackGhost.TagLift);
             // Bounds are cached per ghost, so a name is measured once while its ghost keeps a tag.
             if (!tagBounds.TryGetValue(ghost, out var bounds)) {
                 tagBounds[ghost] = bounds = Measure(ghost.Name, scale.X);
