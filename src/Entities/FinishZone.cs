@@ -19,7 +19,7 @@ public class FinishZone : Entity
         Position = worldRect.Location.ToVector2();
         Collider = new Hitbox(worldRect.Width, worldRect.Height);
         Add(new PlayerCollider(OnPlayer));
-        Depth = -1000000;
+        Depth = Depths.Top;
         // Invisible itself; the checkerboard is drawn by the FinishZoneDisplay created in Added.
         Visible = false;
     }

@@ -100,7 +100,7 @@ public class GoalIndicator : Entity
     {
         // Persistent: kept across level changes, and updated through transitions and pauses.
         Tag = Tags.Persistent | Tags.TransitionUpdate | Tags.PauseUpdate;
-        Depth = -1000000;
+        Depth = Depths.Top;
         // Hidden until Update finds at least one target.
         Visible = false;
 
