@@ -275,11 +275,11 @@ public class ComparisonDisplay : Entity
         // The watched run's own time at the same split, or its final time once the split is past
         // the last. A ghost at a split at 5000 ticks that the watched run reached at 5200 gets a
         // difference of -200.
-        long ahead = split < 0 ? 0 : split == watched.ReachOrder.Count
+        long watchedTicks = split < 0 ? 0 : split == watched.ReachOrder.Count
             ? watched.FinalTicks
             : TicksAt(watched, watched.ReachOrder[split]);
         // Before any split there is nothing to compare, so the difference is 0.
-        long delta = split < 0 ? 0 : here - ahead;
+        long delta = split < 0 ? 0 : here - watchedTicks;
         return new(
             Name: Identity.NameOf(ghost.Replay),
             NameColor: GhostComparisons.NameColor(ghost.Color),

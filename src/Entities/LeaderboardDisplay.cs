@@ -267,17 +267,17 @@ public class LeaderboardDisplay : Entity
 	private void DrawRow(int index)
 	{
 		Row row = rows[index];
-		float by = RowTop(index) + rowHeight / 2f;
+		float centerY = RowTop(index) + rowHeight / 2f;
 
 		var middleLeft = new Vector2(0f, 0.5f);
 		var scale = Vector2.One * textScale;
 
-		ActiveFont.DrawOutline(row.Message ?? row.Rank, new Vector2(RankX, by), middleLeft, scale,
+		ActiveFont.DrawOutline(row.Message ?? row.Rank, new Vector2(RankX, centerY), middleLeft, scale,
 			row.Color, 1.35f, Color.Black);
 
 		if (row.Name.Length > 0)
 		{
-			ActiveFont.DrawOutline(row.Name, new Vector2(nameX, by), middleLeft, scale * row.NameFit,
+			ActiveFont.DrawOutline(row.Name, new Vector2(nameX, centerY), middleLeft, scale * row.NameFit,
 				row.Color, 1.35f, Color.Black);
 		}
 
@@ -285,8 +285,8 @@ public class LeaderboardDisplay : Entity
 		{
 			float timeWidth = TimeText.Width(row.Time, timeStyle);
 			// Times are right-aligned so their right edges meet at widest.
-			float width = widest - timeWidth;
-			var at = new Vector2(width, by + TimeText.Height(timeStyle) / 2f);
+			float left = widest - timeWidth;
+			var at = new Vector2(left, centerY + TimeText.Height(timeStyle) / 2f);
 
 			// The stand-in for a row that has no time.
 			Color timeColor = row.HiddenTime ? Color.White * 0.5f : row.Color;
