@@ -311,8 +311,8 @@ public class FinishSequence : Entity
         // The board reaches below the delta line only when there is one.
         float bottom = delta == null ? TimeBaselineY + BoxPaddingBottom : DeltaBaselineY + DeltaBoxPaddingBottom;
         Draw.Rect(960f - boxWidth / 2f, top, boxWidth, bottom - top, boxColor * boardAlpha);
-        float out_ = Ease.CubeOut(Calc.ClampedMap(timeAge, 0f, TimeFadeDuration));
-        DrawAnimated(time, TimeText.Large, TimeBaselineY, timeAge, Color.White * out_);
+        float timeAlpha = Ease.CubeOut(Calc.ClampedMap(timeAge, 0f, TimeFadeDuration));
+        DrawAnimated(time, TimeText.Large, TimeBaselineY, timeAge, Color.White * timeAlpha);
         if (delta == null || deltaAge < 0f)
         {
             return;
@@ -372,16 +372,16 @@ public class FinishSequence : Entity
         // Sparks live in game pixels (screen / 6). RenderSparks floors them and multiplies back,
         // so they snap to a 6-pixel grid.
         Vector2 position = MedalCenter(medalIndex) / GamePixel;
-        Color color1 = MedalIcon.Tint(medal);
-        Color color2 = MedalIcon.Shine(medal);
+        Color tint = MedalIcon.Tint(medal);
+        Color shine = MedalIcon.Shine(medal);
         for (int j = 0; j < style.Count; j++)
         {
-            bursts[medalIndex].Add(NewSpark(position, style, Calc.Choose(Calc.Random, color1, color2), blink: false));
+            bursts[medalIndex].Add(NewSpark(position, style, Calc.Choose(Calc.Random, tint, shine), blink: false));
         }
         for (int j = 0; j < style.ShineCount; j++)
         {
             // Shine sparks always use the shine colour and blink white.
-            bursts[medalIndex].Add(NewSpark(position, style, color2, blink: true));
+            bursts[medalIndex].Add(NewSpark(position, style, shine, blink: true));
         }
     }
 

@@ -188,9 +188,9 @@ public class GhostTags : Entity {
                     var belowBottom = tag.Anchor.Y - lift - tag.VisibleBottom;
                     // Overlap is widened by the hold on every side. Horizontally, centres must be
                     // closer than half the summed widths plus the hold.
-                    var aim = MathF.Abs(tag.Anchor.X - other.Anchor.X) * 2f < tag.Width + other.Width + hold * 2f;
-                    var up = belowBottom > aboveTop - hold && belowTop < aboveBottom + hold;
-                    if (aim && up) {
+                    var overlapX = MathF.Abs(tag.Anchor.X - other.Anchor.X) * 2f < tag.Width + other.Width + hold * 2f;
+                    var overlapY = belowBottom > aboveTop - hold && belowTop < aboveBottom + hold;
+                    if (overlapX && overlapY) {
                         // Recorded even when no further lift is needed, so a pair inside the
                         // margin stays held next frame.
                         stacked.Add((other.Ghost, tag.Ghost));
