@@ -95,10 +95,9 @@ public class GhostTags : Entity {
         var ease = Replayer.State == ReplayState.Paused ? 1f : 1f - MathF.Exp(-EaseRate * Engine.RawDeltaTime);
         foreach (var tag in tags) {
             var target = targets[tag.Ghost];
-            float lift;
             // A tag seen for the first time appears at its target without easing. At 60 fps the
             // factor is 1 - exp(-10/60), about 0.15 of the remaining distance per frame.
-            lift = shownLifts.TryGetValue(tag.Ghost, out var shown)
+            float lift = shownLifts.TryGetValue(tag.Ghost, out var shown)
                 ? MathHelper.Lerp(shown, target, ease)
                 : target;
             

@@ -316,8 +316,8 @@ public class ReplayInputDisplay : Entity
         InputFrame frame = replayed.Value;
         // Direction index i reads bind bit i (bar below the square) and bit i + 4 (bar above it),
         // so the order of Directions decides which bits are read.
-        DirectionBinds lowerBind = (DirectionBinds)(byte)(1 << directionIndex);
-        DirectionBinds upperBind = (DirectionBinds)(byte)(1 << (directionIndex + 4));
+        DirectionBinds lowerBind = (DirectionBinds)(1 << directionIndex);
+        DirectionBinds upperBind = (DirectionBinds)(1 << (directionIndex + 4));
 
         if ((frame.Binds & lowerBind) != 0)
             Draw.Rect(topLeft.X, topLeft.Y + PlusSquare + BarGap, PlusSquare, BarHeight, Color.White);
