@@ -7,13 +7,10 @@
 
 using System;
 using System.Collections.Generic;
-using Celeste;
 using Celeste.Mod.ClimbTrials.Runs;
 using Celeste.Mod.ClimbTrials.UI;
 using Microsoft.Xna.Framework;
 using Monocle;
-using XnaColor = Microsoft.Xna.Framework.Color;
-using XnaVector2 = Microsoft.Xna.Framework.Vector2;
 
 namespace Celeste.Mod.ClimbTrials.Entities;
 
@@ -22,10 +19,10 @@ public class GoalIndicator : Entity
 {
     // The arrow's tint per kind of target: sage waypoints, strawberry red, summit-gem blue, and
     // gold for the finish.
-    private static readonly XnaColor WaypointColor = Calc.HexToColor("b2ebbe");
-    private static readonly XnaColor StrawberryColor = Calc.HexToColor("f76f6f");
-    private static readonly XnaColor SummitGemColor = Calc.HexToColor("c2f0ff");
-    private static readonly XnaColor FinishColor = Calc.HexToColor("f7d472");
+    private static readonly Color WaypointColor = Calc.HexToColor("b2ebbe");
+    private static readonly Color StrawberryColor = Calc.HexToColor("f76f6f");
+    private static readonly Color SummitGemColor = Calc.HexToColor("c2f0ff");
+    private static readonly Color FinishColor = Calc.HexToColor("f7d472");
 
     // The two tunings (GoalIndicatorMode). Strong: fully opaque, at most 48px out. Subtle: dimmer,
     // and allowed further out from the player.
@@ -470,17 +467,17 @@ public class GoalIndicator : Entity
     {
     }
 
-    private readonly record struct Target(XnaVector2 Position, TargetKind Kind);
-    private readonly record struct Berry(EntityID Id, XnaVector2 World);
-    private readonly record struct Gem(int Id, XnaVector2 World);
+    private readonly record struct Target(Vector2 Position, TargetKind Kind);
+    private readonly record struct Berry(EntityID Id, Vector2 World);
+    private readonly record struct Gem(int Id, Vector2 World);
 
     private sealed class Arrow
     {
         public bool Visible;
         public float Alpha;
-        public XnaVector2 Position;
+        public Vector2 Position;
         public float Angle;
-        public XnaColor Color = WaypointColor;
+        public Color Color = WaypointColor;
         public IndicatorLook PlacedLook;
         public Target? Aim;
         public FadeBuffer Layer = null!;

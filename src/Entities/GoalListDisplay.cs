@@ -5,7 +5,6 @@ using Celeste.Mod.ClimbTrials.Runs;
 using Celeste.Mod.ClimbTrials.UI;
 using Microsoft.Xna.Framework;
 using Monocle;
-using Draw = Monocle.Draw;
 
 namespace Celeste.Mod.ClimbTrials.Entities;
 
@@ -22,7 +21,7 @@ public class GoalListDisplay : Entity
 	private GoalTimesDisplayMode cachedMode;
 	private float cachedShift;
 	private List<Row> rows = [];
-	private readonly Color boxColor = UI.Colors.ForChapter(RunManager.Run.Area).Dark;
+	private readonly Color boxColor = Colors.ForChapter(RunManager.Run.Area).Dark;
 
 	// Every row is drawn into its own cached FadeBuffer.
 	private readonly List<FadeBuffer> layers = [];

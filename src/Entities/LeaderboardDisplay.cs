@@ -6,8 +6,6 @@ using Celeste.Mod.ClimbTrials.Runs;
 using Celeste.Mod.ClimbTrials.UI;
 using Microsoft.Xna.Framework;
 using Monocle;
-using Color = Microsoft.Xna.Framework.Color;
-using ActiveFont = Celeste.ActiveFont;
 
 namespace Celeste.Mod.ClimbTrials.Entities;
 
@@ -17,7 +15,7 @@ namespace Celeste.Mod.ClimbTrials.Entities;
 ///
 /// Each row is drawn into its own buffer. All rows fade together with the box.
 /// </summary>
-[Monocle.Tracked(false)]
+[Tracked(false)]
 public class LeaderboardDisplay : Entity
 {
 	private const float NormalTextScale = 0.4f;
