@@ -33,7 +33,7 @@ public class BoardMenu : TextMenu
     private const float TeamTagGap = 16f;
 
     /// <summary>The team tag's scale, relative to the name's 0.75.</summary>
-    private const float TeamTagScale = TeamTagScaleOfName * 0.75f;
+    private const float TeamTagScale = TeamTagScaleOfName * BoardLayout.TextScale;
 
     /// <summary>Paging: -1 for the previous page, 1 for the next.</summary>
     public Action<int> OnPage;
@@ -77,7 +77,7 @@ public class BoardMenu : TextMenu
     private bool discarded;
 
     /// <summary>The time font at size 0.75, shared by every measure and draw of a row so nothing drifts apart.</summary>
-    private static TimeStyle Style => TimeText.Hud.At(0.75f);
+    private static TimeStyle Style => TimeText.Hud.At(BoardLayout.TextScale);
 
     public BoardMenu(BoardSubject subject, BoardPage page, bool switchable, MenuKeys keys)
     {
@@ -87,8 +87,8 @@ public class BoardMenu : TextMenu
         InnerContent = InnerContentMode.TwoColumn;
         Justify = new Vector2(0.5f, 0f);
         HighlightColor = TrialsMenu.Highlight;
-        MinWidth = 1060f;
-        ItemSpacing = 0f;
+        MinWidth = BoardLayout.MinWidth;
+        ItemSpacing = BoardLayout.ItemSpacing;
 
         Add(header = new HeaderRow(subject, page, switchable));
         // A board put up before its page holds only the header, and HasEntries and HasPage stay
@@ -116,10 +116,10 @@ public class BoardMenu : TextMenu
         else if (page.Me is not null && page.Rows.Count > 0)
         {
             // Pinned to the list's end: the gap takes the space of the rows this page lacks, so the pinned row always lands in the same place.
-            int empty = 15 - page.Rows.Count;
+            int empty = BoardLayout.PageRows - page.Rows.Count;
             // A page from BoardPage.From holds at most 15 rows. With 10 rows the gap is 5 × 45 +
             // 12 = 237; the extra 12 leaves room for the divider drawn above the pinned row.
-            Add(new Gap(empty * 45f + 12f));
+            Add(new Gap(empty * BoardLayout.RowHeight + 12f));
             Add(own = new EntryRow(page.Me, subject, page.BoardMode, tagColumnWidth, pinned: true));
         }
     }
@@ -140,7 +140,7 @@ public class BoardMenu : TextMenu
     }
 
     /// <summary>How far the header's second line lifts the board: nothing when the header carries one line only.</summary>
-    public float TopLift => header.HasSecondLine ? WatchStatusGap : 0f;
+    public float TopLift => header.HasSecondLine ? BoardLayout.SecondLineGrowth : 0f;
 
     public BoardPage Page => page;
 
@@ -312,7 +312,7 @@ public class BoardMenu : TextMenu
         float arrowY = Position.Y + header.Height() + ItemSpacing + EntriesSpan / 2f;
         // At least 744 either side of centre; the half-width rule wins only once the width passes
         // 1360.
-        float arrowX = Math.Max(744f, Width / 2f + 64f);
+        float arrowX = Math.Max(BoardLayout.PageArrowX, Width / 2f + BoardLayout.PageArrowGap);
         MTexture dot = GFX.Gui["dotarrow_outline"];
         // An arrow dims where there is no page that way. It is highlighted only while an entry is
         // selected and its direction isn't the one loading.
@@ -323,7 +323,7 @@ public class BoardMenu : TextMenu
     }
 
     /// <summary>Where the name column starts, inside a row's own span: a board without ranks opens on the name.</summary>
-    private static float NameColumnX(BoardMode mode) => mode is BoardMode.OwnTimeOnly ? 0f : 136f;
+    private static float NameColumnX(BoardMode mode) => mode is BoardMode.OwnTimeOnly ? 0f : BoardLayout.NameX;
 
     /// <summary>A small team-colored tag drawn in the tag column before the name.</summary>
     private static void DrawTeamTag(BoardRow row, Vector2 tagAt, float alpha)
@@ -398,7 +398,7 @@ public class BoardMenu : TextMenu
         private MTexture Skull => subject.Skull;
 
         /// <summary>The skull's width plus its gap, or nothing where no skull is shown.</summary>
-        private float SkullSpan => Skull is null ? 0f : Skull.Width + TeamTagGap;
+        private float SkullSpan => Skull is null ? 0f : Skull.Width + BoardLayout.IconGap;
 
         /// <summary>Whether the header grows by a line: both the runners count and the note are shown.</summary>
         public bool HasSecondLine => runnersShown && noteShown;
@@ -413,9 +413,9 @@ public class BoardMenu : TextMenu
         /// <summary>
         /// 130, or 154 with both sub-lines; TopLift lifts the board by the same 24.
         /// </summary>
-        public override float Height() => 130f + (HasSecondLine ? WatchStatusGap : 0f);
+        public override float Height() => BoardLayout.HeaderHeight + (HasSecondLine ? BoardLayout.SecondLineGrowth : 0f);
 
-        public override float LeftWidth() => SkullSpan + ActiveFont.Measure(subject.Name).X * 1f;
+        public override float LeftWidth() => SkullSpan + ActiveFont.Measure(subject.Name).X * BoardLayout.NameScale;
 
         public override void LeftPressed() => (Container as BoardMenu)?.OnSwitch?.Invoke(-1);
 
@@ -431,13 +431,13 @@ public class BoardMenu : TextMenu
             // position is the row's vertical centre. The title sits 40 below the top, and the
             // sub-lines start 84 below it.
             float menuTop = position.Y - Height() / 2f;
-            float rowY = menuTop + 40f;
+            float rowY = menuTop + BoardLayout.NameY;
             float skullSpan = SkullSpan;
             float nameWidth = LeftWidth();
             float nameLeft = centerX - nameWidth / 2f;
             Skull?.DrawCentered(new Vector2(nameLeft + Skull.Width / 2f, rowY), Color.White * alpha);
             Color titleInk = (highlighted ? Container.HighlightColor : Color.White) * alpha;
-            TextOutline.Draw(subject.Name, new Vector2(nameLeft + skullSpan, rowY), new Vector2(0f, 0.5f), 1f, titleInk);
+            TextOutline.Draw(subject.Name, new Vector2(nameLeft + skullSpan, rowY), new Vector2(0f, 0.5f), BoardLayout.NameScale, titleInk);
 
             Color arrowInk = RowLayout.Dim * alpha;
             if (switchable)
@@ -445,7 +445,7 @@ public class BoardMenu : TextMenu
                 Color arrows = highlighted ? titleInk : arrowInk;
                 MTexture dot = GFX.Gui["dotarrow_outline"];
                 // Clear of the name with a little left to spare.
-                float arrowX = nameWidth / 2f + 50f;
+                float arrowX = nameWidth / 2f + BoardLayout.ArrowGap;
                 // A title 400 wide puts each arrow 250 from centre, 50 past the title's end.
                 dot.DrawCentered(new Vector2(centerX + arrowX, rowY), arrows);
                 dot.DrawCentered(new Vector2(centerX - arrowX, rowY), arrows, new Vector2(-1f, 1f));
@@ -453,20 +453,20 @@ public class BoardMenu : TextMenu
 
             if (page is null) return;
 
-            float subLineY = menuTop + 84f;
+            float subLineY = menuTop + BoardLayout.RunnersY;
             // The count needs a known total. The note moves down only when the count is drawn, so
             // on its own it takes the first sub-line.
             if (runnersShown && page.Total is { } runners)
             {
                 DrawHeaderLine(Dialog.Get("climbtrials_board_runners").Replace("{0}", $"{runners}"), centerX, subLineY, alpha);
-                subLineY += 28f;
+                subLineY += BoardLayout.SecondLineGap;
             }
 
             if (noteShown && NoteText() is { } noteText) DrawHeaderLine(noteText, centerX, subLineY, alpha);
         }
 
         private static void DrawHeaderLine(string text, float centerX, float centerY, float alpha) =>
-            ActiveFont.Draw(text, new Vector2(centerX, centerY), new Vector2(0.5f, 0.5f), Vector2.One * 0.45f, Colors.DimText * alpha);
+            ActiveFont.Draw(text, new Vector2(centerX, centerY), new Vector2(0.5f, 0.5f), Vector2.One * BoardLayout.RunnersScale, Colors.DimText * alpha);
     }
 
     /// <summary>One standing row, drawn as a flat table row rather than a pause-menu button.</summary>
@@ -510,11 +510,11 @@ public class BoardMenu : TextMenu
                 Pressed(() => (Container as BoardMenu)?.OnEntry?.Invoke(row));
         }
 
-        public override float Height() => 45f;
+        public override float Height() => BoardLayout.RowHeight;
 
         // Measured exactly like the row is drawn.
         public override float LeftWidth() =>
-            NameColumnX(mode) + tagColumnWidth + ActiveFont.Measure(Row.Name).X * 0.75f;
+            NameColumnX(mode) + tagColumnWidth + ActiveFont.Measure(Row.Name).X * BoardLayout.TextScale;
 
         public override float RightWidth() => TimeText.Width(time, Style);
 
@@ -534,8 +534,8 @@ public class BoardMenu : TextMenu
                 // The divider rises with the selection wiggle and sits 6 above the row's top,
                 // inside the 12 the gap leaves.
                 float lift = SelectWiggler.Value * 8f;
-                float lineY = position.Y - lift - Height() / 2f - 6f;
-                Draw.Rect(position.X, lineY, Container.Width, 1f, Color.White * (0.3f * Container.Alpha));
+                float lineY = position.Y - lift - Height() / 2f - BoardLayout.RuleGap;
+                Draw.Rect(position.X, lineY, Container.Width, 1f, Color.White * (BoardLayout.RuleAlpha * Container.Alpha));
                 // The pinned row ignores EntryOffsetX, EntryAlpha and RowsAlpha, so it stays put
                 // and visible while the list slides or fades.
                 DrawRow(position, Container.Alpha, highlighted);
@@ -552,16 +552,15 @@ public class BoardMenu : TextMenu
             Vector2 leftJustify = new(0f, 0.5f);
 
             if (Row.Rank is { } rank)
-                TextOutline.Draw(RankText.Format(rank), left, leftJustify, 0.75f, grey);
+                TextOutline.Draw(RankText.Format(rank), left, leftJustify, BoardLayout.TextScale, grey);
 
             float nameX = NameColumnX(mode);
             // The tag starts the column and the name starts after the full column width, so names
             // line up on rows with no tag.
             if (Row.ShowsTeamTag)
                 DrawTeamTag(Row, left + new Vector2(nameX, 0f), alpha);
-            float nameScale = 0.75f;
             Vector2 nameAt = left + new Vector2(nameX + tagColumnWidth, 0f);
-            TextOutline.Draw(Row.Name, nameAt, leftJustify, nameScale, grey);
+            TextOutline.Draw(Row.Name, nameAt, leftJustify, BoardLayout.TextScale, grey);
             // The marker ends 24 left of the row's start, outside the rank column.
             BoardMenu.DrawWatchStatus(Row, left + new Vector2(-WatchStatusGap, 0f), new Vector2(1f, 0.5f), alpha);
 
@@ -573,7 +572,7 @@ public class BoardMenu : TextMenu
             if (Row.Ticks is null)
             {
                 // No time at all: dim dashes stand in.
-                TimeText.DrawHidden(rightEnd, Style, Colors.DimText * (0.5f * alpha));
+                TimeText.DrawHidden(rightEnd, Style, Colors.DimText * (BoardLayout.HiddenTimeAlpha * alpha));
                 return;
             }
 

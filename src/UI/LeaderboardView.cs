@@ -210,7 +210,7 @@ public class LeaderboardView : Entity {
             float topLift = shown.Menu?.TopLift ?? 0;
             // 82 is the column's top. A menu's TopLift raises it, and rise lowers the whole board
             // while it opens.
-            Vector2 at = new(shown.X, 82 - topLift + rise);
+            Vector2 at = new(shown.X, BoardLayout.MenuTop - topLift + rise);
             // Three factors multiply. A board at half switch alpha, under a ghost card dimming to
             // 0.5, fully open, shows at 0.25.
             float alpha = shown.Alpha * dim * opened;
@@ -780,7 +780,7 @@ public class LeaderboardView : Entity {
 
         private void DrawMessage(string key, Shown shown) {
             Color color = Color.White * (shown.Alpha * dim * opened);
-            TextOutline.Draw(Dialog.Clean(key), new Vector2(shown.X, 560 + rise),
+            TextOutline.Draw(Dialog.Clean(key), new Vector2(shown.X, BoardLayout.MessageY + rise),
                 new Vector2(0.5f, 0.5f), MessageScale, color);
         }
 
