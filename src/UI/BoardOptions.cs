@@ -17,12 +17,12 @@ public sealed record BoardOptions(
     private const int OverworldDepthBase = -10;
 
     /// <summary>The overworld's own live board.</summary>
-    public static readonly BoardOptions Overworld = new(MenuKeys.Live, 0.3f, false, OverworldDepthBase, false);
+    public static readonly BoardOptions Overworld = new(MenuKeys.Live, Motion.BoardBackdropAlpha, false, OverworldDepthBase, false);
 
     /// <summary>
     /// An in-level board dims its backdrop more, 0.7 against 0.3, and uses a far lower depth base,
     /// which Monocle draws in front.
     /// </summary>
     public static BoardOptions InLevel(MenuKeys keys, bool comparing, bool plans = false) =>
-        new(keys, BackdropAlpha: 0.7f, comparing, DepthBase: InLevelDepthBase, InsideLevel: true, plans);
+        new(keys, BackdropAlpha: Motion.LevelBoardBackdropAlpha, comparing, DepthBase: InLevelDepthBase, InsideLevel: true, plans);
 }

@@ -131,7 +131,7 @@ public class LeaderboardView : Entity {
             }
             // A partly covered start shows no rows yet, keeps the cover at coveredFrom, and puts
             // the board 40 units lower until it rises.
-            if (coveredFrom > 0) SetOpened(0, coveredFrom, 40);
+            if (coveredFrom > 0) SetOpened(0, coveredFrom, Motion.OpenRise);
             // Fetch runs before the header is built, so the board is already Loading when its
             // first menu appears. A resume restores its saved slot; otherwise slot 0 is chosen.
             Fetch(resume?.Selection ?? 0);
@@ -253,7 +253,7 @@ public class LeaderboardView : Entity {
                 shown.Menu.MenuLosingHeader = finished;
                 // The new rows start 40 units out on the side they come from, and invisible;
                 // PageRoutine brings them in.
-                shown.Menu.EntryOffsetX = turned * 40;
+                shown.Menu.EntryOffsetX = turned * Motion.PageDistance;
                 shown.Menu.EntryAlpha = 0;
                 // Each turn takes a new number, so only the newest routine animates the arriving
                 // rows.
@@ -276,7 +276,7 @@ public class LeaderboardView : Entity {
             float startOffset = leaving.EntryOffsetX, startAlpha = leaving.EntryAlpha;
             // Leaving rows slide the opposite way to the arriving ones. A turn with direction 1
             // sends them toward -40 while the new rows come in from +40.
-            float leaveTo = -direction * 40;
+            float leaveTo = -direction * Motion.PageDistance;
             for (float elapsed = 0; elapsed < turn2.Duration; elapsed += Engine.RawDeltaTime) {
                 leaving.EntryOffsetX = MathHelper.Lerp(startOffset, leaveTo, turn2.LeavingMove(elapsed));
                 bool after = elapsed >= turn2.OutSeconds;
@@ -285,7 +285,7 @@ public class LeaderboardView : Entity {
                 leaving.EntryAlpha = after ? 0 : startAlpha * above;
                 if (turn == shown.Turns) {
                     float shifted = turn2.ArrivingMove(elapsed);
-                    shown.Menu.EntryOffsetX = direction * 40 * (1 - shifted);
+                    shown.Menu.EntryOffsetX = direction * Motion.PageDistance * (1 - shifted);
                     bool begun = elapsed >= turn2.InStart;
                     float arrived = Motion.PageAlphaAboveFloor(turn2.Arriving(elapsed));
                     shown.Menu.EntryAlpha = begun ? arrived : 0;
@@ -449,7 +449,7 @@ public class LeaderboardView : Entity {
         }
 
         private IEnumerator SwitchRoutine(int direction) {
-            yield return Motion.Slide(Motion.ScreenSlide, direction, 120f, (outX, outAlpha, inX, inAlpha) => {
+            yield return Motion.Slide(Motion.ScreenSlide, direction, Motion.SlideDistance, (outX, outAlpha, inX, inAlpha) => {
                 outgoing.X = 960 + outX;
                 outgoing.Alpha = outAlpha;
                 current.X = 960 + inX;

@@ -91,9 +91,9 @@ public abstract class ListScreen : Oui
         float exit = DepthOf(from) > ScreenDepth ? -1f : 1f;
         if (from != null)
         {
-            // Starts one title height off, 120 px times exit, at zero alpha, so no frame is drawn
+            // Starts one slide distance off, 120 px times exit, at zero alpha, so no frame is drawn
             // at rest before the slide.
-            PlaceSlide(exit * TitleY, 0f);
+            PlaceSlide(exit * Motion.SlideDistance, 0f);
             yield return Motion.EnterScreen(exit, PlaceSlide);
         }
         PlaceSlide(0f, 1f);

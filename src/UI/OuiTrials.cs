@@ -170,7 +170,7 @@ public class OuiTrials : ListScreen
         menu.Selection = menu.Items.IndexOf(rows[0]);
         // The incoming list starts 120 px to the side it travels from, fully transparent. For
         // example, direction 1 places it at OnScreenX + 120, and SwitchRoutine slides it in.
-        menu.X = OnScreenX + direction * 120f;
+        menu.X = OnScreenX + direction * Motion.SlideDistance;
         menu.Alpha = 0f;
         Scene.Add(menu);
 
@@ -183,7 +183,7 @@ public class OuiTrials : ListScreen
 
     private IEnumerator SwitchRoutine(int direction)
     {
-        yield return Motion.Slide(Motion.ScreenSlide, direction, 120f, (outX, outAlpha, inX, inAlpha) =>
+        yield return Motion.Slide(Motion.ScreenSlide, direction, Motion.SlideDistance, (outX, outAlpha, inX, inAlpha) =>
         {
             outgoing.X = OnScreenX + outX;
             outgoing.Alpha = outAlpha;
@@ -322,7 +322,7 @@ public class OuiTrials : ListScreen
         // The first dim update from the board frees the menu that handed over to it, and the
         // board's dimming replaces the menu's from then on.
         if (open?.HandedOver == true) { open.Release(); open = null; }
-        SetDim(Motion.DimUnder(opened, 0f));
+        SetDim(Motion.DimUnder(opened, Motion.BoardUnderDim));
     }
 
     // Starts a replay or a race picked on the board.
