@@ -527,10 +527,10 @@ public class LeaderboardView : Entity {
             if (outgoing != null) DrawUnderMenu(outgoing);
             if (sliding) return;
             // A notice takes the line before the staleness warning does.
-            notice.Render(new Vector2(current.X, 975), 0.6f, 1);
+            notice.Render(new Vector2(current.X, ScreenLayout.NoticeY), ScreenLayout.NoticeScale, 1);
             if (BoardFetchesFailing && !notice.Showing) TextOutline.Draw(
-                Dialog.Clean("climbtrials_board_update_failed"), new Vector2(current.X, 975),
-                new Vector2(0.5f, 0.5f), 0.6f, Color.White * current.Alpha);
+                Dialog.Clean("climbtrials_board_update_failed"), new Vector2(current.X, ScreenLayout.NoticeY),
+                new Vector2(0.5f, 0.5f), ScreenLayout.NoticeScale, Color.White * current.Alpha);
             if (outgoing == null && current.State == BoardState.Offline && RetryAllowed) {
                 ButtonRow.DrawCenter(Dialog.Clean("climbtrials_board_retry"), Input.MenuConfirm, dim);
             } else if (Comparing) DrawComparisonPrompts();
@@ -606,7 +606,7 @@ public class LeaderboardView : Entity {
             if (!ReplayStore.TryLoad(trial, out Replay replay, out string error)) {
                 // A file the game cannot decode is not "no replay" — say what it said,
                 // or the player blames the server.
-                notice.Show(error, 5, true);
+                notice.Show(error, ScreenLayout.NoticeSeconds, true);
                 return null;
             }
             // A length that differs from the row's means the file is a different run than the one
@@ -657,7 +657,7 @@ public class LeaderboardView : Entity {
                     // An older-trial miss gets no notice here; GhostReason names it when the card
                     // is asked again.
                     if (!GhostCache.IsOlderTrial(row.ReplayId, row.Ticks ?? 0)) {
-                        notice.Show(Dialog.Clean("climbtrials_ghost_failed"), 5, true);
+                        notice.Show(Dialog.Clean("climbtrials_ghost_failed"), ScreenLayout.NoticeSeconds, true);
                     }
                     return;
                 }
@@ -713,7 +713,7 @@ public class LeaderboardView : Entity {
             Replay local = LocalPb(row);
             // Mirror the card's own order of reasons.
             string reason = GhostReason(row, local) ?? WatchedReason(row);
-            if (reason != null) { notice.Show(reason, 5, true); return; }
+            if (reason != null) { notice.Show(reason, ScreenLayout.NoticeSeconds, true); return; }
             Trial trial = current.Subject.Trial;
             // A local own run is added at once, with no download and no pending key.
             if (local != null) { AddWithToggleSound(row, local, trial); return; }
@@ -724,7 +724,7 @@ public class LeaderboardView : Entity {
                 if (Gone) return;
                 // A failed download shows the specific reason if one now applies, and the generic
                 // failure otherwise.
-                if (replay == null) { notice.Show(GhostReason(row, null) ?? Dialog.Clean("climbtrials_ghost_failed"), 5, true); return; }
+                if (replay == null) { notice.Show(GhostReason(row, null) ?? Dialog.Clean("climbtrials_ghost_failed"), ScreenLayout.NoticeSeconds, true); return; }
                 RefreshIfOutdated(row, replay);
                 AddWithToggleSound(row, replay, trial);
             });
@@ -739,7 +739,7 @@ public class LeaderboardView : Entity {
             // A changed run changes the server's best time, so the row may be stale;
             // pull the board again rather than waiting out the snapshot's expiry.
             if (replay.Ticks != row.Ticks && current.Subject.Trial is { } trial) {
-                notice.Show(Dialog.Clean("climbtrials_board_outdated"), 5, false);
+                notice.Show(Dialog.Clean("climbtrials_board_outdated"), ScreenLayout.NoticeSeconds, false);
                 Standings.DropTrialBoard(trial);
                 Fetch(KeepSelection);
             }

@@ -237,7 +237,7 @@ public abstract class ListScreen : Oui
     {
         ClimbTrialsModule.Settings.ToggleSpeedrunTool.ConsumePress();
         SpeedrunToolBridge.Toggle(out string status);
-        notice.Show(Dialog.Clean(status), 5f, false);
+        notice.Show(Dialog.Clean(status), ScreenLayout.NoticeSeconds, false);
     }
 
     public override void Render()
@@ -252,13 +252,13 @@ public abstract class ListScreen : Oui
         if (BoardPromptShown) ButtonRow.DrawCenter(Dialog.Clean("climbtrials_trials_leaderboard"), Input.MenuJournal, a, OnScreenX);
         DrawOfflineLabel();
         // The hint steps aside while an attempt note speaks from the same spot
-        notice.Render(new Vector2(screenX, 975f), 0.6f, a);
+        notice.Render(new Vector2(screenX, ScreenLayout.NoticeY), ScreenLayout.NoticeScale, a);
         if (hintText != null && !notice.Showing)
-            TextOutline.DrawDim(hintText, new Vector2(screenX, 975f), new Vector2(0.5f, 0.5f), 0.6f, a);
+            TextOutline.DrawDim(hintText, new Vector2(screenX, ScreenLayout.NoticeY), new Vector2(0.5f, 0.5f), ScreenLayout.NoticeScale, a);
         // With the practice tool enabled its status stands in for the mods warning
         string modNote = SpeedrunToolBridge.Enabled ? Dialog.Clean("climbtrials_practice_status") : modsWarning;
         if (modNote != null)
-            TextOutline.Draw(modNote, new Vector2(screenX, 1060f), new Vector2(0.5f, 0.5f), 0.45f, Color.White * 0.7f * a);
+            TextOutline.Draw(modNote, new Vector2(screenX, ScreenLayout.StatusY), new Vector2(0.5f, 0.5f), 0.45f, Color.White * 0.7f * a);
     }
 
     // Whether the leaderboard prompt shows under the menu

@@ -114,7 +114,7 @@ public class OuiHub : ListScreen
 		// The load error is hidden while a notice is on screen.
 		if (menu != null && Campaigns.LoadError != null && !notice.Showing)
 		{
-			Vector2 vector = new Vector2(menu.X, 975f);
+			Vector2 vector = new Vector2(menu.X, ScreenLayout.NoticeY);
 			TextOutline.Draw(Campaigns.LoadError, vector, new Vector2(0.5f, 0.5f), LoadErrorScale, Colors.Warning * menu.Alpha);
 		}
 	}
@@ -298,7 +298,7 @@ public class OuiHub : ListScreen
 		// Trim catches leading and trailing spaces, which the pattern alone accepts.
 		if (!NameRule.IsMatch(name) || name.Trim() != name)
 		{
-			notice.Show(Dialog.Clean("climbtrials_name_invalid"), 5f, warning: true);
+			notice.Show(Dialog.Clean("climbtrials_name_invalid"), ScreenLayout.NoticeSeconds, warning: true);
 		}
 		else
 		{
@@ -324,7 +324,7 @@ public class OuiHub : ListScreen
 					};
 					if (text != null)
 					{
-						notice.Show(text, 5f, warning: true);
+						notice.Show(text, ScreenLayout.NoticeSeconds, warning: true);
 					}
 				}
 			});
@@ -350,7 +350,7 @@ public class OuiHub : ListScreen
 		// characters and passes.
 		if (text.Length < InviteCodeMinLength || text.Length > InviteCodeMaxLength)
 		{
-			notice.Show(Dialog.Clean("climbtrials_invite_code_invalid"), 5f, warning: true);
+			notice.Show(Dialog.Clean("climbtrials_invite_code_invalid"), ScreenLayout.NoticeSeconds, warning: true);
 		}
 		else
 		{
@@ -372,7 +372,7 @@ public class OuiHub : ListScreen
 						_ => Dialog.Clean("climbtrials_join_failed"), 
 					};
 					// The notice is styled as an error only when the join failed.
-					notice.Show(text2, 5f, !result.Ok);
+					notice.Show(text2, ScreenLayout.NoticeSeconds, !result.Ok);
 				}
 			});
 		}

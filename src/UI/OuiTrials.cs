@@ -418,7 +418,7 @@ public class OuiTrials : ListScreen
             return;
 
         var (message, error) = Uploader.Describe(upload);
-        notice.Show(message, 5f, error);
+        notice.Show(message, ScreenLayout.NoticeSeconds, error);
     }
 
     private bool TryLoadPb(Trial trial, out Replay replay)
@@ -427,7 +427,7 @@ public class OuiTrials : ListScreen
             return true;
 
         if (badReplay != null)
-            notice.Show(badReplay, 5f, warning: true);
+            notice.Show(badReplay, ScreenLayout.NoticeSeconds, warning: true);
 
         return false;
     }
@@ -526,9 +526,9 @@ public class OuiTrials : ListScreen
         var left = atX - joined / 2f;
 
         TextOutline.Draw(label,
-            new Vector2(left, 975f), new Vector2(0f, 0.5f), TotalScale, Color.White * alpha);
+            new Vector2(left, ScreenLayout.NoticeY), new Vector2(0f, 0.5f), TotalScale, Color.White * alpha);
 
-        var center = 975f + TimeText.Height(style) / 2f;
+        var center = ScreenLayout.NoticeY + TimeText.Height(style) / 2f;
         TimeText.Draw(new Vector2(left + labelWidth + TotalLabelGap, center), time, style,
             MedalIcon.TextColor(totals.Medal) * alpha);
     }
