@@ -24,6 +24,6 @@ public static class RankText
         // that width.
         float scale = TextFit.Scale(text, ActiveFont.Measure(WidestOnMedal).X);
         Color faint = Color.White * alpha;
-        TextOutline.Draw(text, center, new Vector2(0.5f, 0.5f), 0.6f * scale, faint);
+        TextOutline.Draw(text, center, new Vector2(0.5f, 0.5f), RowLayout.RankScale * scale, faint);
     }
 }

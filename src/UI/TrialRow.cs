@@ -22,7 +22,7 @@ public class TrialRow : SlidingRow
     /// 86 is where Render starts the name after the skull; keep the two in step.
     /// </summary>
     public override float LeftWidth() =>
-        86f + ActiveFont.Measure(Trial.Name).X;
+        RowLayout.NameX + ActiveFont.Measure(Trial.Name).X;
 
     public override float RightWidth() => RowLayout.RightColumnWidth;
 
@@ -42,12 +42,12 @@ public class TrialRow : SlidingRow
             Color.White * alpha, Vector2.One);
 
         Color nameColor = highlighted ? Container.HighlightColor : Color.White;
-        TextOutline.Draw(Trial.Name, start + new Vector2(86f, 0f),
+        TextOutline.Draw(Trial.Name, start + new Vector2(RowLayout.NameX, 0f),
             new Vector2(0f, 0.5f), 1f, nameColor * alpha);
 
         // The time column ends short of the mark's width, leaving the "!" its own space at
         // rightEdge.
-        float timeRight = rightEdge - 12f - RowLayout.MarkWidth;
+        float timeRight = rightEdge - RowLayout.MarkGap - RowLayout.MarkWidth;
         // With no record, "new" stands in for the time, and the column gets no time and no medal.
         if (record is null)
             DrawWord("new", timeRight, start.Y, alpha);
@@ -71,14 +71,14 @@ public class TrialRow : SlidingRow
             return;
 
         Color warning = Colors.Warning * alpha;
-        TextOutline.Draw("!", new Vector2(rightEdge, start.Y + 30f),
-            new Vector2(1f, 1f), 0.85f, warning);
+        TextOutline.Draw(RowLayout.Mark, new Vector2(rightEdge, start.Y + RowLayout.PbBaseline),
+            new Vector2(1f, 1f), RowLayout.PbScale, warning);
     }
 
     // A dim word in place of the time, right-aligned where the time would end.
     private static void DrawWord(string word, float rightEdge, float centerY, float alpha)
     {
         ActiveFont.Draw(word, new Vector2(rightEdge, centerY),
-            new Vector2(1f, 0.5f), Vector2.One * 0.8f, RowLayout.Dim * alpha);
+            new Vector2(1f, 0.5f), Vector2.One * RowLayout.WordScale, RowLayout.Dim * alpha);
     }
 }

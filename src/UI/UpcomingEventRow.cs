@@ -16,7 +16,7 @@ public class UpcomingEventRow : SlidingRow
 
     public UpcomingEvent Entry { get; }
 
-    public override float Height() => 140f;
+    public override float Height() => RowLayout.EventRowHeight;
 
     public override float LeftWidth() => ActiveFont.Measure(Entry.Name).X;
 
