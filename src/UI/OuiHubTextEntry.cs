@@ -49,7 +49,7 @@ public class OuiHubTextEntry : OuiModOptionString
 
 	private float? leaveStartTime;
 
-	private readonly Wiggler wobble = Wiggler.Create(0.3f, 5f);
+	private readonly Wiggler wobble = Wiggler.Create(WobbleDuration, WobbleFrequency);
 
 	/// <summary>Null when the entry was not opened by the hub.</summary>
 	public string Headline { get; set; }
@@ -67,7 +67,7 @@ public class OuiHubTextEntry : OuiModOptionString
 	public override IEnumerator Enter(Oui from)
 	{
 		// The letter appears 0.35 seconds after entering.
-		letterStartTime = base.Scene.TimeActive + 0.35f;
+		letterStartTime = base.Scene.TimeActive + LetterDelay;
 		leaveStartTime = null;
 		OnValueChange += delegate
 		{
@@ -79,7 +79,7 @@ public class OuiHubTextEntry : OuiModOptionString
 			// 960, minus the 66 gap and half the letter width. For example, a 500-wide headline
 			// and a 100-wide letter give 960 - 400 - 66 - 50 = 444. The y of 124 sits 4 below the
 			// headline's 120.
-			letterRestPosition = new Vector2(960f - ActiveFont.Measure(Headline).X * 1.6f / 2f - 66f - (float)Letter.Width / 2f, 124f);
+			letterRestPosition = new Vector2(960f - ActiveFont.Measure(Headline).X * 1.6f / 2f - LetterGap - Letter.Width / 2f, 124f);
 		}
 		return base.Enter(from);
 	}
@@ -115,28 +115,22 @@ public class OuiHubTextEntry : OuiModOptionString
 	private void DrawLetter()
 	{
 		// Once leaving starts, elapsed time is frozen, so the glide and lean stop where they were.
-		float num = (leaveStartTime.HasValue ? leaveStartTime.GetValueOrDefault() : base.Scene.TimeActive) - letterStartTime;
-		float amount = Math.Min(num / 1.35f, 1f);
-		float amount2 = Math.Min(num / 1.3f, 1f);
-		Vector2 vector = letterRestPosition;
-		float x = vector.X;
-		float amount3 = Ease.CubeOut(amount);
-		Vector2 vector2 = letterRestPosition;
-		float y = vector2.Y;
-		float amount4 = Ease.SineOut(amount);
+		float elapsed = (leaveStartTime ?? base.Scene.TimeActive) - letterStartTime;
+		float glide = Math.Min(elapsed / GlideDuration, 1f);
+		float lean = Math.Min(elapsed / LeanDuration, 1f);
 		// The angle starts at 75 - 7 = 68 degrees and settles at -7. BackOut overshoots, so the
 		// letter swings past its rest tilt. The wobble adds about ±1.5 degrees.
-		float angle = 75f * (1f - Ease.BackOut(amount2)) - 7f + 1.5f * wobble.Value;
+		float angle = GlideStartLean * (1f - Ease.BackOut(lean)) - LetterTilt + WobbleAngle * wobble.Value;
 		// The letter starts 670 left of its rest x and at y -90, above the screen. x eases
 		// cubically and y sinusoidally over 1.35 seconds.
-		Vector2 at = new Vector2(MathHelper.Lerp(x - 670f, vector.X, amount3), MathHelper.Lerp(-90f, vector2.Y, amount4));
+		Vector2 at = new Vector2(MathHelper.Lerp(letterRestPosition.X - GlideStartSideways, letterRestPosition.X, Ease.CubeOut(glide)), MathHelper.Lerp(GlideStartY, letterRestPosition.Y, Ease.SineOut(glide)));
 		if (leaveStartTime.HasValue)
 		{
 			// Over 0.4 seconds, BackIn dips slightly before the letter rises 340 and turns 60
 			// degrees.
-			float amount5 = Ease.BackIn(Math.Min((base.Scene.TimeActive - leaveStartTime.Value) / 0.4f, 1f));
-			at.Y -= 340f * amount5;
-			angle += 60f * amount5;
+			float exit = Ease.BackIn(Math.Min((base.Scene.TimeActive - leaveStartTime.Value) / ExitDuration, 1f));
+			at.Y -= ExitLift * exit;
+			angle += ExitTurn * exit;
 		}
 		Letter.DrawCentered(at, Color.White, 1f, MathHelper.ToRadians(angle));
 	}
