@@ -27,7 +27,7 @@ public class GhostMenu : MenuOnTop
         this.closed = closed;
 
         // Raised by 80 from where the base placed it.
-        Position.Y -= 80f;
+        Position.Y -= MenuLift;
 
         // With raw keys the menu reads its own input in Update: it stays
         // unfocused, but is drawn as if focused.
@@ -38,7 +38,7 @@ public class GhostMenu : MenuOnTop
         }
 
         Add(new HeaderItem(row, subject, mode));
-        Add(new Gap(40f));
+        Add(new Gap(OptionsGap));
 
         foreach (GhostOption option in options)
             Add(new OptionButton(option));

@@ -78,7 +78,7 @@ public class TrialModeMenu : MenuOnTop
     {
         this.closed = closed;
 
-        Position.Y -= 80f;
+        Position.Y -= MenuLift;
 
         Campaign campaign = Campaigns.CampaignOf(trial);
         var record = TrialRecords.Get(trial.Id);
@@ -96,7 +96,7 @@ public class TrialModeMenu : MenuOnTop
 
         // A gap between the title and the playing controls; none between playing
         // and the leaderboard, which read as one group.
-        Add(new Gap(40f));
+        Add(new Gap(OptionsGap));
         // "Play" is the primary action, so it leads the group below the gap.
         Add(new Button(Dialog.Clean("climbtrials_play_trial")).Pressed(play));
         // Watching and racing exist only once there is a run to replay or race;
