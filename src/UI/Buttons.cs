@@ -24,7 +24,7 @@ public static class ButtonRow
 
     public static float Width(string label, VirtualButton button) => Scale * ButtonUI.Width(label, button);
     public static void DrawCenter(string label, VirtualButton button, float alpha, float centerX = CenterX) =>
-        ButtonUI.Render(new Vector2(centerX, Y), label, button, 0.5f, 0.5f, 0f, alpha);
+        ButtonUI.Render(new Vector2(centerX, Y), label, button, Scale, 0.5f, 0f, alpha);
 
     /// <summary>Lined up at the right edge in order, each <see cref="Spacing"/> past the last. Takes them as a plain collection rather than
     /// `params`, because a tuple in a `params` array is read as an argument pair instead of one tuple element.</summary>
@@ -35,7 +35,7 @@ public static class ButtonRow
         var at = new Vector2(RightEdge, Y);
         foreach (var (label, button) in prompts)
         {
-            ButtonUI.Render(at, label, button, 0.5f, 1f, 0f, alpha);
+            ButtonUI.Render(at, label, button, Scale, 1f, 0f, alpha);
             // For example, a prompt whose ButtonUI width is 200 takes 100 at Scale 0.5, so the
             // next prompt's right edge lands at 1880 - 100 - 32 = 1748.
             at.X -= Width(label, button) + Spacing;

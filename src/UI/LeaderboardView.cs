@@ -560,7 +560,7 @@ public class LeaderboardView : Entity {
             // Worked example: prompt widths 200 and 160 and a clear width of 120 give right 100
             // and left 60, so the clear prompt is centred at 960 + 100 + 48 + 60 = 1168.
             float right = Math.Max(toggle, add) / 2, left = ButtonRow.Width(clearText, settings.ClearComparisons.Button) / 2;
-            ButtonRow.DrawCenter(clearText, settings.ClearComparisons.Button, dim, 960 + right + PromptGap + left);
+            ButtonRow.DrawCenter(clearText, settings.ClearComparisons.Button, dim, ButtonRow.CenterX + right + PromptGap + left);
         }
 
         private void OpenGhostMenu(BoardRow row) {
@@ -619,7 +619,7 @@ public class LeaderboardView : Entity {
             if (local != null) return null;
             if (!row.Me && row.ReplayId == null && ReplaysLocked) return EventTiming.LockedReplays(current.Subject.Event);
             if (row.ReplayId == null) return Dialog.Clean("climbtrials_ghost_no_replay");
-            if (row.ReplayFormat != 13) return Dialog.Clean("climbtrials_ghost_old_format");
+            if (row.ReplayFormat != Replay.FormatVersion) return Dialog.Clean("climbtrials_ghost_old_format");
             if (GhostCache.IsOlderTrial(row.ReplayId, row.Ticks ?? 0)) return Dialog.Clean("climbtrials_ghost_old_trial");
             if (ClimbTrialsModule.Settings.OfflineMode) return Dialog.Clean("climbtrials_offline_mode");
             // Through the card, only one ghost download runs at a time; any further choice is

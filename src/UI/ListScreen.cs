@@ -46,7 +46,7 @@ public abstract class ListScreen : Oui
     public static int DepthOf(Oui other) => other switch
     {
         ListScreen screen => screen.ScreenDepth,
-        OuiClimbTrialsOptions => 2,
+        OuiClimbTrialsOptions => OuiClimbTrialsOptions.ScreenDepth,
         _ => 0
     };
 

@@ -19,7 +19,7 @@ public static class MainMenuEntry
     // Rebuilds the Overworld under this mod's own start mode
     public static Scene RebuildOverworld()
     {
-        return new OverworldLoader((Overworld.StartMode) 5602393, null);
+        return new OverworldLoader(OuiTrials.ReturnStartMode, null);
     }
 
     private static void OnCreateButtons(OuiMainMenu menu, List<MenuButton> buttons)

@@ -72,7 +72,7 @@ public class OuiClimbTrialsOptions : Oui
 
     private static void Place(TextMenu target, float offset, float alpha)
     {
-        target.X = 960f + offset;
+        target.X = ListScreen.OnScreenX + offset;
         target.Alpha = alpha;
     }
 
