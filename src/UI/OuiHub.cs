@@ -114,8 +114,8 @@ public class OuiHub : ListScreen
 		// The load error is hidden while a notice is on screen.
 		if (menu != null && Campaigns.LoadError != null && !notice.Showing)
 		{
-			Vector2 vector = new Vector2(menu.X, ScreenLayout.NoticeY);
-			TextOutline.Draw(Campaigns.LoadError, vector, new Vector2(0.5f, 0.5f), LoadErrorScale, Colors.Warning * menu.Alpha);
+			Vector2 at = new Vector2(menu.X, ScreenLayout.NoticeY);
+			TextOutline.Draw(Campaigns.LoadError, at, new Vector2(0.5f, 0.5f), LoadErrorScale, Colors.Warning * menu.Alpha);
 		}
 	}
 
@@ -138,8 +138,7 @@ public class OuiHub : ListScreen
 	public override void Update()
 	{
 		base.Update();
-		bool flag = menu?.Focused ?? false;
-		if (flag)
+		if (menu?.Focused ?? false)
 		{
 			if (Content.Events.HasPending)
 			{
@@ -345,16 +344,16 @@ public class OuiHub : ListScreen
 
 	private void JoinWithCode(string typed)
 	{
-		string text = CleanInviteCode(typed);
+		string code = CleanInviteCode(typed);
 		// Length is checked after cleaning. For example, "ab-12 cd" cleans to "AB12CD", which is 6
 		// characters and passes.
-		if (text.Length < InviteCodeMinLength || text.Length > InviteCodeMaxLength)
+		if (code.Length < InviteCodeMinLength || code.Length > InviteCodeMaxLength)
 		{
 			notice.Show(Dialog.Clean("climbtrials_invite_code_invalid"), ScreenLayout.NoticeSeconds, warning: true);
 		}
 		else
 		{
-			ServerClient.JoinEvent(text, delegate(ServerResult<JoinAnswer> result)
+			ServerClient.JoinEvent(code, delegate(ServerResult<JoinAnswer> result)
 			{
 				if (result.Ok)
 				{
@@ -362,7 +361,7 @@ public class OuiHub : ListScreen
 				}
 				if (IsCurrentScreen)
 				{
-					string text2 = result.Error switch
+					string message = result.Error switch
 					{
 						ServerError.None => JoinedNotice(result.Value), 
 						ServerError.CodeInvalid => Dialog.Clean("climbtrials_invite_code_invalid"), 
@@ -372,7 +371,7 @@ public class OuiHub : ListScreen
 						_ => Dialog.Clean("climbtrials_join_failed"), 
 					};
 					// The notice is styled as an error only when the join failed.
-					notice.Show(text2, ScreenLayout.NoticeSeconds, !result.Ok);
+					notice.Show(message, ScreenLayout.NoticeSeconds, !result.Ok);
 				}
 			});
 		}
