@@ -328,9 +328,9 @@ public class BoardMenu : TextMenu
     /// <summary>A small team-colored tag drawn in the tag column before the name.</summary>
     private static void DrawTeamTag(BoardRow row, Vector2 tagAt, float alpha)
     {
-        Color rt = row.TeamTagColor.Value * alpha;
-        float rs = 2.4f;
-        TextOutline.Draw(row.TeamTag, tagAt + new Vector2(0f, rs), new Vector2(0f, 0.5f), TeamTagScale, rt);
+        Color tagInk = row.TeamTagColor.Value * alpha;
+        float tagDrop = 2.4f;
+        TextOutline.Draw(row.TeamTag, tagAt + new Vector2(0f, tagDrop), new Vector2(0f, 0.5f), TeamTagScale, tagInk);
     }
 
     /// <summary>Marks a watched ghost's row, or the row of a ghost it's compared against, beside its name - only while a replay or a

@@ -121,9 +121,9 @@ public abstract class CampaignListScreen : ListScreen
     {
         OuiTrials.ReturnBoard = null;
         // Only ever nonnegative coming back from a campaign this list holds.
-        var trial = from is OuiTrials fromTrials ? rows.FindIndex(row => row.Campaign.Id == fromTrials.Campaign.Id) : -1;
+        var at = from is OuiTrials fromTrials ? rows.FindIndex(row => row.Campaign.Id == fromTrials.Campaign.Id) : -1;
         // Falls back to the first item when arriving from anywhere else.
-        return trial >= 0 ? menu.Items.IndexOf(rows[trial]) : 0;
+        return at >= 0 ? menu.Items.IndexOf(rows[at]) : 0;
     }
 
     void Open(Campaign campaign)
@@ -162,8 +162,8 @@ public class CampaignRow(Campaign campaign) : SlidingRow
         var start = RowStart(position);
         // The right column ends ColumnInset short of the container's right edge.
         float right = start.X + Container.Width - ColumnInset;
-        var at = highlighted ? Container.HighlightColor : Color.White;
-        TextOutline.Draw(Campaign.Name, start, new Vector2(0, 0.5f), 1, at * alpha);
+        var ink = highlighted ? Container.HighlightColor : Color.White;
+        TextOutline.Draw(Campaign.Name, start, new Vector2(0, 0.5f), 1, ink * alpha);
 
         if (ShowsCount)
         {

@@ -109,7 +109,7 @@ public static class EventTiming
         int minutes = Math.Max(1, (int)Math.Ceiling(span.TotalMinutes));
         int days = minutes / 1440;
         int hours = minutes / 60 % 24;
-        int limbs = minutes % 60;
+        int leftoverMinutes = minutes % 60;
 
         // The days text leaves out the minutes.
         if (days > 0)
@@ -120,9 +120,9 @@ public static class EventTiming
         if (hours > 0)
             return Dialog.Get("climbtrials_duration_hours")
                 .Replace("{0}", $"{hours}")
-                .Replace("{1}", $"{limbs}");
+                .Replace("{1}", $"{leftoverMinutes}");
 
         return Dialog.Get("climbtrials_duration_minutes")
-            .Replace("{0}", $"{limbs}");
+            .Replace("{0}", $"{leftoverMinutes}");
     }
 }

@@ -272,22 +272,22 @@ public class LeaderboardView : Entity {
         // turn cannot hide the rows the player is actually looking at.
         private IEnumerator PageRoutine(Shown shown, BoardMenu leaving, int direction, int turn) {
             while (shown.Menu.Scene == null) yield return null;
-            Transition turn2 = Motion.PageTurn;
+            Transition pageTurn = Motion.PageTurn;
             float startOffset = leaving.EntryOffsetX, startAlpha = leaving.EntryAlpha;
             // Leaving rows slide the opposite way to the arriving ones. A turn with direction 1
             // sends them toward -40 while the new rows come in from +40.
             float leaveTo = -direction * Motion.PageDistance;
-            for (float elapsed = 0; elapsed < turn2.Duration; elapsed += Engine.RawDeltaTime) {
-                leaving.EntryOffsetX = MathHelper.Lerp(startOffset, leaveTo, turn2.LeavingMove(elapsed));
-                bool after = elapsed >= turn2.OutSeconds;
-                float above = Motion.PageAlphaAboveFloor(1f - turn2.Leaving(elapsed));
+            for (float elapsed = 0; elapsed < pageTurn.Duration; elapsed += Engine.RawDeltaTime) {
+                leaving.EntryOffsetX = MathHelper.Lerp(startOffset, leaveTo, pageTurn.LeavingMove(elapsed));
+                bool after = elapsed >= pageTurn.OutSeconds;
+                float above = Motion.PageAlphaAboveFloor(1f - pageTurn.Leaving(elapsed));
                 // Past OutSeconds the leaving rows are fully hidden, whatever the fade curve says.
                 leaving.EntryAlpha = after ? 0 : startAlpha * above;
                 if (turn == shown.Turns) {
-                    float shifted = turn2.ArrivingMove(elapsed);
+                    float shifted = pageTurn.ArrivingMove(elapsed);
                     shown.Menu.EntryOffsetX = direction * Motion.PageDistance * (1 - shifted);
-                    bool begun = elapsed >= turn2.InStart;
-                    float arrived = Motion.PageAlphaAboveFloor(turn2.Arriving(elapsed));
+                    bool begun = elapsed >= pageTurn.InStart;
+                    float arrived = Motion.PageAlphaAboveFloor(pageTurn.Arriving(elapsed));
                     shown.Menu.EntryAlpha = begun ? arrived : 0;
                 }
                 yield return null;
@@ -546,20 +546,20 @@ public class LeaderboardView : Entity {
                     ? "climbtrials_remove_comparison" : "climbtrials_add_comparison");
                 // The add prompt still draws, but dims when the row has a blocking reason or its
                 // download is already pending.
-                bool adding = !watched && (ComparisonReason(hovered) != null || pendingAdds.Contains(Key(hovered)));
-                float optionDim = dim * (adding ? BlockedPromptAlpha : 1);
+                bool blocked = !watched && (ComparisonReason(hovered) != null || pendingAdds.Contains(Key(hovered)));
+                float optionDim = dim * (blocked ? BlockedPromptAlpha : 1);
                 ButtonRow.DrawCenter(text, settings.ToggleComparison.Button, optionDim);
             }
             if (GhostComparisons.All.Count == 0) return;
             // Both labels are measured and centred: anchoring one to a fixed distance left the
             // pair overlapping whenever the removal label is narrower than the add label.
             VirtualButton button = settings.ToggleComparison.Button;
-            float toggle = ButtonRow.Width(Dialog.Clean("climbtrials_remove_comparison"), button);
-            float add = ButtonRow.Width(Dialog.Clean("climbtrials_add_comparison"), button);
+            float removeWidth = ButtonRow.Width(Dialog.Clean("climbtrials_remove_comparison"), button);
+            float addWidth = ButtonRow.Width(Dialog.Clean("climbtrials_add_comparison"), button);
             string clearText = Dialog.Clean("climbtrials_clear_comparisons");
             // Worked example: prompt widths 200 and 160 and a clear width of 120 give right 100
             // and left 60, so the clear prompt is centred at 960 + 100 + 48 + 60 = 1168.
-            float right = Math.Max(toggle, add) / 2, left = ButtonRow.Width(clearText, settings.ClearComparisons.Button) / 2;
+            float right = Math.Max(removeWidth, addWidth) / 2, left = ButtonRow.Width(clearText, settings.ClearComparisons.Button) / 2;
             ButtonRow.DrawCenter(clearText, settings.ClearComparisons.Button, dim, ButtonRow.CenterX + right + PromptGap + left);
         }
 

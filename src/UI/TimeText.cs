@@ -137,7 +137,7 @@ public static class TimeText
 
         // Must be the same english font measured above, or the glyphs would not fill their fixed
         // slots.
-        PixelFont bySize = Dialog.Languages["english"].Font;
+        PixelFont face = Dialog.Languages["english"].Font;
         float faceSize = Dialog.Languages["english"].FontFaceSize;
 
         float x = baseline.X;
@@ -168,12 +168,12 @@ public static class TimeText
             string draw = digitsAsDashes && char.IsDigit(character) ? "-" : character.ToString();
             if (style.RoundStroke)
             {
-                TextOutline.DrawRoundOutline(bySize, faceSize, draw,
+                TextOutline.DrawRoundOutline(face, faceSize, draw,
                     at, justify, glyphScale, color, style.Stroke, strokeColor);
             }
             else
             {
-                bySize.DrawOutline(faceSize, draw,
+                face.DrawOutline(faceSize, draw,
                     at, justify, glyphScale, color, style.Stroke, strokeColor);
             }
 

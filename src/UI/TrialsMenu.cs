@@ -134,9 +134,9 @@ public class TrialsMenu : TextMenu
 
         // IndexOf gives −1 for a missing row, which makes this 0. The null check keeps the first
         // row from opening then.
-        int si = Items.IndexOf(Current) + 1;
-        if (Current is not null && si < Items.Count)
-            RowDescription.OpenAtOnce(Items[si]);
+        int nextIndex = Items.IndexOf(Current) + 1;
+        if (Current is not null && nextIndex < Items.Count)
+            RowDescription.OpenAtOnce(Items[nextIndex]);
     }
 
     // TextMenu.Render, with each row faded at the band's edges.
