@@ -8,7 +8,6 @@ using global::Celeste;
 using MonoMod.Utils;
 using Monocle;
 using Microsoft.Xna.Framework;
-using Collections = System.Collections.Generic;
 using ClimbTrials.Content;
 using ClimbTrials.Online;
 using ClimbTrials.Replays;

@@ -17,7 +17,7 @@ public class LoadingIcon : Entity
     {
         // Global and the pause and frozen tags keep it spinning across scene changes and while
         // play is stopped.
-        Tag = (int) (Tags.HUD | Tags.FrozenUpdate | Tags.PauseUpdate | Tags.Global);
+        Tag = Tags.HUD | Tags.FrozenUpdate | Tags.PauseUpdate | Tags.Global;
         Depth = -1000000;
         Position = ScreenPosition;
         Add(icon = GFX.GuiSpriteBank.Create("save"));
