@@ -499,7 +499,7 @@ public class BoardMenu : TextMenu
             this.pinned = pinned;
             // A missing time is measured as a zero time, so RightWidth reserves the same space the
             // dashes are drawn in.
-            this.time = row.Ticks is { } ticks ? TimeText.Format(ticks) : "0:00.000";
+            this.time = row.Ticks is { } ticks ? TimeText.Format(ticks) : TimeText.TypicalTime;
 
             Selectable = true;
 
