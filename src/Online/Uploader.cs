@@ -110,8 +110,7 @@ public static class Uploader
         catch (StartingValuesException e)
         {
             // There is nothing to send. The caller reports the failure.
-            var logTag = LogTag;
-            Logger.Error(logTag, $"could not encode the replay of '{trialId}' to submit: {e.Message}");
+            Logger.Error(LogTag, $"could not encode the replay of '{trialId}' to submit: {e.Message}");
             return null;
         }
     }
