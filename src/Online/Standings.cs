@@ -23,7 +23,7 @@ public static class Standings
     public const int ChunkRows = 150;
 
     /// <summary>How a rank is written out: after a '#', its thousands set apart by commas.</summary>
-    public const string Csv = @"\##,0";
+    public const string RankFormat = @"\##,0";
 
     private static readonly Entry<HubAnswer> hub = new();
     private static readonly Dictionary<string, Entry<CampaignRecords>> records = new();

@@ -265,7 +265,7 @@ public class TrialModeMenu : MenuOnTop
             // With no server record the rank is empty. RankWidth is then zero, so the line stays
             // centred with no trailing gap.
             rankText = serverRecord is { } server
-                ? server.Rank?.ToString(Standings.Csv) ?? "" : "";
+                ? server.Rank?.ToString(Standings.RankFormat) ?? "" : "";
         }
 
         private readonly string label;
