@@ -49,7 +49,7 @@ public sealed class Trial
     /// 600 s is 6,000,000,000 ticks, past int range. A run exactly at the limit fits, so the
     /// default 120 s allows 1,200,000,000 ticks.
     /// </summary>
-    public bool FitsReplayLimit(long ticks) => ticks <= ReplayLimitSeconds * 10000000L;
+    public bool FitsReplayLimit(long ticks) => ticks <= ReplayLimitSeconds * TimeSpan.TicksPerSecond;
 
     /// <summary>
     /// Computed once and cached, so the definition must not change after first use. SHA-256 gives

@@ -130,7 +130,7 @@ public static class TrialFile
             Id = id,
             Name = String(element, "name", trial),
             Difficulty = parsedDifficulty,
-            ReplayLimitSeconds = OptionalInt(element, "replayLimitSeconds", trial) ?? 120,
+            ReplayLimitSeconds = OptionalInt(element, "replayLimitSeconds", trial) ?? Trial.DefaultReplayLimitSeconds,
             PreviousTrialHashes = ReadPreviousTrialHashes(element, trial),
             Run = ReadRun(Field(element, "run", trial), trial),
             Goals = GoalTimes.FromSeconds(
