@@ -148,7 +148,7 @@ public static class Campaigns
             if (!trialIds.Add(trial.Id))
                 throw new InvalidOperationException($"duplicate trial id '{trial.Id}'");
             if (trial.Id.Length > 128)
-                throw new InvalidOperationException($"trial '{trial.Id}' has an id longer than {128} characters");
+                throw new InvalidOperationException($"trial '{trial.Id}' has an id longer than 128 characters");
             if (trial.ReplayLimitSeconds < 1 || trial.ReplayLimitSeconds > Trial.MaxReplayLimitSeconds)
                 throw new InvalidOperationException($"trial '{trial.Id}' has a replay limit outside 1 to {Trial.MaxReplayLimitSeconds} s");
         }

@@ -273,7 +273,7 @@ public static class TrialFile
         if (!run.TryGetProperty("splitCategories", out JsonElement value) || value.ValueKind == JsonValueKind.Null)
             return Array.Empty<SplitCategory>();
 
-        string expected = $"{at}, field 'run.{"splitCategories"}': expected an array of {string.Join(", ", SplitCategoryNames.Keys)}";
+        string expected = $"{at}, field 'run.splitCategories': expected an array of {string.Join(", ", SplitCategoryNames.Keys)}";
         if (value.ValueKind != JsonValueKind.Array)
             throw new TrialFileException(expected);
 
